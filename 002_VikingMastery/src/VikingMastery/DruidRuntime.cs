@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using VikingMastery.Core.Model;
+using VikingMastery.Core;
 
 namespace VikingMastery;
 internal static class DruidRuntime

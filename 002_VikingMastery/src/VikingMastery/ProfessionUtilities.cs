@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using VikingMastery.Api;
+using VikingMastery.Core;
 
 namespace VikingMastery;
 

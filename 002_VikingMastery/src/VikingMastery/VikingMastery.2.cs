@@ -3,7 +3,6 @@ using System;
 using System.Reflection;
 using System.Linq;
 using System.Collections.Generic;
-using Utils = global::Utils;
 using Record = VikingMastery.Core.Record;
 using UnityEngine;
 using UnityEngine.UI;
