@@ -119,7 +119,7 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) => keys = new[] { mainKey }.Concat(modifiers).ToArray();
         public KeyCode MainKey => keys?[0] ?? KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
+        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.down.Contains);
         public override string ToString() => keys == null ? "None" : string.Join(" + ", keys);
         public static KeyboardShortcut Deserialize(string str) { try { var k = str.Split('+').Select(s => (KeyCode)Enum.Parse(typeof(KeyCode), s.Trim())).ToArray(); return new KeyboardShortcut(k[0], k[1..]); } catch (Exception) { return default; } }
     }

@@ -230,7 +230,7 @@ public class Player : Humanoid
     float HomeItemStamina(ItemDrop.ItemData tool) { float b = tool.m_shared.m_attack.m_attackStamina, stamina = b; foreach (var s in m_seman.GetStatusEffects()) s.ModifyHomeItemStaminaUsage(b, ref stamina); return stamina; }
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack = true)
     {
-        Instantiate(piece.gameObject, pos, rot); var tool = GetCurrentWeapon(); if (doAttack) UseStamina(HomeItemStamina(tool));
+        Instantiate(piece.gameObject, pos, rot); foreach (var r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); var tool = GetCurrentWeapon(); if (doAttack) UseStamina(HomeItemStamina(tool));
     }
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
     {

@@ -16,12 +16,13 @@ public class Pickable : MonoBehaviour
     }
     void Update() { if (m_picked && (ZNet.instance.GetTime() - new System.DateTime(m_pickedTime)).TotalMinutes >= m_respawnTimeMinutes) m_picked = false; }
 }
-// Gathering targets: each takes the damage its tool deals and breaks at 0 health.
-public class TreeBase : MonoBehaviour { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_chop) <= 0) Destroy(gameObject); } }
-public class TreeLog : MonoBehaviour { public float m_health = 60; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_chop) <= 0) Destroy(hit); } void Destroy(HitData hitData) => Destroy(gameObject); }
-public class MineRock : MonoBehaviour { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
-public class MineRock5 : MonoBehaviour { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
-public class Destructible : MonoBehaviour { public float m_health = 20; public void Damage(HitData hit) { if ((m_health -= hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0) Destroy(hit); } void Destroy(HitData hit) => Destroy(gameObject); }
+// Gathering targets: each takes the damage its tool deals and breaks at 0 health; melee swings hit them as IDestructible.
+public interface IDestructible { void Damage(HitData hit); }
+public class TreeBase : MonoBehaviour, IDestructible { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_chop) <= 0) Destroy(gameObject); } }
+public class TreeLog : MonoBehaviour, IDestructible { public float m_health = 60; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_chop) <= 0) Destroy(hit); } void Destroy(HitData hitData) => Destroy(gameObject); }
+public class MineRock : MonoBehaviour, IDestructible { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_pickaxe) <= 0) Destroy(hit); } void Destroy(HitData hit) => Destroy(gameObject); }
+public class MineRock5 : MonoBehaviour, IDestructible { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
+public class Destructible : MonoBehaviour, IDestructible { public float m_health = 20; public void Damage(HitData hit) { if ((m_health -= hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0) Destroy(hit); } void Destroy(HitData hit) => Destroy(gameObject); }
 public class WearNTear : MonoBehaviour { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
 // Crafts m_craftRecipe for the local player once m_craftDuration has passed.
 public class InventoryGui : MonoBehaviour
@@ -33,7 +34,7 @@ public class InventoryGui : MonoBehaviour
     void RepairOneItem() { var item = Player.m_localPlayer?.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_useDurability && i.m_durability < i.m_shared.m_maxDurability); if (item != null) item.m_durability = item.m_shared.m_maxDurability; }
 }
 public class Recipe : ScriptableObject { public ItemDrop m_item; public int m_amount = 1; }
-public class Piece : MonoBehaviour { }
+public class Piece : MonoBehaviour { public Requirement[] m_resources = new Requirement[0]; public class Requirement { public ItemDrop m_resItem; public int m_amount = 1; } }
 public class Plant : MonoBehaviour { }
 // Items of the same name stack unless they wear (those keep their own data).
 public class Inventory

@@ -74,13 +74,14 @@ public class Attack
         var projectile = go.GetComponent<Projectile>(); if (projectile) projectile.Setup(m_character, v, 10, hit, m_weapon, null);
         var aoe = go.GetComponent<Aoe>(); if (aoe) aoe.Setup(m_character, v, 10, hit, m_weapon, null);
     }
-    // Every live character within range in front of the attacker is hit; several targets share the damage.
+    // Every live character within range in front of the attacker is hit (several share the damage), and so is every tree, log and rock there.
     public void DoMeleeAttack()
     {
         Vector3 from = m_character.transform.position; var targets = new List<Character>();
         foreach (var c in Character.GetAllCharacters()) if (c && c != m_character && !c.IsDead() && Vector3.Distance(c.transform.position, from) <= m_attackRange && Vector3.Angle(m_character.GetLookDir(), c.transform.position - from) <= m_attackAngle / 2) targets.Add(c);
         float damageFactor = 1; if (targets.Count > 1) damageFactor /= (float)targets.Count * 0.75f;
         foreach (var c in targets) Hit(c, damageFactor);
+        foreach (var m in Object.FindObjectsOfType<MonoBehaviour>()) if (m is IDestructible d && Vector3.Distance(m.transform.position, from) <= m_attackRange && Vector3.Angle(m_character.GetLookDir(), m.transform.position - from) <= m_attackAngle / 2) { var hit = NewHit(null); hit.m_point = m.transform.position; hit.m_dir = (m.transform.position - from).normalized; ModifyDamage(hit); d.Damage(hit); m_character.RaiseSkill(hit.m_skill); }
     }
     public void DoAreaAttack() { Vector3 from = m_character.transform.position; foreach (var c in new List<Character>(Character.GetAllCharacters())) if (c && c != m_character && !c.IsDead() && Vector3.Distance(c.transform.position, from) <= m_attackRange) Hit(c, 1); }
     HitData NewHit(Character target)

@@ -17,8 +17,7 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current => FindObjectsOfType<EventSystem>().FirstOrDefault();
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        public void SetSelectedGameObject(GameObject selected) { }
     }
 }
 namespace UnityEngine.SceneManagement
@@ -48,7 +47,7 @@ namespace UnityEngine.UI
     }
     public class VertexHelper
     {
-        public readonly List<(Vector3 position, Color32 color, Vector2 uv0)> verts = new(); public readonly List<int> indices = new();
+        readonly List<(Vector3, Color32, Vector2)> verts = new(); readonly List<int> indices = new();
         public int currentVertCount => verts.Count;
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => verts.Add((position, color, uv0));

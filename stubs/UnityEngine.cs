@@ -35,7 +35,7 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0);
         public static void Destroy(Object obj, float t) { if (!obj) return; obj.dieAt = Math.Min(obj.dieAt, Time.time + t); if (!doomed.Contains(obj)) doomed.Add(obj); }
         public static T[] FindObjectsOfType<T>() where T : Object => live.OfType<T>().Where(o => o && (o is not Component c || c.gameObject.activeInHierarchy)).ToArray();
-        internal virtual void Kill() { if (dead) return; dead = true; live.Remove(this); }
+        internal virtual void Kill() => dead = true;
     }
     public class Component : Object
     {
@@ -61,7 +61,6 @@ namespace UnityEngine
             foreach (var c in components) if (!typeof(Transform).IsAssignableFrom(c)) AddComponent(c);
         }
         public Transform transform => t;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (t.parent == null || t.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
         public T GetComponent<T>() => comps.OfType<T>().FirstOrDefault();
@@ -111,6 +110,10 @@ namespace UnityEngine
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
+        public static Vector3 forward => new(0, 0, 1);
+        public static Vector3 back => new(0, 0, -1);
+        public static Vector3 left => new(-1, 0, 0);
+        public static Vector3 right => new(1, 0, 0);
         public float magnitude => MathF.Sqrt(Dot(this, this));
         public Vector3 normalized => magnitude > 1e-5f ? this * (1 / magnitude) : zero;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
@@ -165,7 +168,6 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static float Clamp01(float value) => Clamp(value, 0, 1);
         public static float Abs(float f) => Math.Abs(f);
         public static float Sign(float f) => f >= 0 ? 1 : -1;
         public static int FloorToInt(float f) => (int)Math.Floor(f);
@@ -173,14 +175,12 @@ namespace UnityEngine
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp(t, 0, 1);
     }
     public static class Random
     {
         internal static System.Random rng = new(1);
         public static float value => (float)rng.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + value * (maxInclusive - minInclusive);
-        public static int Range(int minInclusive, int maxExclusive) => rng.Next(minInclusive, maxExclusive);
     }
     public static class Time { public static float time, deltaTime = 0.02f, fixedDeltaTime = 0.02f; }
     public enum KeyCode { None = 0, Escape = 27, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftShift = 304, LeftControl = 306, LeftAlt = 308 }
@@ -188,7 +188,6 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> down = new();
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => down.Contains(key);
     }
     public struct LayerMask
     {
@@ -197,7 +196,7 @@ namespace UnityEngine
         public static int GetMask(params string[] layerNames) => layerNames.Aggregate(0, (m, s) => m | 1 << NameToLayer(s));
     }
     public class Collider : Component { public float radius = 0.5f; }
-    public struct RaycastHit { public Vector3 point { get; internal set; } public Vector3 normal { get; internal set; } public Collider collider { get; internal set; } public float distance { get; internal set; } }
+    public struct RaycastHit { public Vector3 point { get; internal set; } public Vector3 normal { get; internal set; } public Collider collider { get; internal set; } }
     public static class Physics
     {
         static IEnumerable<Collider> Hit(int mask) => Object.FindObjectsOfType<Collider>().Where(c => (mask & 1 << c.gameObject.layer) != 0);
@@ -205,12 +204,12 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             var d = direction.normalized; hitInfo = default; var best = float.MaxValue;
-            if (Ground(layerMask) && d.y != 0) { var s = -origin.y / d.y; if (s >= 0 && s <= maxDistance) { best = s; hitInfo = new RaycastHit { point = origin + d * s, normal = Vector3.up, distance = s }; } }
+            if (Ground(layerMask) && d.y != 0) { var s = -origin.y / d.y; if (s >= 0 && s <= maxDistance) { best = s; hitInfo = new RaycastHit { point = origin + d * s, normal = Vector3.up }; } }
             foreach (var c in Hit(layerMask))
             {
                 var o = origin - c.transform.position; float b = Vector3.Dot(o, d), q = Vector3.Dot(o, o) - c.radius * c.radius, disc = b * b - q; if (disc < 0) continue;
                 var s = -b - MathF.Sqrt(disc); if (s < 0) s = q <= 0 ? 0 : -1; if (s < 0 || s > maxDistance || s >= best) continue;
-                best = s; var p = origin + d * s; hitInfo = new RaycastHit { point = p, normal = (p - c.transform.position).normalized, collider = c, distance = s };
+                best = s; var p = origin + d * s; hitInfo = new RaycastHit { point = p, normal = (p - c.transform.position).normalized, collider = c };
             }
             return best < float.MaxValue;
         }
@@ -227,8 +226,7 @@ namespace UnityEngine
     }
     public class Material : Object
     {
-        public readonly HashSet<string> properties = new();
-        public bool HasProperty(string name) => properties.Contains(name);
+        public bool HasProperty(string name) => name is "_Color" or "_EmissionColor"; // the standard shader's
     }
     public sealed class MaterialPropertyBlock
     {
@@ -253,7 +251,7 @@ namespace UnityEngine
         }
         public static void Frame(float dt = 0.02f)
         {
-            Time.deltaTime = dt; Time.time += dt;
+            Time.deltaTime = Time.fixedDeltaTime = dt; Time.time += dt; Object.live.RemoveAll(o => o.dead);
             var all = Object.live.OfType<MonoBehaviour>().ToList();
             foreach (var m in new[] { "Update", "FixedUpdate" })
                 foreach (var c in all) if (c && c.gameObject && c.gameObject.activeInHierarchy) { if (!c.started) { c.started = true; Call(c, "Start"); } if (c) Call(c, m); }
@@ -261,6 +259,6 @@ namespace UnityEngine
             Input.down.Clear();
         }
         public static void Press(KeyCode key) => Input.down.Add(key);
-        public static void Clear() { foreach (var o in Object.live.ToList()) o.Kill(); Object.live.Clear(); Object.doomed.Clear(); Time.time = 0; Time.deltaTime = 0.02f; Random.rng = new(1); Input.down.Clear(); }
+        public static void Clear() { foreach (var o in Object.live.ToList()) o.Kill(); Object.live.Clear(); Object.doomed.Clear(); Time.time = 0; Time.deltaTime = Time.fixedDeltaTime = 0.02f; Random.rng = new(1); Input.down.Clear(); }
     }
 }

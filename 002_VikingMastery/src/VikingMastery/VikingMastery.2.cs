@@ -103,6 +103,7 @@ namespace VikingMastery
             /// __state holds the original field values in the same order as n. It stays null when
             /// no perk holder is captaining, which tells the Finalizer there is nothing to restore.
             /// </summary>
+            [HarmonyPriority(Priority.First)]
             private static void Prefix(Ship __instance, out float[] __state)
             {
                 __state = null;
@@ -148,6 +149,7 @@ namespace VikingMastery
             /// This also runs when the original method throws, so the fields are restored either
             /// way; the exception is passed through unchanged.
             /// </summary>
+            [HarmonyPriority(Priority.Last)]
             private static Exception Finalizer(Ship __instance, float[] __state, Exception __exception)
             {
                 if (__state != null)
