@@ -43,6 +43,8 @@ namespace VikingMastery.Tests
             tame.Tame(); tame.Tame(); Assert.Equal(3f, Xp("animal_husbandry"));
             StandInWorld.Spawn("RawMeat", new T(3, 0, 1)); Host.Frames(1); Assert.Equal(3.25f, Xp("animal_husbandry")); // the tame eats: feeding xp, tender set
             wolf.GetComponent<Procreation>().Procreate(); Assert.Equal(4.25f, Xp("animal_husbandry")); // a birth to the tender
+            var mead = new GameObject("MeadBaseTasty").AddComponent<ItemDrop>(); mead.m_itemData.m_dropPrefab = mead.gameObject; mead.m_itemData.m_shared.m_name = "$item_meadbasetasty";
+            var recipe = ScriptableObject.CreateInstance<Recipe>(); recipe.m_item = mead; Object.FindObjectsOfType<InventoryGui>()[0].m_craftRecipe = recipe; StandInEngine.Frame(3); Assert.Equal(.5f, Xp("alchemy")); // a mead crafted
             var ship = StandInWorld.Spawn("Ship", T.zero).GetComponent<Ship>(); ship.m_speed = Ship.Speed.Full; EnvMan.instance.m_windDir = Fwd;
             Me.StartDoodadControl(ship); Me.transform.SetParent(ship.transform);
             Assert.Equal(0, P.Data.Get("animal_husbandry").HighestLevel);

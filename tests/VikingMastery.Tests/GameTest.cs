@@ -13,7 +13,8 @@ namespace VikingMastery.Tests
         protected readonly string Config = Path.Combine(Path.GetTempPath(), "vm-tests", Guid.NewGuid().ToString("N"));
         internal Plugin P; protected Player Me;
         // Loads the plug-in, enters a world with the local player at this level in every tree's skill, and runs a frame.
-        protected void Start(float level = 100, string record = null, bool server = true) { P = Host.Load(Config); Me = Host.Enter(1001, "Astrid", record, server); foreach (var t in P.Trees) Me.GetSkills().SetSkillLevel(P.Types[t.Id], level); Host.Frames(1); }
+        // A familiar's mark lives 3 real seconds in the plug-in's static state, past a test's end: each test starts without one.
+        protected void Start(float level = 100, string record = null, bool server = true) { HarmonyLib.Traverse.Create(typeof(FamiliarSafety)).Field("marked").Method("Clear").GetValue(); P = Host.Load(Config); Me = Host.Enter(1001, "Astrid", record, server); foreach (var t in P.Trees) Me.GetSkills().SetSkillLevel(P.Types[t.Id], level); Host.Frames(1); }
         internal Tree Tree(string id) => P.Trees.First(t => t.Id == id);
         // Learns a perk through Plugin.Purchase, after a foundation and its prerequisite when it needs them.
         protected void Learn(string tree, string perk)

@@ -34,6 +34,7 @@ namespace VikingMastery.Tests
             Equip(DruidItems.Renewal);
             Assert.Equal("Renewal · Bjorg", Cast()); Assert.Equal(82, Me.GetEitr());
             Pulse(7); Assert.Equal(69.8f, ally.GetHealth(), 3); // 18 over six ticks, 10% stronger
+            Assert.Equal(.165f, Traverse.Create(Me.GetSkills()).Field<System.Collections.Generic.Dictionary<Skills.SkillType, float>>("m_accumulators").Value[P.Types["druid"]], 3); // one 3.3 heal pays .05 per point, then waits 2 s
             Me.m_lookDir = new Vector3(0, -1, 1);
             Assert.Equal("A renewing grove takes root.", Cast(true)); Assert.Equal(52, Me.GetEitr());
             Pulse(); Assert.Equal(71.45f, ally.GetHealth(), 3); Assert.Equal(51.65f, Me.GetHealth(), 3); // 3 shared by two injured, +10%
