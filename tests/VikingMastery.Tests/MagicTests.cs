@@ -75,6 +75,7 @@ namespace VikingMastery.Tests
             Me.Damage(Hit(pack[0], 20)); var wall = StandInWorld.Spawn("WoodWall", Vector3.zero).GetComponent<WearNTear>(); wall.Damage(Hit(pack[0], 20));
             Assert.Equal((100f, 100f), (Me.GetHealth(), wall.m_health));
             var foe = Spawn("Skeleton", 0, 80); foe.Damage(Hit(pack[0], 20)); Assert.Equal(28, foe.GetHealth(), 3); // a pack wolf strikes at 60%
+            Assert.Equal(.15f, Traverse.Create(Me.GetSkills()).Field<System.Collections.Generic.Dictionary<Skills.SkillType, float>>("m_accumulators").Value[P.Types["druid"]], 3); // and pays its owner combat experience
             var life = pack[1].GetComponent<FamiliarLife>(); life.Until = Plugin.Now - 1; Traverse.Create(life).Field("nextCheck").SetValue(0d);
             Host.Frames(1); Assert.False(pack[1]);
             P.Data.Cooldowns["familiar"] = 0; pack[2].Damage(Hit(foe, 500)); Assert.InRange(P.Data.Cooldowns["familiar"] - Plugin.Now, 14, 15);
