@@ -246,5 +246,4 @@ public class Player : Humanoid
             if (m.GetType().GetMethod("Interact", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Humanoid), typeof(bool), typeof(bool) }, null) is { } f) { f.Invoke(m, new object[] { this, hold, alt }); return; }
     }
     public void Save(ZPackage pkg) { pkg.Write(m_playerID); pkg.Write(m_playerName); pkg.Write(m_customData.Count); foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); } }
-    public void Load(ZPackage pkg) { SetPlayerID(pkg.ReadLong(), pkg.ReadString()); m_customData.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString(); }
 }

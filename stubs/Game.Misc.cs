@@ -1,12 +1,11 @@
 // Stand-in for the game's own assembly (global namespace): localization, HUD messages, chat/console, input, utilities, skills, animation, packages.
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using UnityEngine;
 public class Localization
 {
     public static Localization instance { get; set; } = new();
-    public readonly Dictionary<string, string> m_translations = new();
-    public string Localize(string text) => Regex.Replace(text ?? "", @"\$\w+", m => m_translations.TryGetValue(m.Value.Substring(1), out var t) ? t : m.Value);
+    // No language is loaded: texts stay as they are.
+    public string Localize(string text) => text;
 }
 public class MessageHud : MonoBehaviour
 {
@@ -48,10 +47,9 @@ public class Skills : MonoBehaviour
 }
 public class ZSyncAnimation : MonoBehaviour { public string m_lastTrigger; public void SetTrigger(string name) => m_lastTrigger = name; }
 public interface IDoodadController { }
-public struct PlatformUserID { public string m_userID; }
+public struct PlatformUserID { }
 public class ZPackage
 {
-    readonly List<object> m_data = new(); int m_read;
-    public void Write(string data) => m_data.Add(data); public void Write(int data) => m_data.Add(data); public void Write(long data) => m_data.Add(data); public void Write(float data) => m_data.Add(data);
-    public string ReadString() => (string)m_data[m_read++]; public int ReadInt() => (int)m_data[m_read++]; public long ReadLong() => (long)m_data[m_read++]; public float ReadSingle() => (float)m_data[m_read++];
+    readonly List<object> m_data = new();
+    public void Write(string data) => m_data.Add(data); public void Write(int data) => m_data.Add(data); public void Write(long data) => m_data.Add(data);
 }

@@ -111,9 +111,6 @@ namespace UnityEngine
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
-        public static Vector3 left => new(-1, 0, 0);
-        public static Vector3 right => new(1, 0, 0);
         public float magnitude => MathF.Sqrt(Dot(this, this));
         public Vector3 normalized => magnitude > 1e-5f ? this * (1 / magnitude) : zero;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;

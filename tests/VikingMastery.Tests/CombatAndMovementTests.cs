@@ -11,8 +11,6 @@ namespace VikingMastery.Tests
     public class CombatAndMovementTests : GameTest
     {
         static readonly T Fwd = new(0, 0, 1), Back = new(0, 0, -1), Left = new(-1, 0, 0);
-        // Learns each perk (a repeated id buys its next rank) through Plugin.Purchase.
-        void LearnAll(string tree, params string[] perks) { foreach (var k in perks) if (P.Data.Rank(tree, k) == 0) Learn(tree, k); else Assert.True(P.Purchase(Tree(tree), Tree(tree).Perks.Find(x => x.Id == k)), P.Notice); }
         static void Eq(float expected, float actual) => Assert.Equal(expected, actual, 3);
         static float F(object o, string field) => Traverse.Create(o).Field<float>(field).Value;
         static T V(object o, string field) => Traverse.Create(o).Field<T>(field).Value;

@@ -16,9 +16,6 @@ namespace VikingMastery.Tests
         ItemDrop.ItemData Equip(string name) { var d = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone(); Me.GetInventory().AddItem(d); Me.EquipItem(d); return d; }
         // One pulse of the once-a-second runtimes (they run by the real clock).
         static void Pulse(int n = 1) { for (int i = 0; i < n; i++) { foreach (var t in new[] { typeof(DruidRuntime), typeof(BloodbinderRuntime) }) Traverse.Create(t).Field("nextTick").SetValue(0d); Host.Frames(1); } }
-        static Button Find(string name) => Object.FindObjectsOfType<Button>().LastOrDefault(b => b.gameObject.name == name);
-        static void Click(string name) { var b = Find(name); Assert.True(b && b.interactable, name); b.onClick.Invoke(); }
-        void Druid() { if (!Find("Next")) { StandInEngine.Press(P.OpenKey.Value.MainKey); Host.Frames(1); } if (!Find("Druid")) Click("Next"); Click("Druid"); }
         static Character Spawn(string prefab, float x, float z) => StandInWorld.Spawn(prefab, new Vector3(x, 0, z)).GetComponent<Character>();
         static HitData Hit(Character from, float slash) { var h = new HitData { m_damage = new() { m_slash = slash } }; h.SetAttacker(from); return h; }
         string Cast(bool secondary = false) { Me.StartAttack(null, secondary); return P.Notice; }
@@ -38,7 +35,7 @@ namespace VikingMastery.Tests
             Me.m_lookDir = new Vector3(0, -1, 1);
             Assert.Equal("A renewing grove takes root.", Cast(true)); Assert.Equal(52, Me.GetEitr());
             Pulse(); Assert.Equal(71.45f, ally.GetHealth(), 3); Assert.Equal(51.65f, Me.GetHealth(), 3); // 3 shared by two injured, +10%
-            Me.m_lookDir = Vector3.forward; Equip(DruidItems.Wildbound); Druid(); Click("Familiar: Wolf");
+            Me.m_lookDir = Vector3.forward; Equip(DruidItems.Wildbound); Map("druid"); Click("Familiar: Wolf");
             Assert.Equal("The wild answers your call.", Cast()); Assert.Equal(27, Me.GetEitr());
             var wolf = Familiars.Single(); Assert.Equal(("Wildbound Wolf", 180f, Character.Faction.Players, true), (wolf.m_name, wolf.GetMaxHealth(), wolf.m_faction, wolf.IsTamed()));
             var foe = Spawn("Skeleton", 0, 12); Host.Frames(1); var ai = wolf.GetComponent<MonsterAI>(); Assert.Equal(foe, ai.GetTargetCreature());
@@ -62,11 +59,11 @@ namespace VikingMastery.Tests
         public void Familiars_UnlockByDefeats_PackFollowsExpiresNeverHurtsFriendsAndDeathSetsCooldown()
         {
             Start(); foreach (var k in new[] { "call_of_the_pack", "forest_sentinel", "ancient_roots" }) Learn("druid", k);
-            Equip(DruidItems.Wildbound); Druid(); Click("Familiar: Wolf"); Assert.NotNull(Find("Familiar: Wolf"));
+            Equip(DruidItems.Wildbound); Map("druid"); Click("Familiar: Wolf"); Assert.NotNull(Find("Familiar: Wolf"));
             foreach (var boss in new[] { "Bjorn", "Abomination" }) Spawn(boss, 0, 40).Damage(Hit(Me, 5000));
             Assert.Contains("defeated:Bjorn", P.Data.Discoveries); Assert.Contains("defeated:Abomination", P.Data.Discoveries);
-            Druid(); Click("Familiar: Wolf"); Click("Familiar: Bear"); Assert.Equal("Abomination", P.Data.Familiar);
-            Learn("druid", "warden_of_the_wild"); Druid(); Click("Familiar: Abomination"); Assert.Equal("Pack", P.Data.Familiar);
+            Map("druid"); Click("Familiar: Wolf"); Click("Familiar: Bear"); Assert.Equal("Abomination", P.Data.Familiar);
+            Learn("druid", "warden_of_the_wild"); Map("druid"); Click("Familiar: Abomination"); Assert.Equal("Pack", P.Data.Familiar);
             Assert.Equal("The wild answers your call.", Cast()); Assert.Equal(40, Me.GetEitr());
             var pack = Familiars; Assert.Equal(3, pack.Length); Assert.All(pack, w => Assert.Equal(90, w.GetMaxHealth()));
             Assert.InRange(pack[0].GetComponent<FamiliarLife>().Until - Plugin.Now, 119, 120);
@@ -80,6 +77,8 @@ namespace VikingMastery.Tests
             Host.Frames(1); Assert.False(pack[1]);
             P.Data.Cooldowns["familiar"] = 0; pack[2].Damage(Hit(foe, 500)); Assert.InRange(P.Data.Cooldowns["familiar"] - Plugin.Now, 14, 15);
             float eitr = Me.GetEitr(); Assert.Equal("The staff is recovering.", Cast()); Assert.Equal(eitr, Me.GetEitr());
+            foe.Damage(Hit(Me, 5000)); Host.Frames(1); float health = Me.GetHealth(); var fall = new HitData(); fall.m_damage.m_damage = 10; Me.Damage(fall);
+            Assert.Equal(health - 10, Me.GetHealth(), 3); // the pack's mark eases only its enemy's hits: not a hit without attacker once that enemy is gone
         }
 
         [Fact]

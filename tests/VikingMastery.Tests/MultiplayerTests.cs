@@ -40,9 +40,6 @@ public class MultiplayerTests : GameTest
     static void Statics(System.Action<FieldInfo, object> f) { foreach (var t in new[] { typeof(WorldEffects), typeof(BloodbinderNetwork), typeof(ExternalDruidSupport) }) foreach (var x in t.GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f(x, x.GetValue(null)); }
     public MultiplayerTests() => Statics((f, v) => { (v as System.Collections.IDictionary)?.Clear(); (v as System.Collections.IList)?.Clear(); });
     static void Pulse() { Statics((f, v) => { if (v is double) f.SetValue(null, 0d); }); Host.Frames(1); }
-    static bool Has(string name) => Object.FindObjectsOfType<Button>().Any(b => b.name == name);
-    static void Click(string name) { var b = Object.FindObjectsOfType<Button>().Last(b => b.name == name); Assert.True(b.interactable, name); b.onClick.Invoke(); }
-    void Map(string tree) { if (!Has("Next")) { StandInEngine.Press(P.OpenKey.Value.MainKey); Host.Frames(1); } while (!Has(Tree(tree).Name)) Click("Next"); Click(Tree(tree).Name); }
     void Learn(string tree, params string[] perks) { Map(tree); foreach (var k in perks) { Click("node_" + k); Click("Learn perk"); } }
 
     [Fact]

@@ -9,7 +9,6 @@ namespace VikingMastery.Tests
     {
         static readonly Vector3 Fwd = new(0, 0, 1.5f), Right = new(1.5f, 0, 0), Back = new(0, 0, -1.5f);
         static InventoryGui Gui => UnityEngine.Object.FindObjectsOfType<InventoryGui>()[0];
-        void LearnAll(string tree, params string[] perks) { foreach (var k in perks) Learn(tree, k); }
         void Stamina(float max) { Me.m_maxStamina = max; Me.AddStamina(max); }
         static GameObject Spawn(string prefab, Vector3 at) => StandInWorld.Spawn(prefab, at);
         ItemDrop.ItemData Give(string prefab, int n = 1) { var i = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone(); i.m_stack = n; Me.GetInventory().AddItem(i); return i; }

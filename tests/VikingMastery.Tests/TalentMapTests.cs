@@ -12,13 +12,11 @@ namespace VikingMastery.Tests
     public class TalentMapTests : GameTest
     {
         const string Shelter = "Reset requires shelter, solid ground and thirty seconds out of combat.";
-        static GameObject Map => Object.FindObjectsOfType<GameObject>().First(g => g.name == "VikingMastery Talent Map");
-        static IEnumerable<Text> Labels => Map.GetComponentsInChildren<Text>().Where(t => t && t.gameObject.activeInHierarchy);
+        static GameObject Window => Object.FindObjectsOfType<GameObject>().First(g => g.name == "VikingMastery Talent Map");
+        static IEnumerable<Text> Labels => Window.GetComponentsInChildren<Text>().Where(t => t && t.gameObject.activeInHierarchy);
         static string Shown => string.Join("\n", Labels.Select(t => t.text));
         static bool Open => Labels.Any();
-        static IEnumerable<Button> Buttons => Map.GetComponentsInChildren<Button>().Where(b => b && b.gameObject.activeInHierarchy);
-        static Button Find(string name) => Buttons.FirstOrDefault(b => b.name == name || b.name == "node_" + name);
-        static void Click(string name) { var b = Find(name); Assert.True(b != null && b.interactable, name); b.onClick.Invoke(); }
+        static IEnumerable<Button> Buttons => Window.GetComponentsInChildren<Button>().Where(b => b && b.gameObject.activeInHierarchy);
         static void Key(KeyCode key) { StandInEngine.Press(key); Host.Frames(1); }
         string Saved => Me.m_customData[Plugin.Id];
         int Coins => Me.GetInventory().CountItems("$item_coins");
@@ -36,11 +34,11 @@ namespace VikingMastery.Tests
             Assert.Equal(swords.Perks.Select(p => "node_" + p.Id).OrderBy(x => x), Buttons.Where(b => b.name.StartsWith("node_")).Select(b => b.name).OrderBy(x => x));
             foreach (var s in new[] { "Swords", "Foundation", "Efficient Strikes", swords.Perks[0].Description, "Skill level 5   /   1 point per rank\nRank 0 / 2", "Available to learn" }) Assert.Contains(s, Shown);
             Assert.True(Find("Learn perk").interactable);
-            Click("finishing_form");
+            Click("node_finishing_form");
             Assert.Contains("Skill level 30   /   2 points per rank\nRank 0 / 1", Shown); Assert.Contains("Requires skill milestone 30.", Shown);
             Assert.False(Find("Learn perk").interactable);
-            Click("kings_answer"); Assert.Contains("Exclusive mastery", Shown);
-            Click("Axes"); Click("red_harvest");
+            Click("node_kings_answer"); Assert.Contains("Exclusive mastery", Shown);
+            Click("Axes"); Click("node_red_harvest");
             Assert.Contains("Requires Blood Rhythm", Shown);
             Assert.Contains("1–10 of 30", Shown); Assert.NotNull(Find("Crossbows")); Assert.Null(Find("Elemental Magic"));
             Click("Next"); Assert.Contains("11–20 of 30", Shown); Assert.NotNull(Find("Elemental Magic")); Assert.Null(Find("Swords"));
@@ -100,7 +98,7 @@ namespace VikingMastery.Tests
             Start(10, JsonConvert.SerializeObject(record)); Key(KeyCode.F9);
             void Refused(string tree, string perk, string reason)
             {
-                Click(perk); Assert.Contains(reason, Shown); Assert.False(Find("Learn perk").interactable);
+                Click("node_" + perk); Assert.Contains(reason, Shown); Assert.False(Find("Learn perk").interactable);
                 string before = JsonConvert.SerializeObject(P.Data), saved = Saved;
                 Assert.False(P.Purchase(Tree(tree), Tree(tree).Perks.First(p => p.Id == perk)));
                 Assert.Equal(reason, P.Notice); Assert.Equal(before, JsonConvert.SerializeObject(P.Data)); Assert.Equal(saved, Saved);

@@ -15,8 +15,6 @@ namespace VikingMastery.Tests
         static void Arrange(System.Type t, string field, object value, object on = null) => AccessTools.Field(t, field).SetValue(on, value);
         static T Spawn<T>(string prefab, float x, float z) => StandInWorld.Spawn(prefab, new Vector3(x, 0, z)).GetComponent<T>();
         static StatusEffect Effect(string name) => ObjectDB.instance.m_StatusEffects.First(s => s.name == name);
-        static void Click(string label) => Object.FindObjectsOfType<Button>().First(b => b.name == label).onClick.Invoke();
-        static void OpenTree(string name) { StandInEngine.Press(KeyCode.F9); Host.Frames(1); Click("Previous"); Click(name); }
         static HashSet<(int, int)> Explored => Traverse.Create(Minimap.instance).Field<HashSet<(int, int)>>("m_explored").Value;
         void Learn(string tree, params string[] perks) { foreach (var k in perks) base.Learn(tree, k); }
         void Rank2(string tree, string perk) { Learn(tree, perk); Assert.True(P.Purchase(Tree(tree), Tree(tree).Perks.First(p => p.Id == perk)), P.Notice); }
@@ -26,7 +24,7 @@ namespace VikingMastery.Tests
         {
             Start(); Learn("exploration", "landmark_memory", "read_the_ruins");
             var stone = Spawn<RuneStone>("RuneStone", 103.6f, -41.2f); Me.transform.position = new Vector3(103.6f, 0, -44);
-            Me.Interact(stone.gameObject, false, false); OpenTree("Exploration"); Click("Mark Runestone");
+            Me.Interact(stone.gameObject, false, false); Map("exploration"); Click("Mark Runestone");
             var note = P.Data.Notes["4242:landmark:104:-41"]; var pin = Minimap.instance.m_pins.Single(p => p.m_name.StartsWith("Runestone"));
             Assert.Equal(("Runestone", "Runestone · Day 0 / 0"), (note.Name, pin.m_name));
             StandInEngine.Frame(1200); Me.Interact(stone.gameObject, false, false); // seen again the next day: refreshed in place
@@ -54,7 +52,7 @@ namespace VikingMastery.Tests
             Arrange(typeof(ProfessionUtilities), "nextGlint", 0d); Host.Frames(1);
             Assert.Equal((.12f, 0f), (Glow(lit), Glow(dim))); // within 4 m only
             StandInEngine.Frame(1200); Assert.EndsWith("\nRecovering", near.GetHoverText()); // 20 of 60 minutes
-            close.GetHoverText(); OpenTree("Exploration"); Click("Mark $item_raspberry"); close.GetHoverText();
+            close.GetHoverText(); Map("exploration"); Click("Mark $item_raspberry"); close.GetHoverText();
             Assert.Contains(Minimap.instance.m_pins, p => p.m_name == "$item_raspberry · Ready when last seen");
         }
 
@@ -99,7 +97,7 @@ namespace VikingMastery.Tests
         {
             Start(); Learn("animal_husbandry", "familiar_voice", "quiet_recovery", "steadfast_bond");
             var wolf = Spawn<Humanoid>("Wolf", 3, 0); wolf.GetComponent<Tameable>().Tame(); var keeper = wolf.GetComponent<ZNetView>().GetZDO();
-            OpenTree("Animal Husbandry"); Click("Bond nearest tame");
+            Map("animal_husbandry"); Click("Bond nearest tame");
             Assert.Equal(("Bonded with Wolf.", 1001L), (P.Notice, keeper.GetLong("vs_keeper")));
             void Hit(float damage) { var hit = new HitData(); hit.m_damage.m_damage = damage; wolf.Damage(hit); }
             Hit(50); Assert.Equal(34f, wolf.GetHealth(), 3); // steadfast bond: 8% less within 12 m
@@ -116,7 +114,7 @@ namespace VikingMastery.Tests
         {
             Start(); Learn("animal_husbandry", "quiet_recovery", "steadfast_bond"); StandInWorld.AddPeer(7); Host.Frames(2); Assert.True(P.Network.Ready);
             var wolf = Spawn<Humanoid>("Wolf", 3, 0); wolf.GetComponent<Tameable>().Tame(); Host.Frames(1); var zdo = wolf.GetComponent<ZNetView>().GetZDO();
-            OpenTree("Animal Husbandry"); Click("Bond nearest tame"); Host.Frames(1);
+            Map("animal_husbandry"); Click("Bond nearest tame"); Host.Frames(1);
             Assert.Equal(("Requested companion bond.", 1001L), (P.Notice, zdo.GetLong("vs_keeper")));
             var hit = new HitData(); hit.m_damage.m_damage = 50; wolf.Damage(hit); Assert.Equal(34f, wolf.GetHealth(), 3); // 8% less within 12 m
             StandInWorld.Spawn("RawMeat", wolf.transform.position); Host.Frames(1);

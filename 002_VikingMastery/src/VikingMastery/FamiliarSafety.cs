@@ -29,7 +29,7 @@ internal static class FamiliarSafety
     // Combat experience goes only to the local owner, at most once per four seconds.
     if(Plugin.Instance.Active&&Player.m_localPlayer.GetPlayerID()==life.Owner&&Plugin.Instance.Data.Trigger("familiar_combat_xp",Plugin.Now,4))Plugin.Instance.Award("druid",.15f);
    }
-   if(__instance is Player receiver&&marked.TryGetValue(receiver.GetPlayerID(),out var mark)&&mark.target==attacker&&Plugin.Now<mark.until)hit.m_damage.Modify(.92f);
+   if(__instance is Player receiver&&marked.TryGetValue(receiver.GetPlayerID(),out var mark)&&attacker&&mark.target==attacker&&Plugin.Now<mark.until)hit.m_damage.Modify(.92f);
    // An abomination of a mastered owner takes 15% less damage after standing still for three
    // seconds.
    if(target&&Mastery(target.Owner)&&target.Kind=="Abomination"&&target.StillSeconds>=3)hit.m_damage.Modify(.85f);
