@@ -70,6 +70,8 @@ namespace VikingMastery.Core
         public double BloodDebt { get; set; }
         public double BloodDebtUntil { get; set; }
         public HashSet<string> Discoveries { get; set; } = new HashSet<string>();
+        /// <summary>The most discoveries a record may hold and still pass Validate.</summary>
+        public const int DiscoveryLimit = 20000;
         public Dictionary<string,PersonalNote> Notes { get; set; } = new Dictionary<string,PersonalNote>();
         public int LastSurveyDay { get; set; } = -1;
         public string Familiar { get; set; } = "Wolf";
@@ -145,7 +147,7 @@ namespace VikingMastery.Core
             }
             // A missing notes dictionary is replaced with an empty one instead of failing.
             if(Notes==null) Notes=new Dictionary<string,PersonalNote>();
-            if(Trees.Count>64||Cooldowns.Count>20000||Discoveries.Count>20000||Notes.Count>2000)throw new InvalidOperationException("Progress record exceeds supported limits");
+            if(Trees.Count>64||Cooldowns.Count>20000||Discoveries.Count>DiscoveryLimit||Notes.Count>2000)throw new InvalidOperationException("Progress record exceeds supported limits");
             foreach(var e in Notes){ PersonalNote n=e.Value; if(e.Key==null||e.Key.Length>256||n==null||n.Name==null||n.Name.Length>128||!WireLimits.Finite(n.X)||!WireLimits.Finite(n.Y)||!WireLimits.Finite(n.Z)) throw new InvalidOperationException("Invalid personal note");}
             if(Cooldowns.Any(x=>double.IsNaN(x.Value)||double.IsInfinity(x.Value)))throw new InvalidOperationException("Invalid cooldown");
         }

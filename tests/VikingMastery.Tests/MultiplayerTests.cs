@@ -51,6 +51,10 @@ public class MultiplayerTests : GameTest
         Assert.Equal(("Learned Natural Attunement.", 1, 1, 1001L), (P.Notice, S(1001).Rank("druid", NA), P.Data.Rank("druid", NA), Last(0, "state").Target));
         Equip(Me, DruidItems.Renewal); Me.SetHealth(50); peer.SetHealth(50); Me.StartAttack(null, true); Assert.Equal(100 - 30 * .97f, Me.GetEitr(), 3);
         Pulse(); Assert.Equal((51.5f, 1.5f, 1), (Me.GetHealth(), Last(2, "heal").Eitr, To(2, "grove").Length));
+        // The peer leaves; what the host learns alone reaches its profile when the peer is back.
+        ZNet.instance.GetPeers().Clear(); Host.Frames(1); Learn("swords", "weapon_care"); Assert.Equal("Learned Weapon Care.", P.Notice);
+        StandInWorld.AddPeer(2); Host.Frames(1); Learn("swords", "flowing_steel");
+        Assert.Equal((1, 1, 1), (S(1001).Rank("swords", "weapon_care"), S(1001).Rank("swords", "flowing_steel"), P.Data.Rank("swords", "weapon_care")));
     }
 
     [Fact]
@@ -154,7 +158,7 @@ public class MultiplayerTests : GameTest
     {
         Start(); Join(2, V(3, 0), Rec("druid/staff_care")); Learn("swords", ES); Ask(2, E("buy", "b1", tree: "druid", perk: NA));
         var file = Path.Combine(Config, "VikingSkills", "profiles", "4242", "2002.json"); Assert.True(File.Exists(file + ".bak") && !File.Exists(file + ".tmp"));
-        P = Host.Load(Config); Me = Host.Enter(1001, "Astrid"); Host.Frames(1); Join(2, V(3, 0), new Record());
+        Me.Save(new ZPackage()); P = Host.Load(Config); Me = Host.Enter(1001, "Astrid", Me.m_customData[Plugin.Id]); Host.Frames(1); Join(2, V(3, 0), new Record());
         Assert.Equal((1, 1, 1), (P.Data.Rank("swords", ES), S(2002).Rank("druid", NA), To(2, "state").First(m => m.Target == 1001).State.Rank("swords", ES)));
     }
 }

@@ -79,11 +79,15 @@ namespace VikingMastery.Tests
         public void SwitchingTheLocalPlayer_SavesTheOldRecordAndDropsPerCharacterState()
         {
             Start(); var first = Me; Learn("run", Tree("run").Perks.First(p => p.Tier == 0).Id); PerkState.Grant("run_speed", 60, .05f);
+            Learn("alchemy", "gentle_finish"); var drop = new GameObject("MeadHealthMinor").AddComponent<ItemDrop>(); var mead = drop.m_itemData; mead.m_dropPrefab = drop.gameObject;
+            var heal = ScriptableObject.CreateInstance<SE_Stats>(); heal.m_healthOverTime = 50; mead.m_shared.m_consumeStatusEffect = heal; Assert.True(Me.ConsumeItem(Me.GetInventory(), mead));
             first.m_customData[Plugin.Id] = "";
-            var second = StandInWorld.SpawnPlayer(1002, "Bjorn", Vector3.zero); Host.Frames(1);
+            var second = StandInWorld.SpawnPlayer(1002, "Bjorn", Vector3.zero); second.SetHealth(60); Host.Frames(1);
             Assert.Equal(1, JsonConvert.DeserializeObject<Record>(first.m_customData[Plugin.Id]).Get("run").Ranks.Values.Sum());
             Assert.False(PerkState.On("run_speed"));
             Assert.Empty(P.Data.Get("run").Ranks);
+            for (double end = Plugin.Now + 1.2; Plugin.Now < end; System.Threading.Thread.Sleep(20)) Host.Frames(1);
+            Assert.Equal(60, second.GetHealth()); // the mead's gentle_finish healing stayed with the first character
         }
     }
 }

@@ -74,6 +74,14 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
+        public void Exploration_RecordsNoDiscoveryPastWhatTheSavedRecordMayHold()
+        {
+            Start(); for (int i = 0; i < 19990; i++) P.Data.Discoveries.Add("land:old:" + i);
+            Minimap.instance.m_exploreRadius = 300; Me.transform.position = new Vector3(3000, 0, 0); Host.Frames(1); Me.Save(new ZPackage());
+            Assert.Equal((20000, false), (P.Data.Discoveries.Count, P.SaveFault));
+        }
+
+        [Fact]
         public void Job14_SailForceRudderOarsRevealAndLandfall()
         {
             Start(); Rank2("sailing", "firm_rudder"); Rank2("sailing", "keen_lookout"); Learn("sailing", "longship_commander", "steady_oars", "harbor_hand", "far_lookout", "landfall");

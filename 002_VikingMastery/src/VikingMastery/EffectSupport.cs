@@ -62,7 +62,7 @@ internal static class EffectSupport { internal static readonly System.Collection
         // state before loading. Otherwise buffs, familiars and network state from one character
         // would carry over to the next. A faulted record is never saved, so a record that failed
         // to read is not overwritten.
-        if(p!=loaded){if(loaded&&!SaveFault)Save();loaded=p;Data=null;SaveFault=false;PerkState.Reset();DruidRuntime.Dismiss();BloodbinderRuntime.Clear();Network?.ResetClient();if(p!=null)Load(p);}        Network?.Tick();
+        if(p!=loaded){if(loaded&&!SaveFault)Save();loaded=p;Data=null;SaveFault=false;ClearTransientEffects();Network?.ResetClient();if(p!=null)Load(p);}        Network?.Tick();
         // UI errors are logged and the UI is rebuilt on the next frame, so the mod keeps running.
         // The UI is skipped on a headless server.
         if(!Jotunn.Managers.GUIManager.IsHeadless()){try{Ui ??= new NativeUi(this);Ui.Tick();}catch(System.Exception e){Logger.LogError("Skill interface: "+e);Ui?.Dispose();Ui=null;}}

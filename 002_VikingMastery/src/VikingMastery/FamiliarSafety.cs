@@ -65,6 +65,6 @@ internal static class FamiliarSafety
   /// A dead familiar puts its owner on a 15-second cooldown; a longer cooldown already set is kept.
   /// </summary>
   static void Prefix(Character __instance)
-  {var life=__instance.GetComponent<FamiliarLife>();if(!life||!Plugin.Instance)return;var network=Plugin.Instance.Network;var profile=network.Build(life.Owner);if(profile==null)return;double until=Plugin.Now+15;if(!profile.Cooldowns.TryGetValue("familiar",out double old)||old<until)profile.Cooldowns["familiar"]=until;if(network.IsAuthority&&network.Authority(life.Owner) is {} authority)network.Store(authority);}
+  {var life=__instance.GetComponent<FamiliarLife>();if(!life||!Plugin.Instance)return;var network=Plugin.Instance.Network;var profile=network.Build(life.Owner);if(profile==null)return;double until=Plugin.Now+15;if(!profile.Cooldowns.TryGetValue("familiar",out double old)||old<until)profile.Cooldowns["familiar"]=until;if(network.IsAuthority)network.Store(network.Authority(life.Owner));}
  }
 }

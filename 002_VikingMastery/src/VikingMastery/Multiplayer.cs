@@ -34,8 +34,8 @@ internal sealed class Multiplayer
         try{a=Newtonsoft.Json.JsonConvert.DeserializeObject<AuthorityProfile>(File.ReadAllText(file),WireCodec.Json);a.State.Validate(P.Trees);return profiles[id]=a;}
         catch(Exception e){P.Report("VikingMastery profile "+file+" could not be read: "+e.Message);return null;}
     }
-    /// <summary>Writes the profile atomically and sends its State to every peer: to its player as Plugin.Data, to the others as a build.</summary>
-    internal void Store(AuthorityProfile a){a.Version++;try{WireCodec.Atomic(Profile(a.Player),a);}catch(Exception e){P.Report("VikingMastery profile store failed: "+e.Message);}Send(ZRoutedRpc.Everybody,new Envelope{Op="state",Target=a.Player,State=a.State,Revision=a.Version});}
+    /// <summary>Writes the profile atomically and sends its State to every peer: to its player as Plugin.Data, to the others as a build. Without a profile there is nothing to store.</summary>
+    internal void Store(AuthorityProfile a){if(a==null)return;a.Version++;try{WireCodec.Atomic(Profile(a.Player),a);}catch(Exception e){P.Report("VikingMastery profile store failed: "+e.Message);}Send(ZRoutedRpc.Everybody,new Envelope{Op="state",Target=a.Player,State=a.State,Revision=a.Version});}
     internal void NotifyPlayer(long id,Envelope m){var z=Find(id)?.GetComponent<ZNetView>()?.GetZDO();if(z!=null)Send(z.Owner,m);}
     internal void NotifyNearby(Vector3 at,Envelope m){foreach(var p in Player.GetAllPlayers().Where(p=>p&&Vector3.Distance(p.transform.position,at)<=80).ToArray())NotifyPlayer(p.GetPlayerID(),m);}
     internal void ObserveCombat(long id){combat[id]=Plugin.Now;if(!IsAuthority&&Connected)Send(Server,new Envelope{Op="combat"});}
@@ -53,6 +53,8 @@ internal sealed class Multiplayer
         WorldEffects.Tick();BloodbinderNetwork.Tick();
         // An expired transaction is dropped and its escrow released on the client.
         foreach(var a in profiles.Values.ToArray())foreach(var t in a.Transactions.Values.Where(t=>t.Expires<Plugin.Now).ToArray()){a.Transactions.Remove(t.Id);NotifyPlayer(a.Player,new Envelope{Op="settle",Id=t.Id,Message="The request expired."});}
+        // Offline the local record rules; the next session starts with a new hello.
+        if(!Connected&&hello)ResetClient();
         var p=Player.m_localPlayer; if(!Connected||rpc==null||!p||P.Data==null)return;
         if(!hello){hello=true;Send(Server,new Envelope{Op="hello",Protocol=Protocol,CatalogHash=hash,Session=session,State=P.Data,Levels=Levels(p)});}
         else if(Ready&&Plugin.Now>=nextLevels){nextLevels=Plugin.Now+10;Send(Server,new Envelope{Op="levels",Levels=Levels(p)});}
@@ -75,7 +77,9 @@ internal sealed class Multiplayer
         {
             // A mismatched client gets the policy only, which sets its Fault.
             Send(sender,new Envelope{Op="policy",Policy=Own(),Session=m.Session}); if(m.Protocol!=Protocol||m.CatalogHash!=hash)return;
-            if(a==null){bool valid=m.State!=null;try{m.State?.Validate(P.Trees);}catch{valid=false;}profiles[id]=a=new AuthorityProfile{Player=id,State=valid?m.State:new Record()};}
+            // The host's own record ruled while it was alone, so its hello brings what it gained offline.
+            bool valid=m.State!=null;try{m.State?.Validate(P.Trees);}catch{valid=false;}
+            if(a==null)profiles[id]=a=new AuthorityProfile{Player=id,State=valid?m.State:new Record()};else if(valid&&sender==ZNet.GetUID())a.State=m.State;
             foreach(var o in profiles.Values.Where(o=>o!=a&&Find(o.Player)).ToArray())Send(sender,new Envelope{Op="state",Target=o.Player,State=o.State,Revision=o.Version});
             Credit(a,m.Levels);Store(a);return;
         }
