@@ -123,7 +123,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_leftItem != null && m_leftItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shield ? m_leftItem : m_unarmedWeapon);
     public bool EquipItem(ItemDrop.ItemData item) { if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Bow) m_leftItem = item; else m_rightItem = item; return true; }
     public bool InAttack() => Time.time < m_attackEnd;
-    public bool IsBlocking() => m_blocking && !IsDead() && !InAttack() && !IsStaggering();
+    public bool IsBlocking() => m_blocking && !IsDead() && !InAttack();
     public bool IsDrawingBow() => m_attackDrawTime > 0;
     public bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -133,12 +133,12 @@ public class Humanoid : Character
         if (!attack.Start(this, weapon, m_previousAttack, Time.time - m_lastAttackTime)) { m_attackEnd = 0; return false; }
         m_previousAttack = attack; m_lastAttackTime = Time.time; return true;
     }
-    // Within the perfect-block interval after raising the blocker the block power doubles (a parry); what the power does not cover goes through.
+    // Within the perfect-block interval after raising the blocker the block power doubles (a parry); what the power does not cover goes through. A staggered blocker fails.
     public bool BlockAttack(HitData hit, Character attacker)
     {
         if (m_blockTimer < 0) m_blockTimer = 0; var blocker = m_currentBlocker = m_leftItem ?? GetCurrentWeapon(); bool parry = m_blockTimer <= m_perfectBlockInterval;
         float stamina = m_blockStaminaDrain; foreach (var s in m_seman.GetStatusEffects()) s.ModifyBlockStaminaUsage(m_blockStaminaDrain, ref stamina);
-        if (!HaveStamina(stamina)) return false; UseStamina(stamina);
+        if (IsStaggering() || !HaveStamina(stamina)) return false; UseStamina(stamina);
         float power = blocker.GetBlockPower(blocker.m_quality, GetSkillFactor(Skills.SkillType.Blocking)) * (parry ? 2 : 1), damage = hit.GetTotalDamage();
         if (damage > 0) hit.m_damage.Modify(Mathf.Max(0, damage - power) / damage); RaiseSkill(Skills.SkillType.Blocking); return true;
     }
@@ -188,7 +188,7 @@ public class Player : Humanoid
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { if (ReferenceEquals(this, m_localPlayer) && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon); }
     public IDoodadController GetDoodadController() => m_doodadController;
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
-    public void StopDoodadControl() => m_doodadController = null;
+    public void StopDoodadControl() { var doodad = m_doodadController; m_doodadController = null; doodad?.OnUseStop(this); }
     public Ship GetControlledShip() => (m_doodadController as Component)?.GetComponentInParent<Ship>();
     public bool InShelter() => Physics.Raycast(GetEyePoint(), Vector3.up, 30, LayerMask.GetMask("Default", "piece", "static_solid"));
     public bool IsMaterialKnown(string sharedName) => m_knownMaterial.Contains(sharedName);
@@ -230,12 +230,12 @@ public class Player : Humanoid
     float HomeItemStamina(ItemDrop.ItemData tool) { float b = tool.m_shared.m_attack.m_attackStamina, stamina = b; foreach (var s in m_seman.GetStatusEffects()) s.ModifyHomeItemStaminaUsage(b, ref stamina); return stamina; }
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack = true)
     {
-        Instantiate(piece.gameObject, pos, rot); foreach (var r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); var tool = GetCurrentWeapon(); if (doAttack) UseStamina(HomeItemStamina(tool));
+        Instantiate(piece.gameObject, pos, rot); foreach (var r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); var tool = GetCurrentWeapon(); if (doAttack) { UseStamina(HomeItemStamina(tool)); tool.m_shared.m_attack.Clone().ToolSwing(this, tool); }
     }
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
     {
         float stamina = HomeItemStamina(toolItem); if (!HaveStamina(stamina)) return; UseStamina(stamina);
-        if (toolItem.m_shared.m_useDurability) toolItem.m_durability = Mathf.Max(0, toolItem.m_durability - toolItem.m_shared.m_useDurabilityDrain);
+        toolItem.m_shared.m_attack.Clone().ToolSwing(this, toolItem);
     }
     // Walks to the object and uses what it offers: picks up an item, or calls its Interact(Humanoid, bool, bool).
     public void Interact(GameObject go, bool hold, bool alt)

@@ -23,7 +23,7 @@ public class TreeLog : MonoBehaviour, IDestructible { public float m_health = 60
 public class MineRock : MonoBehaviour, IDestructible { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_pickaxe) <= 0) Destroy(hit); } void Destroy(HitData hit) => Destroy(gameObject); }
 public class MineRock5 : MonoBehaviour, IDestructible { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
 public class Destructible : MonoBehaviour, IDestructible { public float m_health = 20; public void Damage(HitData hit) { if ((m_health -= hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0) Destroy(hit); } void Destroy(HitData hit) => Destroy(gameObject); }
-public class WearNTear : MonoBehaviour { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
+public class WearNTear : MonoBehaviour, IDestructible { public float m_health = 100; public void Damage(HitData hit) { if ((m_health -= hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0) Destroy(gameObject); } }
 // Crafts m_craftRecipe for the local player once m_craftDuration has passed.
 public class InventoryGui : MonoBehaviour
 {

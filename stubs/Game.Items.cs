@@ -66,6 +66,8 @@ public class Attack
         if (m_attackType == AttackType.Projectile) ProjectileAttackTriggered(); else if (m_attackType == AttackType.Area) DoAreaAttack(); else DoMeleeAttack();
         if (m_weapon.m_shared.m_useDurability) m_weapon.m_durability = Mathf.Max(0, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain);
     }
+    // A build tool's use (placing, repairing): its swing triggers, reaches nothing and wears the tool.
+    internal void ToolSwing(Humanoid character, ItemDrop.ItemData tool) { m_character = character; m_weapon = tool; m_attackRange = -1; OnAttackTrigger(); }
     public void ProjectileAttackTriggered() => FireProjectileBurst();
     public void FireProjectileBurst()
     {

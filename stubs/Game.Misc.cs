@@ -46,7 +46,7 @@ public class Skills : MonoBehaviour
     }
 }
 public class ZSyncAnimation : MonoBehaviour { public string m_lastTrigger; public void SetTrigger(string name) => m_lastTrigger = name; }
-public interface IDoodadController { }
+public interface IDoodadController { void OnUseStop(Player player) { } }
 public struct PlatformUserID { }
 public class ZPackage
 {

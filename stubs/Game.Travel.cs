@@ -17,7 +17,7 @@ public class Sadle : MonoBehaviour, IDoodadController
         if (c) { c.transform.position += m_rider.m_moveDir.normalized * ((m_speed == Speed.Run ? c.m_runSpeed : c.m_speed) * dt); m_rider.transform.position = c.transform.position; }
         return true;
     }
-    void OnUseStop(Player player) { player.StopDoodadControl(); m_speed = Speed.Stop; }
+    public void OnUseStop(Player player) => m_speed = Speed.Stop;
 }
 // Steered by the player controlling it (m_speed, m_rudderValue). Sails push along the heading by the wind's angle (EnvMan.m_windDir), oars row at m_backwardForce; the rudder turns the heading with speed.
 public class Ship : MonoBehaviour, IDoodadController
@@ -38,7 +38,7 @@ public class Ship : MonoBehaviour, IDoodadController
         float dt = fixedDeltaTime; m_rudder = Mathf.Clamp(m_rudderValue, m_rudder - m_rudderSpeed * dt, m_rudder + m_rudderSpeed * dt);
         m_turn = (m_turn + m_rudder * GetSpeed() * dt) * (1 - m_angularDamping * dt); float s = Mathf.Sin(m_turn * dt), c = Mathf.Cos(m_turn * dt);
         m_forward = new Vector3(m_forward.x * c + m_forward.z * s, 0, m_forward.z * c - m_forward.x * s);
-        if (IsSailUp()) m_velocity += GetSailForce(m_speed == Speed.Full ? 1 : .5f, dt) * dt; else if (m_speed != Speed.Stop) m_velocity += m_forward * ((m_speed == Speed.Back ? -m_backwardForce : m_backwardForce) * dt);
+        var sail = GetSailForce(m_speed == Speed.Full ? 1 : .5f, dt); if (IsSailUp()) m_velocity += sail * dt; else if (m_speed != Speed.Stop) m_velocity += m_forward * ((m_speed == Speed.Back ? -m_backwardForce : m_backwardForce) * dt);
         m_velocity = m_velocity * (1 - m_dampingForward * dt); transform.position += m_velocity * dt;
     }
 }

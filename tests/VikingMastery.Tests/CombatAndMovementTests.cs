@@ -102,9 +102,9 @@ namespace VikingMastery.Tests
             Eq(4 * .9f, F(Me, "m_staggerDamage") - stagger); // parry: double power, cheaper, lighter push, guard
             var fist = Swing(wolf); Eq(12 * 1.08f, fist.dmg); Eq(8.5f, fist.st); // opening found, measured answer
             Me.m_blocking = true; Host.Frames(80); Eq(20 - 8 * 1.08f, Struck(wolf)); // braced after a second of blocking
-            var blow = new HitData { m_staggerMultiplier = 3 }; blow.m_damage.m_slash = 20; blow.SetAttacker(wolf); Me.Damage(blow); Assert.True(Me.IsStaggering());
-            Me.UseStamina(Me.GetStamina()); var late = blow.Clone(); Assert.False(Me.BlockAttack(late, wolf)); Eq(17, late.GetTotalDamage());
-            late = blow.Clone(); Me.BlockAttack(late, wolf); Eq(20, late.GetTotalDamage()); // once per 30 s
+            var blow = new HitData { m_staggerMultiplier = 3 }; blow.m_damage.m_slash = 20; blow.SetAttacker(wolf); Me.Damage(blow); Assert.True(Me.IsStaggering()); blow.m_blockable = true;
+            float hp = Me.GetHealth(); Me.Damage(blow.Clone()); Eq(17, hp - Me.GetHealth()); // the staggered block fails: last rampart
+            hp = Me.GetHealth(); Me.Damage(blow.Clone()); Eq(20, hp - Me.GetHealth()); // once per 30 s
         }
 
         [Fact]

@@ -4,11 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-namespace MagicPlugin.SE
-{
-    // The other plug-in's group heal (its type is what MagicPluginBridge looks for): heals its character once.
-    public class HealGroup : StatusEffect { public override void UpdateStatusEffect(float dt) { base.UpdateStatusEffect(dt); m_character.Heal(10, true); } }
-}
 namespace VikingMastery.Tests
 {
     public class MagicTests : GameTest
@@ -26,10 +21,10 @@ namespace VikingMastery.Tests
         [Fact]
         public void Job16_DruidStaffsMendPlantAGroveSummonRecallAndDismiss()
         {
-            Start(); Learn("druid", "gentle_renewal"); Learn("druid", "call_of_the_pack");
+            Start(); Learn("druid", "gentle_renewal"); Learn("druid", "call_of_the_pack"); Learn("druid", "staff_care");
             var ally = StandInWorld.SpawnPlayer(2002, "Bjorg", new Vector3(0, 0, 5), local: false); ally.SetHealth(50); Me.SetHealth(50);
-            Equip(DruidItems.Renewal);
-            Assert.Equal("Renewal · Bjorg", Cast()); Assert.Equal(82, Me.GetEitr());
+            var staff = Equip(DruidItems.Renewal);
+            Assert.Equal("Renewal · Bjorg", Cast()); Assert.Equal((82f, 99.1f), (Me.GetEitr(), staff.m_durability)); // staff care: 10% less wear
             Pulse(7); Assert.Equal(69.8f, ally.GetHealth(), 3); // 18 over six ticks, 10% stronger
             Assert.Equal(.165f, Traverse.Create(Me.GetSkills()).Field<System.Collections.Generic.Dictionary<Skills.SkillType, float>>("m_accumulators").Value[P.Types["druid"]], 3); // one 3.3 heal pays .05 per point, then waits 2 s
             Me.m_lookDir = new Vector3(0, -1, 1);
@@ -69,7 +64,7 @@ namespace VikingMastery.Tests
             Assert.InRange(pack[0].GetComponent<FamiliarLife>().Until - Plugin.Now, 119, 120);
             Me.transform.position = new Vector3(30, 0, 0); float far = Vector3.Distance(pack[0].transform.position, Me.transform.position);
             Host.Frames(50); Assert.True(Vector3.Distance(pack[0].transform.position, Me.transform.position) < far - 3);
-            Me.Damage(Hit(pack[0], 20)); var wall = StandInWorld.Spawn("WoodWall", Vector3.zero).GetComponent<WearNTear>(); wall.Damage(Hit(pack[0], 20));
+            Me.Damage(Hit(pack[0], 20)); var wall = StandInWorld.Spawn("WoodWall", pack[0].transform.position + pack[0].GetLookDir()).GetComponent<WearNTear>(); Assert.True(((Humanoid)pack[0]).StartAttack(null, false));
             Assert.Equal((100f, 100f), (Me.GetHealth(), wall.m_health));
             var foe = Spawn("Skeleton", 0, 80); foe.Damage(Hit(pack[0], 20)); Assert.Equal(28, foe.GetHealth(), 3); // a pack wolf strikes at 60%
             Assert.Equal(.15f, Traverse.Create(Me.GetSkills()).Field<System.Collections.Generic.Dictionary<Skills.SkillType, float>>("m_accumulators").Value[P.Types["druid"]], 3); // and pays its owner combat experience
@@ -87,16 +82,16 @@ namespace VikingMastery.Tests
             Start(); Learn("druid", "gentle_renewal");
             var food = ObjectDB.instance.GetItemPrefab("VikingMastery_RootInfusion").GetComponent<ItemDrop>().m_itemData.Clone(); Me.GetInventory().AddItem(food);
             Assert.True(Me.ConsumeItem(Me.GetInventory(), food)); Assert.Equal(135, Me.m_maxEitr);
-            void GroupHeal() { var se = ScriptableObject.CreateInstance<MagicPlugin.SE.HealGroup>(); se.name = "HealGroup"; se.m_ttl = .01f; Me.GetSEMan().AddStatusEffect(se); Host.Frames(1); }
-            Me.SetHealth(50); GroupHeal(); Assert.Equal(60, Me.GetHealth());
-            Me.EquipItem(new ItemDrop.ItemData { m_dropPrefab = new GameObject("BMP_HealStaff") }); Assert.True(Me.StartAttack(null, false));
-            GroupHeal(); Assert.Equal(71, Me.GetHealth(), 3);
+            var friend = StandInWorld.SpawnPlayer(2002, "Bjorg", new Vector3(0, 0, 1), local: false);
+            void GroupHeal(Player caster) { caster.EquipItem(ObjectDB.instance.GetItemPrefab("BMP_HealStaff").GetComponent<ItemDrop>().m_itemData.Clone()); Assert.True(caster.StartAttack(null, false)); Host.Frames(2); }
+            Me.SetHealth(50); GroupHeal(friend); Assert.Equal(60, Me.GetHealth()); // a friend's heal staff
+            GroupHeal(Me); Assert.Equal(71, Me.GetHealth(), 3); // your own cast opens the druid bonus
         }
 
         [Fact]
         public void Job17_ElementalSchoolsCutEitrAndBuildHeatBurnBrittleChargeAndWeave()
         {
-            Start(); foreach (var k in new[] { "focused_casting", "kindling", "banked_embers", "brittle", "gathering_charge", "grounded_circuit", "verdant_reserve" }) Learn("elemental_magic", k);
+            Start(); foreach (var k in new[] { "focused_casting", "kindling", "banked_embers", "brittle", "gathering_charge", "grounded_circuit", "verdant_reserve", "deep_roots" }) Learn("elemental_magic", k);
             var a = Spawn("Abomination", -4, 25); var b = Spawn("Abomination", 0, 25); var c = Spawn("Abomination", 4, 25); var at = Vector3.up * .2f;
             StatusEffect Burn(Character t) => t.GetSEMan().GetStatusEffect("Burning".GetStableHashCode());
             float Fire(Character t) => 800 - t.GetHealth() + (Burn(t) ? Traverse.Create(Burn(t)).Field("m_fireDamageLeft").GetValue<float>() : 0); // fire burns over time
@@ -112,14 +107,14 @@ namespace VikingMastery.Tests
             Bolt("StaffLightning", c.transform.position + at); Bolt("StaffLightning", c.transform.position + at); Assert.Equal(615.2f, c.GetHealth(), 2);
             Assert.Equal(8, Bolt("StaffLightning", c.transform.position + at), 3); Assert.Equal(9.5f, Bolt("StaffLightning", c.transform.position + at), 3); // three charges: 15% more off, then spent
             Me.AddEitr(100); Assert.Equal(19, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3);
-            Assert.Equal(1001, Object.FindObjectsOfType<WildCreation>().Single().Owner); Assert.Equal(17.4f, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3); // nature near own growth: 8% more off
+            var root = Object.FindObjectsOfType<WildCreation>().Single(); Assert.Equal(1001, root.Owner); Assert.True(root.GetComponent<Aoe>().m_ttl > 30); // deep roots: 10% longer Assert.Equal(17.4f, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3); // nature near own growth: 8% more off
         }
 
         [Fact]
         public void BloodShields_CostLessHealthRunUpDebtAbsorbMoreAndHealWhenTheyBreak()
         {
-            Start(); foreach (var k in new[] { "measured_bleeding", "sanguine_shelter", "mending_thread", "crimson_covenant" }) Learn("blood_magic", k);
-            Equip("StaffShield"); Assert.True(Me.StartAttack(null, false)); Host.Frames(2);
+            Start(); foreach (var k in new[] { "measured_bleeding", "sanguine_shelter", "mending_thread", "crimson_covenant", "ritual_reserve" }) Learn("blood_magic", k);
+            Equip("StaffShield"); Assert.True(Me.StartAttack(null, false)); Host.Frames(2); Assert.Equal(90.8f, Me.GetEitr(), 3); // ritual reserve above 60% health
             Assert.Equal(90.5f, Me.GetHealth(), 3); Assert.Equal(9.5, P.Data.BloodDebt, 3);
             var shield = Me.GetSEMan().GetStatusEffects().OfType<SE_Shield>().Single(); Assert.Equal(54, Traverse.Create(shield).Field("m_totalAbsorbDamage").GetValue<float>(), 3);
             Pulse(6); Assert.Equal(90.5f, Me.GetHealth(), 3); Assert.Equal(3.5, P.Data.BloodDebt, 3); // the mending thread pays the debt first

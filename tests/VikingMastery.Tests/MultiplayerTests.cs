@@ -149,7 +149,7 @@ public class MultiplayerTests : GameTest
         Me.SetHealth(50); From(2, E("support", c: "barrier_apply", t: 1001)); Pulse();
         Assert.Equal((10, .08f, 51f), (S(2002).BloodDebt, PerkState.Amount("blood_shield"), Me.GetHealth()));
         From(2, E("support", c: "barrier_apply", t: 3003)); From(3, E("support", c: "barrier_break")); Assert.Equal(("shared_burden", .15f), (Last(2, "buff").Choice, Last(2, "buff").Eitr));
-        bjorn.EquipItem(new ItemDrop.ItemData { m_dropPrefab = new GameObject("BMP_HealStaff") });
+        Equip(bjorn, "BMP_HealStaff");
         From(2, E("support", c: "external_druid_heal", t: 1001)); From(1, E("support", c: "external_druid_xp", e: 4)); Assert.Equal((.1f, .2f), (PerkState.Amount("druid_external"), Last(2, "xp").Eitr));
     }
 

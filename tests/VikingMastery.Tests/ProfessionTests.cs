@@ -62,10 +62,10 @@ namespace VikingMastery.Tests
         public void Wear_HammerCareFieldMaintenanceAndRepairCare()
         {
             Start(); LearnAll("crafting", "hammer_care", "field_maintenance", "repair_routine");
-            var h = Give("Hammer"); Me.EquipItem(h); h.m_shared.m_durabilityDrain = 1;
-            Me.DrainEquipedItemDurability(h, 10); Assert.Equal(91.5f, h.m_durability, 3); // .10 hammer care + .05 for tools
+            var h = Give("Hammer"); Me.EquipItem(h);
+            Me.Repair(h, null); Assert.Equal(99.15f, h.m_durability, 3); // .10 hammer care + .05 for tools
             Traverse.Create(Gui).Method("RepairOneItem").GetValue(); Assert.Equal(100, h.m_durability);
-            Me.DrainEquipedItemDurability(h, 10); Assert.Equal(92.5f, h.m_durability, 3); // repair routine: .10 less wear
+            Me.Repair(h, null); Assert.Equal(99.25f, h.m_durability, 3); // repair routine: .10 less wear
         }
 
         [Fact]
@@ -78,7 +78,7 @@ namespace VikingMastery.Tests
             var saddle = Mount(); Me.m_moveDir = Fwd; Me.m_run = true;
             Host.Frames(1); Assert.Equal(100 - .168f, saddle.GetStamina(), 3); // .08 easy + .08 measured gallop
             Host.Frames(1); Assert.Equal(100 - .298f, saddle.GetStamina(), 3); // + .20 back in stride, capped at .35
-            Traverse.Create(saddle).Method("OnUseStop", Me).GetValue();
+            Me.StopDoodadControl();
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace VikingMastery.Tests
             Start(); LearnAll("riding", "steady_seat", "careful_dismount");
             var saddle = Mount(); Me.Damage(new HitData { m_dir = new(1, 0, 0), m_pushForce = 10 }); Host.Frames(1);
             Assert.Equal(9, Me.GetVelocity().x, 3); // pushback 10% weaker while riding
-            Traverse.Create(saddle).Method("OnUseStop", Me).GetValue(); Assert.Null(Me.GetDoodadController());
+            Me.StopDoodadControl(); Assert.Null(Me.GetDoodadController());
             Me.transform.position = Vector3.up * 10; Host.Frames(60);
             Assert.Equal(100 - 40.8f, Me.GetHealth(), 2); // a 10 m fall: 48 x .85
         }

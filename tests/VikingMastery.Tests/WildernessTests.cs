@@ -90,8 +90,8 @@ namespace VikingMastery.Tests
             Assert.Equal(2f, ship.GetSailForce(1, .02f).z, 4); // trim has just begun
             since[id] = Plugin.Now - 15; Assert.Equal(2.08f, ship.GetSailForce(1, .02f).z, 4);
             since[id] = Plugin.Now - 31; Assert.Equal(2.14f, ship.GetSailForce(1, .02f).z, 4);
-            ship.m_speed = Ship.Speed.Slow; ship.GetSailForce(1, .02f); Assert.False(since.ContainsKey(id)); // sail down ends the trim
-            ship.m_rudderValue = 1; ship.CustomFixedUpdate(.02f); ship.CustomFixedUpdate(.02f); // rudder .5 * 1.2 at slow speed, oars .5 * 1.08
+            ship.m_speed = Ship.Speed.Slow; ship.m_rudderValue = 1; ship.CustomFixedUpdate(.02f); Assert.False(since.ContainsKey(id)); // a tick with the sail down ends the trim
+            ship.CustomFixedUpdate(.02f); // rudder .5 * 1.2 at slow speed, oars .5 * 1.08
             Assert.Equal((.024f, .5f, .5f), (ship.GetRudder(), ship.m_rudderSpeed, ship.m_backwardForce));
             Assert.Equal(.0216f, ship.GetSpeed(), 4);
             Minimap.instance.m_exploreRadius = 125; Host.Frames(1); // at sea 125 * 1.3 = 162.5 m, 13 pixels
