@@ -26,9 +26,8 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { this.DependencyGUID = DependencyGUID; Flags = DependencyFlags.HardDependency; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; } public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
     public static class Paths { public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"); }
 }
@@ -97,8 +96,8 @@ namespace BepInEx.Configuration
     }
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description; AcceptableValues = acceptableValues; Tags = tags; }
-        public string Description { get; } public AcceptableValueBase AcceptableValues { get; } public object[] Tags { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
+        public string Description { get; } public AcceptableValueBase AcceptableValues { get; }
     }
     public abstract class AcceptableValueBase
     {

@@ -73,7 +73,7 @@ public class Growup : MonoBehaviour
 }
 public class CharacterDrop : MonoBehaviour
 {
-    public class Drop { public GameObject m_prefab; }
+    public class Drop { }
     public List<Drop> m_drops = new();
     void Awake() => m_drops = new(m_drops);
 }

@@ -63,8 +63,8 @@ namespace Jotunn.Configs
     public class ItemConfig { public string Name { get; set; } public string Description { get; set; } public string CraftingStation { get; set; } public int MinStationLevel { get; set; } public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0]; }
     public class RequirementConfig
     {
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
-        public string Item { get; set; } public int Amount { get; set; } public int AmountPerLevel { get; set; } public bool Recover { get; set; }
+        public RequirementConfig(string item, int amount) { Item = item; Amount = amount; }
+        public string Item { get; set; } public int Amount { get; set; }
     }
 }
 namespace Jotunn.Entities
@@ -96,8 +96,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { EnforceModOnClients = enforceMod; EnforceSameVersion = enforceVersion; }
-        public CompatibilityLevel EnforceModOnClients { get; } public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }
 namespace Jotunn.Extensions { internal static class ObjectExtensions { } }

@@ -30,6 +30,9 @@ namespace VikingMastery.Tests
         protected static Button Find(string name) => UnityEngine.Object.FindObjectsOfType<Button>().LastOrDefault(b => b.name == name);
         protected static void Click(string name) { var b = Find(name); Assert.True(b && b.interactable, name); b.onClick.Invoke(); }
         protected void Map(string tree) { if (!Find("Next")) { StandInEngine.Press(P.OpenKey.Value.MainKey); Host.Frames(1); } while (!Find(Tree(tree).Name)) Click("Next"); Click(Tree(tree).Name); }
+        // Server effects keep static state from one world to the next: emptied per test.
+        protected static void Statics(Action<System.Reflection.FieldInfo, object> f) { foreach (var t in new[] { typeof(WorldEffects), typeof(BloodbinderNetwork), typeof(ExternalDruidSupport) }) foreach (var x in t.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)) f(x, x.GetValue(null)); }
+        protected GameTest() => Statics((f, v) => { (v as System.Collections.IDictionary)?.Clear(); (v as System.Collections.IList)?.Clear(); });
         public void Dispose() => StandInEngine.Clear();
     }
 }

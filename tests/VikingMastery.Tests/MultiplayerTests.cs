@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -36,9 +35,7 @@ public class MultiplayerTests : GameTest
     static ItemDrop.ItemData Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
     static void Give(Player p, int coins) { var c = Item("Coins"); c.m_stack = coins; p.GetInventory().AddItem(c); }
     static void Equip(Player p, string item) => p.EquipItem(Item(item));
-    // Server effects' static state: emptied per test; a pulse runs them once (they run once a real second).
-    static void Statics(System.Action<FieldInfo, object> f) { foreach (var t in new[] { typeof(WorldEffects), typeof(BloodbinderNetwork), typeof(ExternalDruidSupport) }) foreach (var x in t.GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f(x, x.GetValue(null)); }
-    public MultiplayerTests() => Statics((f, v) => { (v as System.Collections.IDictionary)?.Clear(); (v as System.Collections.IList)?.Clear(); });
+    // A pulse runs the server effects once (they run once a real second).
     static void Pulse() { Statics((f, v) => { if (v is double) f.SetValue(null, 0d); }); Host.Frames(1); }
     void Learn(string tree, params string[] perks) { Map(tree); foreach (var k in perks) { Click("node_" + k); Click("Learn perk"); } }
 

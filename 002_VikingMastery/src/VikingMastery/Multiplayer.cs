@@ -1,4 +1,3 @@
-// Server authority over one routed RPC: the server keeps each player's profile and decides; clients say hello, pay into escrow and apply notifications.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,6 +6,7 @@ using UnityEngine;
 using VikingMastery.Core;
 using Tree = VikingMastery.Core.Tree;
 namespace VikingMastery;
+/// <summary>Server authority over one routed RPC: the server keeps each player's profile and decides; clients say hello, pay into escrow and apply notifications.</summary>
 internal sealed class Multiplayer
 {
     const string Name="VikingMastery.Envelope"; const int Protocol=1;
@@ -127,7 +127,7 @@ internal sealed class Multiplayer
             case "settle":
             {
                 // A commit takes what the escrow holds; a refusal releases it.
-                if(!escrow.Remove(m.Id,out var e))return; if(m.Message.Length>0)P.Notice=m.Message; if(!m.Paid||!p){e.Refunded=true;break;}
+                if(!escrow.Remove(m.Id,out var e))return; if(m.Message.Length>0)P.Notice=m.Message; if(!m.Paid||!p)break;
                 if(e.Eitr>0)p.UseEitr(e.Eitr); if(e.Coins>0)p.GetInventory().RemoveItem("$item_coins",e.Coins);
                 if(m.Choice=="reset"){P.ClearTransientEffects();P.SaveCharacter();} else DruidRuntime.PlayCast(p); break;
             }
