@@ -23,6 +23,7 @@ namespace VikingMastery.Tests
             Assert.Contains($"VikingMastery 0.1.1: 30 trees, {P.Trees.Sum(t => t.Perks.Count)} catalog perks. Development gating is active.", log.ToString());
             var cfg = File.ReadAllText(CfgPath);
             foreach (var line in new[] { "Enabled = true", "AllowPvpPerks = false", "OpenSkills = F9", "ShortcutRevision = 1", "CoinsPerSpentPoint = 10" }) Assert.Contains(line, cfg);
+            Assert.All(P.Trees, t => Assert.True(t.Perks.Any(p => p.Tier == 0) && t.Perks.All(Plugin.Supported), t.Id));
             var custom = P.Trees.Where(t => !Enum.IsDefined(typeof(Skills.SkillType), P.Types[t.Id])).Select(t => t.Id).OrderBy(x => x);
             Assert.Equal(new[] { "alchemy", "animal_husbandry", "druid", "exploration", "foraging", "sailing" }, custom);
             var renewal = ObjectDB.instance.GetItemPrefab(DruidItems.Renewal).GetComponent<ItemDrop>().m_itemData.m_shared;

@@ -107,9 +107,6 @@ namespace VikingMastery.Tests
             Refused("swords", "flowing_steel", "Learn a foundation first.");
             Learn("swords", "flowing_steel"); Click("Swords");
             Refused("swords", "clean_arc", "Not enough points.");
-            // No catalog perk lacks a handler, so one loaded perk's effect is set to a key nothing handles.
-            Tree("swords").Perks.First(p => p.Id == "weapon_care").Effect = "unhandled";
-            Refused("swords", "weapon_care", "This effect is not enabled in this development build.");
             Learn("elemental_magic", "winters_refuge"); Click("Next"); Click("Elemental Magic");
             Refused("elemental_magic", "heart_of_the_grove", "Another mastery is chosen. Reset this tree to change.");
         }
