@@ -2,10 +2,6 @@
 // its group heal, the type MagicPluginBridge looks for. Its heal staff BMP_HealStaff and the staff's area BMP_Staff_Heal_AOE are made with the world (StandInWorld).
 namespace MagicPlugin.SE
 {
-    // Heals its character by m_heal once, on its first update.
-    public class HealGroup : StatusEffect
-    {
-        public float m_heal = 10;
-        public override void UpdateStatusEffect(float dt) { if (m_time == 0) m_character.Heal(m_heal, true); base.UpdateStatusEffect(dt); }
-    }
+    // Heals its character by 10 once, on its first update.
+    public class HealGroup : StatusEffect { public override void UpdateStatusEffect(float dt) { if (m_time == 0) m_character.Heal(10, true); base.UpdateStatusEffect(dt); } }
 }

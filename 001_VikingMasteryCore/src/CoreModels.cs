@@ -75,6 +75,8 @@ namespace VikingMastery.Core
         public Dictionary<string,PersonalNote> Notes { get; set; } = new Dictionary<string,PersonalNote>();
         public int LastSurveyDay { get; set; } = -1;
         public string Familiar { get; set; } = "Wolf";
+        /// <summary>Adds a discovery while the record holds fewer than DiscoveryLimit, so it still passes Validate; true when it is new.</summary>
+        public bool Discover(string key){ return Discoveries.Count<DiscoveryLimit&&Discoveries.Add(key); }
         public Progress Get(string id){ Progress p; if(!Trees.TryGetValue(id,out p)) Trees[id]=p=new Progress(); return p; }
         /// <summary>
         /// Only a strictly higher floored level is recorded, so crediting a lower or equal level

@@ -26,7 +26,7 @@ internal static class CombatEvents
             string defeated = Utils.GetPrefabName(__instance.gameObject);
             var authority = plugin.Network.Authority(killer);
             // Boss kills unlock the Bear and Abomination summons and are stored immediately.
-            if (authority != null && (defeated == "Abomination" || defeated == "Bjorn") && authority.State.Discoveries.Count < Record.DiscoveryLimit) { authority.State.Discoveries.Add("defeated:" + defeated); plugin.Network.Store(authority); }
+            if (authority != null && (defeated == "Abomination" || defeated == "Bjorn")) { authority.State.Discover("defeated:" + defeated); plugin.Network.Store(authority); }
             // Safe means the victim had a BaseAI that was not alerted, as in a stealth kill.
             plugin.Network.NotifyPlayer(killer, new Envelope { Op = "kill", Tree = plugin.TreeFor(hit.m_skill), Choice = defeated, Safe = __instance.GetComponent<BaseAI>() && !__instance.GetComponent<BaseAI>().IsAlerted() });
         }

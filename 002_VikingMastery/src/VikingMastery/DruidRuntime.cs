@@ -221,7 +221,7 @@ internal static class DruidRuntime
         string name = Utils.GetPrefabName(__instance.gameObject); var hit = Traverse.Create(__instance).Field("m_lastHit").GetValue<HitData>(); if(!P.Network.Connected) AdvancedCombat.Killed(__instance,hit);
         // A kill by one of your own familiars counts for the Bjorn and Abomination unlocks just
         // like your own kill.
-        if ((name=="Abomination"||name=="Bjorn") && hit!=null && (hit.GetAttacker()==Player.m_localPlayer || hit.GetAttacker()?.GetComponent<FamiliarLife>()?.Owner==Player.m_localPlayer.GetPlayerID()) && P.Data.Discoveries.Count<Record.DiscoveryLimit) P.Data.Discoveries.Add("defeated:"+name);
+        if ((name=="Abomination"||name=="Bjorn") && hit!=null && (hit.GetAttacker()==Player.m_localPlayer || hit.GetAttacker()?.GetComponent<FamiliarLife>()?.Owner==Player.m_localPlayer.GetPlayerID())) P.Data.Discover("defeated:"+name);
     } }
 }
 

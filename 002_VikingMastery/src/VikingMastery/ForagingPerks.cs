@@ -21,7 +21,7 @@ internal static class ForagingPerks
    var view=__instance.GetComponent<ZNetView>();if(!view||!view.IsValid())return;
    // The object ID plus pick time identifies one harvest, so a repeat of the same harvest never
    // grants a second bonus.
-   string uid=view.GetZDO().m_uid.ToString();string id=uid+":"+Traverse.Create(__instance).Field("m_pickedTime").GetValue<long>();if(P.Data.Discoveries.Count>=VikingMastery.Core.Record.DiscoveryLimit||!P.Data.Discoveries.Add("yield:"+id))return;
+   string uid=view.GetZDO().m_uid.ToString();string id=uid+":"+Traverse.Create(__instance).Field("m_pickedTime").GetValue<long>();if(!P.Data.Discover("yield:"+id))return;
    // Ten distinct harvested plants guarantee an extra item and reset the chain; otherwise the
    // plant joins the chain and sure_harvest gives a 5%, or 10% with seasoned_hands, chance.
    bool chain=P.Has("foraging","bountiful_trail")&&harvestChain.Count>=10;bool extra=chain||P.Has("foraging","sure_harvest")&&Random.value<(P.Has("foraging","seasoned_hands")?.10f:.05f);if(chain)harvestChain.Clear();else harvestChain.Add(uid);

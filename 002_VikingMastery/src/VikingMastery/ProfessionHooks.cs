@@ -33,9 +33,9 @@ internal static class ProfessionHooks
         {
             // Each 64x64 cell per world pays once, e.g. x=130, z=-10 gives cell 2:-1.
             string key = "sail:" + ZNet.instance.GetWorldUID() + ":" + Mathf.FloorToInt(player.transform.position.x / 64) + ":" + Mathf.FloorToInt(player.transform.position.z / 64);
-            // Discoveries is capped at Record.DiscoveryLimit, so a record stays valid; past the cap no new sailing, land or forage
+            // Discoveries is capped at Record.DiscoveryLimit; past the cap no new sailing, land or forage
             // keys are recorded or awarded.
-            if (P.Data.Discoveries.Count < Record.DiscoveryLimit && P.Data.Discoveries.Add(key)) P.Award("sailing", Mathf.Min(moved, 10) * .2f);
+            if (P.Data.Discover(key)) P.Award("sailing", Mathf.Min(moved, 10) * .2f);
         }
         previous = player.transform.position;
     }
@@ -51,7 +51,7 @@ internal static class ProfessionHooks
             // Minimap pixels are grouped into 8x8 blocks so each block pays 0.5 exploration once
             // per world.
             string key = "land:" + ZNet.instance.GetWorldUID() + ":" + (__0 / 8) + ":" + (__1 / 8);
-            if (P.Data.Discoveries.Count < Record.DiscoveryLimit && P.Data.Discoveries.Add(key)) { P.Award("exploration", .5f); ExplorationRuntime.NewTerrain(); }
+            if (P.Data.Discover(key)) { P.Award("exploration", .5f); ExplorationRuntime.NewTerrain(); }
         }
     }
 
@@ -159,7 +159,7 @@ internal static class ProfessionHooks
             // Keying on object id plus picked time lets the same bush pay again after it regrows,
             // but only once per harvest.
             string key = "pick:" + view.GetZDO().m_uid + ":" + Traverse.Create(__instance).Field("m_pickedTime").GetValue<long>();
-            if (P.Data.Discoveries.Count < Record.DiscoveryLimit && P.Data.Discoveries.Add(key)) P.Award("foraging", .5f);
+            if (P.Data.Discover(key)) P.Award("foraging", .5f);
         }
     }
 
@@ -173,7 +173,7 @@ internal static class ProfessionHooks
             // excluded.
             if (!P || !P.Active || __state || !__instance.IsTamed() || __instance.GetComponent<FamiliarLife>() || Vector3.Distance(__instance.transform.position, Player.m_localPlayer.transform.position) > 15) return;
             // The tame key uses the object id, so each animal pays husbandry points only once.
-            var view = __instance.GetComponent<ZNetView>(); if (view && view.IsValid() && P.Data.Discoveries.Count < Record.DiscoveryLimit && P.Data.Discoveries.Add("tame:" + view.GetZDO().m_uid)) P.Award("animal_husbandry", 3);
+            var view = __instance.GetComponent<ZNetView>(); if (view && view.IsValid() && P.Data.Discover("tame:" + view.GetZDO().m_uid)) P.Award("animal_husbandry", 3);
         }
     }
 
