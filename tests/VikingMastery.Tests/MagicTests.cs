@@ -91,11 +91,12 @@ namespace VikingMastery.Tests
         [Fact]
         public void Job17_ElementalSchoolsCutEitrAndBuildHeatBurnBrittleChargeAndWeave()
         {
-            Start(); foreach (var k in new[] { "focused_casting", "kindling", "banked_embers", "brittle", "gathering_charge", "grounded_circuit", "verdant_reserve", "deep_roots" }) Learn("elemental_magic", k);
+            Start(); foreach (var k in new[] { "focused_casting", "kindling", "banked_embers", "brittle", "gathering_charge", "grounded_circuit", "verdant_reserve", "deep_roots", "staff_care" }) Learn("elemental_magic", k);
             var a = Spawn("Abomination", -4, 25); var b = Spawn("Abomination", 0, 25); var c = Spawn("Abomination", 4, 25); var at = Vector3.up * .2f;
             StatusEffect Burn(Character t) => t.GetSEMan().GetStatusEffect("Burning".GetStableHashCode());
             float Fire(Character t) => 800 - t.GetHealth() + (Burn(t) ? Traverse.Create(Burn(t)).Field("m_fireDamageLeft").GetValue<float>() : 0); // fire burns over time
             Assert.Equal(19, Bolt("StaffFireball", a.transform.position + at), 3); Assert.Equal(60, Fire(a), 3); // 5% off 20
+            Assert.Equal(99.1f, Me.GetCurrentWeapon().m_durability, 3); // staff care: 10% less wear
             Assert.Equal(19, Bolt("StaffFireball", a.transform.position + at), 3); Assert.Equal(123.6f, Fire(a), 3); // kindling: 6% more on a burning target
             Learn("elemental_magic", "slow_burn");
             Assert.Equal(18.6f, Bolt("StaffFireball", b.transform.position + at), 3); // one heat stack: 2% more off
@@ -107,7 +108,8 @@ namespace VikingMastery.Tests
             Bolt("StaffLightning", c.transform.position + at); Bolt("StaffLightning", c.transform.position + at); Assert.Equal(615.2f, c.GetHealth(), 2);
             Assert.Equal(8, Bolt("StaffLightning", c.transform.position + at), 3); Assert.Equal(9.5f, Bolt("StaffLightning", c.transform.position + at), 3); // three charges: 15% more off, then spent
             Me.AddEitr(100); Assert.Equal(19, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3);
-            var root = Object.FindObjectsOfType<WildCreation>().Single(); Assert.Equal(1001, root.Owner); Assert.True(root.GetComponent<Aoe>().m_ttl > 30); // deep roots: 10% longer Assert.Equal(17.4f, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3); // nature near own growth: 8% more off
+            var root = Object.FindObjectsOfType<WildCreation>().Single(); Assert.Equal(1001, root.Owner); Assert.True(root.GetComponent<Aoe>().m_ttl > 30); // deep roots: 10% longer
+            Assert.Equal(17.4f, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3); // nature near own growth: 8% more off
         }
 
         [Fact]
