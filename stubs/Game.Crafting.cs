@@ -30,10 +30,10 @@ public class InventoryGui : MonoBehaviour
     public float m_craftDuration = 2; public Recipe m_craftRecipe; float m_craftTimer;
     void Update() { if (Player.m_localPlayer) UpdateRecipe(Player.m_localPlayer, Time.deltaTime); }
     void UpdateRecipe(Player player, float dt) { if (m_craftRecipe && (m_craftTimer += dt) >= m_craftDuration) { m_craftTimer = 0; DoCrafting(player); m_craftRecipe = null; } }
-    void DoCrafting(Player player) => player.GetInventory().AddItem(Inventory.Copy(m_craftRecipe.m_item.m_itemData, m_craftRecipe.m_amount));
+    void DoCrafting(Player player) { foreach (var r in m_craftRecipe.m_resources) player.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); player.GetInventory().AddItem(Inventory.Copy(m_craftRecipe.m_item.m_itemData, m_craftRecipe.m_amount)); }
     void RepairOneItem() { var item = Player.m_localPlayer?.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_useDurability && i.m_durability < i.m_shared.m_maxDurability); if (item != null) item.m_durability = item.m_shared.m_maxDurability; }
 }
-public class Recipe : ScriptableObject { public ItemDrop m_item; public int m_amount = 1; }
+public class Recipe : ScriptableObject { public ItemDrop m_item; public int m_amount = 1; public Piece.Requirement[] m_resources = new Piece.Requirement[0]; }
 public class Piece : MonoBehaviour { public Requirement[] m_resources = new Requirement[0]; public class Requirement { public ItemDrop m_resItem; public int m_amount = 1; } }
 public class Plant : MonoBehaviour { }
 // Items of the same name stack unless they wear (those keep their own data).

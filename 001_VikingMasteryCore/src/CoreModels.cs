@@ -100,7 +100,7 @@ namespace VikingMastery.Core
             if(perk.Prerequisite.Length>0&&Rank(tree.Id,perk.Prerequisite)==0) return "Learn the preceding perk.";
             // Only one mastery per tree may hold a rank; Validate enforces the same rule on loaded
             // records.
-            if(perk.Mastery&&tree.Perks.Any(x=>x.Mastery&&Rank(tree.Id,x.Id)>0)) return "Another mastery is chosen. Reset this tree to change.";
+            if(perk.Mastery&&tree.Perks.Any(x=>x.Mastery&&x!=perk&&Rank(tree.Id,x.Id)>0)) return "Another mastery is chosen. Reset this tree to change.";
             // Cost is charged per rank, so each extra rank of a multi-rank perk needs another full
             // Cost in available points.
             if(Available(tree)<perk.Cost) return "Not enough points.";

@@ -110,6 +110,8 @@ namespace VikingMastery.Tests
             Me.AddEitr(100); Assert.Equal(19, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3);
             var root = Object.FindObjectsOfType<WildCreation>().Single(); Assert.Equal(1001, root.Owner); Assert.True(root.GetComponent<Aoe>().m_ttl > 30); // deep roots: 10% longer
             Assert.Equal(17.4f, Bolt("StaffGreenRoots", new Vector3(0, 0, 5)), 3); // nature near own growth: 8% more off
+            Me.AddEitr(100); float before = Fire(b); Bolt("StaffFireball", b.transform.position + at); Bolt("StaffFireball", b.transform.position + at);
+            Assert.Equal(before + 69 + 73.14f, Fire(b), 2); Assert.Equal(5.75f, Burn(b).m_ttl); // slow burn on a burning target: only the new fire grows, the burn lasts no longer
         }
 
         [Fact]

@@ -85,6 +85,8 @@ public class MultiplayerTests : GameTest
         Assert.Equal((1f, .3f, .08f), (Me.GetSkills().GetSkillLevel(druid), PerkState.Amount("axe_kill"), PerkState.Amount("grove_stagger")));
         Assert.Equal((55f, "druid_heal_xp", 2002L, 5f), (Me.GetHealth(), report.Choice, report.Target, report.Eitr));
         Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("vfx_Greydwarf") && t.position.x == 2);
+        var wolf = StandInWorld.Spawn("Wolf", V(3, 0)); wolf.GetComponent<ZNetView>().GetZDO().Set("vs_tender", 1001L); var herd = P.Types["animal_husbandry"]; Me.GetSkills().SetSkillLevel(herd, 0);
+        wolf.GetComponent<Procreation>().Procreate(); Assert.Equal(1f, Me.GetSkills().GetSkillLevel(herd)); // a birth on this client credits its own tender
         // Another player's build: their slow_burn.
         var other = StandInWorld.SpawnPlayer(2002, "Bjorn", V(3, 0), 9, false); From(9, E("state", t: 2002, st: Rec("elemental_magic/staff_care,slow_burn")));
         var skeleton = StandInWorld.Spawn("Skeleton", V(4, 0)).GetComponent<Character>(); var hit = new HitData { m_skill = Skills.SkillType.ElementalMagic }; hit.m_damage.m_fire = 10; hit.SetAttacker(other); skeleton.Damage(hit);

@@ -23,7 +23,7 @@ namespace VikingMastery.Tests
         { var i = Make(name, true).m_itemData; i.m_shared.m_skillType = skill; i.m_shared.m_damages = new() { m_chop = chop, m_pickaxe = pick }; return i; }
         // One swing; returns its stamina cost after refunds, then lets the swing end.
         float Swing(Vector3 dir) { Me.m_lookDir = dir; float s = Me.GetStamina(); Assert.True(Me.StartAttack(null, false)); s -= Me.GetStamina(); StandInEngine.Frame(1); return (float)Math.Round(s, 3); }
-        bool Craft(ItemDrop item, float seconds) { var r = ScriptableObject.CreateInstance<Recipe>(); r.m_item = item; Gui.m_craftRecipe = r; StandInEngine.Frame(seconds); return !Gui.m_craftRecipe; }
+        bool Craft(ItemDrop item, float seconds, params Piece.Requirement[] use) { var r = ScriptableObject.CreateInstance<Recipe>(); r.m_item = item; r.m_resources = use; Gui.m_craftRecipe = r; StandInEngine.Frame(seconds); return !Gui.m_craftRecipe; }
         Fish Hook(float distance) { var f = Spawn("FishingFloat", Vector3.zero).GetComponent<FishingFloat>(); f.m_owner = Me; return f.m_fish = Spawn("Fish1", new Vector3(0, 0, distance)).GetComponent<Fish>(); }
         float Drain() { float s = Me.GetStamina(); Host.Frames(1); return (float)Math.Round(s - Me.GetStamina(), 4); }
         Sadle Mount() { var lox = Spawn("Lox", Me.transform.position).GetComponent<Character>(); lox.SetTamed(true); var s = lox.GetComponent<Sadle>(); Me.StartDoodadControl(s); return s; }
@@ -122,7 +122,7 @@ namespace VikingMastery.Tests
             var station = Spawn("CookingStation", Fwd).GetComponent<CookingStation>(); station.RPC_AddItem(ZNet.GetUID(), "$item_meat_raw");
             StandInEngine.Frame(10); Assert.True(station.OnInteract(Me)); // collecting: hearth + .20
             var meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>();
-            Assert.True(Craft(meat, 1.45f)); // .08 quick prep + .20
+            Give("RawMeat", 2); Assert.True(Craft(meat, 1.45f, new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>(), m_amount = 2 })); // .08 quick prep + .20; two raw for one cooked
             Assert.True(Craft(meat, 1.31f)); // + .10 busy kitchen after a food craft, capped at .35
             var mead = Make("MeadBaseTasty"); mead.m_itemData.m_shared.m_food = 5; // a mead base is alchemy even with food
             Assert.False(Craft(mead, 1.65f)); StandInEngine.Frame(.2f); Assert.False(Gui.m_craftRecipe);

@@ -31,7 +31,7 @@ internal static class DruidRuntime
             if (!m.Target || m.Target.IsDead() || m.Ticks <= 0) mends.Remove(m); else { float t = m.Remaining / m.Ticks; m.Remaining -= t; m.Ticks--; Heal(p,m.Target,t); if (m.Ticks==0) mends.Remove(m); }
         if (grove != null)
         {
-            if (Plugin.Now >= grove.Until) { if (grove.Visual) UnityEngine.Object.Destroy(grove.Visual); grove = null; }
+            if (Plugin.Now >= grove.Until) { if (grove.Visual) UnityEngine.Object.Destroy(grove.Visual); grove = null; groveEntered.Clear(); }
             else {
                 float radius = 4 + (float)P.Effect("druid", "grove_radius");
                 // The healing set counts only players below full health, and PvP-enabled players

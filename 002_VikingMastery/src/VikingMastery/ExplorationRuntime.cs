@@ -14,6 +14,8 @@ internal static class ExplorationRuntime
  internal static string OfferLabel = "";
  static string offerKey = "";
  static Vector3 offerPosition;
+ static bool offerVisited;
+ static string offerObservation="";
  static readonly Dictionary<string, Minimap.PinData> pins = new();
  internal static bool MapAllowed => Minimap.instance && !(bool)Traverse.Create(typeof(Game)).Field("m_noMap").GetValue();
  internal static int Day => EnvMan.instance ? Traverse.Create(EnvMan.instance).Method("GetDay").GetValue<int>() : 0;
@@ -35,7 +37,7 @@ internal static class ExplorationRuntime
    if(observation.Length>0&&Plugin.Instance.Has("foraging","herbal_memory"))existing.Observation=observation;
    UpdatePin(key,existing);
   }
-  else{OfferLabel="Mark "+Localization.instance.Localize(title);offerPosition=point;offerKey=key;}
+  else{OfferLabel="Mark "+Localization.instance.Localize(title);offerPosition=point;offerKey=key;offerVisited=visited;offerObservation=Plugin.Instance.Has("foraging","herbal_memory")?observation:"";}
  }
  internal static void Tick()
  {
@@ -52,7 +54,7 @@ internal static class ExplorationRuntime
   if(p.Data.Notes.Count>=2000){p.Notice="The personal notebook is full.";return;}
   // OfferLabel starts with "Mark ", so skipping five characters leaves the localized title as the
   // note name.
-  var note=new PersonalNote{World=ZNet.instance.GetWorldUID(),X=offerPosition.x,Y=offerPosition.y,Z=offerPosition.z,Name=OfferLabel[5..],FirstDay=Day,LastDay=Day};
+  var note=new PersonalNote{World=ZNet.instance.GetWorldUID(),X=offerPosition.x,Y=offerPosition.y,Z=offerPosition.z,Name=OfferLabel[5..],FirstDay=Day,LastDay=Day,Visited=offerVisited,Observation=offerObservation};
   p.Data.Notes[offerKey]=note;UpdatePin(offerKey,note);p.Save();OfferLabel="";offerKey="";
  }
  [HarmonyPatch]

@@ -28,8 +28,10 @@ internal static class HusbandryStock
         if (!go || !parent || !go.GetComponent<Growup>()) return go;
         long owner = Keeper(parent); var build = Build(owner); var view = go.GetComponent<ZNetView>();
         if (build != null && build.Rank("animal_husbandry", "healthy_beginnings") > 0 && view && view.IsValid()) view.GetZDO().Set("vs_mature_multiplier", .92f);
-        // Only the server notifies the last tender about the birth.
+        // The server notifies the last tender about the birth; a client owning the animal credits
+        // its own player, as clients apply only the server's notifications.
         if (owner != 0 && ZNet.instance.IsServer()) Plugin.Instance.Network.NotifyPlayer(owner, new Envelope { Op = "xp", Tree = "animal_husbandry", Eitr = 1f });
+        else if (owner != 0 && Player.m_localPlayer && owner == Player.m_localPlayer.GetPlayerID()) Plugin.Instance.Award("animal_husbandry", 1f);
         return go;
     }
 

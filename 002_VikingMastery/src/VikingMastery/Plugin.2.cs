@@ -32,7 +32,11 @@ internal static class LastPerks
     [HarmonyPatch(typeof(SE_Burning), nameof(SE_Burning.AddFireDamage))]
     private static class SlowBurn
     {
-        private static void Postfix(SE_Burning __instance, bool __result)
+        /// <summary>
+        /// The fire left before the hit, so the Postfix grows only what this hit adds.
+        /// </summary>
+        private static void Prefix(SE_Burning __instance, out float __state) => __state = Traverse.Create(__instance).Field("m_fireDamageLeft").GetValue<float>();
+        private static void Postfix(SE_Burning __instance, bool __result, float __state)
         {
             // AddFireDamage only counts as a new burn when it returns true, and the attacker must
             // be a player whose build is known to the network.
@@ -41,9 +45,10 @@ internal static class LastPerks
             if (b == null || b.Rank("elemental_magic", "slow_burn") == 0) return;
             var t = Traverse.Create(__instance).Field("m_fireDamageLeft");
             // Damage and duration grow by the same factor, so the burn deals 15% more total fire
-            // over 15% more time; 10 fire over 5 s becomes 11.5 over 5.75 s.
-            t.SetValue(t.GetValue<float>() * 1.15f);
-            __instance.m_ttl *= 1.15f;
+            // over 15% more time; 10 fire over 5 s becomes 11.5 over 5.75 s. A hit on a burning
+            // target grows only its own fire, and the duration grows once, when the burn starts.
+            t.SetValue(t.GetValue<float>() + (t.GetValue<float>() - __state) * .15f);
+            if (__state <= 0) __instance.m_ttl *= 1.15f;
         }
     }
 

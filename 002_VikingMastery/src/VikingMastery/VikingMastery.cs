@@ -21,25 +21,25 @@ namespace VikingMastery
         [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
         static class Crafted
         {
-            static void Prefix(InventoryGui __instance, Player player, out (int amount, string tree) __state)
+            static void Prefix(InventoryGui __instance, Player player, out (int amount, string tree, string name) __state)
             {
                 // Default state marks the craft as not counted; Postfix skips any amount below
                 // zero, so every early return here leaves no grant.
-                __state = (-1, "");
+                __state = (-1, "", "");
                 if (!P || !P.Active || player != Player.m_localPlayer) return;
                 var recipe = Traverse.Create(__instance).Field("m_craftRecipe").GetValue<Recipe>();
                 if (!recipe || !recipe.m_item) return;
                 var item = recipe.m_item.m_itemData;
-                // Total stack count before crafting; Postfix grants only if the inventory grew.
+                // Count of the crafted item before crafting; Postfix grants only if it grew.
                 // Items whose drop prefab starts with "MeadBase" count as alchemy, food values
                 // above zero as food, and everything else as equipment.
-                __state = (player.GetInventory().GetAllItems().Sum(i => i.m_stack), item.m_dropPrefab && item.m_dropPrefab.name.StartsWith("MeadBase", StringComparison.Ordinal) ? "alchemy" : item.m_shared.m_food > 0 ? "food" : "equipment");
+                __state = (player.GetInventory().CountItems(item.m_shared.m_name), item.m_dropPrefab && item.m_dropPrefab.name.StartsWith("MeadBase", StringComparison.Ordinal) ? "alchemy" : item.m_shared.m_food > 0 ? "food" : "equipment", item.m_shared.m_name);
             }
-            static void Postfix(Player player, (int amount, string tree) __state)
+            static void Postfix(Player player, (int amount, string tree, string name) __state)
             {
-                // Comparing total stack counts treats a craft that added nothing, or that consumed
-                // more than it produced, as not a craft.
-                if (__state.amount < 0 || player.GetInventory().GetAllItems().Sum(i => i.m_stack) <= __state.amount) return;
+                // Comparing the crafted item's count treats a craft that added nothing as not a
+                // craft, whatever resources it used up.
+                if (__state.amount < 0 || player.GetInventory().CountItems(__state.name) <= __state.amount) return;
                 PerkState.Grant("craft_chain_" + __state.tree, 10.0, 1f);
             }
         }

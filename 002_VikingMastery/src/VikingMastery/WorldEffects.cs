@@ -13,16 +13,16 @@ internal static class WorldEffects
     private static readonly Dictionary<long, List<FamiliarLife>> summons = new();
     private static readonly List<Healing> healing = new();
     private static readonly Dictionary<long, GroveState> groves = new();
-    private static readonly Dictionary<long, (long Caster, double Until, float Amount)> authorizedHeals = new();
+    private static readonly Dictionary<(long Player, long Caster), (long Caster, double Until, float Amount)> authorizedHeals = new();
     private static double nextTick;
 
     internal static void HealingReceipt(AuthorityProfile recipient, Envelope message)
     {
         // A heal receipt is accepted only once, from the caster that was authorized, within the
         // window, and for no more than the authorized amount plus a small float tolerance.
-        if (message.Choice != "druid_heal_xp" || !authorizedHeals.TryGetValue(recipient.Player, out var authorization) || authorization.Caster != message.Target || authorization.Until < Plugin.Now || !WireLimits.Finite(message.Eitr) || message.Eitr <= 0 || message.Eitr > authorization.Amount + .01f) return;
+        if (message.Choice != "druid_heal_xp" || !authorizedHeals.TryGetValue((recipient.Player, message.Target), out var authorization) || authorization.Caster != message.Target || authorization.Until < Plugin.Now || !WireLimits.Finite(message.Eitr) || message.Eitr <= 0 || message.Eitr > authorization.Amount + .01f) return;
         // Removing the authorization first means a replayed receipt fails the lookup above.
-        authorizedHeals.Remove(recipient.Player);
+        authorizedHeals.Remove((recipient.Player, message.Target));
         var caster = Plugin.Instance.Network.Authority(message.Target);
         // Experience is capped at 5 healing per receipt, so it awards at most 0.25, and Trigger
         // limits it to one award every 2 seconds.
@@ -221,7 +221,7 @@ internal static class WorldEffects
         {
             // Players heal themselves on receipt. The 3-second authorization lets HealingReceipt
             // award experience for the same amount.
-            authorizedHeals[receiver.GetPlayerID()] = (profile.Player, Plugin.Now + 3, amount);
+            authorizedHeals[(receiver.GetPlayerID(), profile.Player)] = (profile.Player, Plugin.Now + 3, amount);
             Plugin.Instance.Network.NotifyPlayer(receiver.GetPlayerID(), new Envelope { Op = "heal", Target = profile.Player, Eitr = amount });
             return;
         }
