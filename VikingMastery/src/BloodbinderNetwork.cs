@@ -74,8 +74,8 @@ internal static class BloodbinderNetwork
             // blood magic weapon, and reports per target are limited to one every half second.
             if (!target || target.IsDead() || target.IsPVPEnabled() || Vector3.Distance(player.transform.position, target.transform.position) > 12 || player.GetCurrentWeapon()?.m_shared.m_skillType != Skills.SkillType.BloodMagic || !actor.State.Trigger("ward_report:" + message.Target, Plugin.Now, 0.5)) return;
             wards[message.Target] = new Ward { Caster = actor.Player, Until = Plugin.Now + 300 };
-            var share = actor.State.Rank("blood_magic", "sanguine_shelter") > 0 ? 0.08f : 0;
-            service.NotifyPlayer(message.Target, new Envelope { Op = "buff", Choice = "blood_shield", Eitr = share, Duration = 3 });
+            var shieldBoost = actor.State.Rank("blood_magic", "sanguine_shelter") > 0 ? 0.08f : 0;
+            service.NotifyPlayer(message.Target, new Envelope { Op = "buff", Choice = "blood_shield", Eitr = shieldBoost, Duration = 3 });
             var recipient = service.Authority(message.Target);
             if (recipient == null) return;
             // The 20-second trigger is kept on the recipient, so several casters cannot stack this
@@ -109,13 +109,13 @@ internal static class BloodbinderNetwork
         }
     }
 
-    private static double next;
+    private static double nextTick;
     internal static void Tick()
     {
         // Runs only on the server, at most once per second; each pass is one tick of every
         // recovery.
-        if (!ZNet.instance || !ZNet.instance.IsServer() || Plugin.Now < next) return;
-        next = Plugin.Now + 1;
+        if (!ZNet.instance || !ZNet.instance.IsServer() || Plugin.Now < nextTick) return;
+        nextTick = Plugin.Now + 1;
         // Iterates a copy because finished recoveries are removed mid-loop.
         foreach (var recovery in recoveries.ToArray())
         {
@@ -132,7 +132,7 @@ internal static class BloodbinderNetwork
             // A self-heal first pays off open blood debt; only the rest is healed and logged.
             if (recovery.Caster == recovery.Recipient && caster != null && Plugin.Now < caster.State.BloodDebtUntil && caster.State.BloodDebt > 0)
             {
-                var paid = Mathf.Min((float)amount, (float)caster.State.BloodDebt); caster.State.BloodDebt -= paid; amount -= paid;
+                var paid = Mathf.Min(amount, (float)caster.State.BloodDebt); caster.State.BloodDebt -= paid; amount -= paid;
             }
             if (amount <= 0) continue;
             log.Enqueue((Plugin.Now, amount));
@@ -194,14 +194,14 @@ internal static class BloodbinderNetwork
         {
             // Notes whether the shield was still intact before this hit, so a break is reported
             // only on the hit that breaks it.
-            var target = Traverse.Create(__instance); __state = target.Field("m_damage").GetValue<float>() < target.Field("m_totalAbsorbDamage").GetValue<float>();
+            var shield = Traverse.Create(__instance); __state = shield.Field("m_damage").GetValue<float>() < shield.Field("m_totalAbsorbDamage").GetValue<float>();
         }
         private static void Postfix(SE_Shield __instance, Character attacker, bool __state)
         {
             // Only breaks by an enemy of the local player count.
             var plugin = Plugin.Instance; if (!__state || !plugin || !plugin.Active || !plugin.Network.Connected || !attacker || !BaseAI.IsEnemy(attacker, Player.m_localPlayer)) return;
-            var target = Traverse.Create(__instance);
-            if (target.Field("m_character").GetValue<Character>() == Player.m_localPlayer && target.Field("m_damage").GetValue<float>() >= target.Field("m_totalAbsorbDamage").GetValue<float>()) plugin.Network.Support(new Envelope { Op = "support", Choice = "barrier_break" });
+            var shield = Traverse.Create(__instance);
+            if (shield.Field("m_character").GetValue<Character>() == Player.m_localPlayer && shield.Field("m_damage").GetValue<float>() >= shield.Field("m_totalAbsorbDamage").GetValue<float>()) plugin.Network.Support(new Envelope { Op = "support", Choice = "barrier_break" });
         }
     }
 }

@@ -36,7 +36,7 @@ internal static class DruidRuntime
                 float radius = 4 + (float)P.Effect("druid", "grove_radius");
                 // The healing set counts only players below full health, and PvP-enabled players
                 // are never in it, so a full-health player doesn't dilute the share.
-                List<Character> ts = Player.GetAllPlayers().Where(t => t && !t.IsDead() && !t.IsPVPEnabled() && t.GetHealth() < t.GetMaxHealth() && Vector3.Distance(t.transform.position, grove.Position) <= radius && Visible(grove.Position + Vector3.up, t.GetCenterPoint())).Cast<Character>().ToList();
+                List<Character> wounded = Player.GetAllPlayers().Where(t => t && !t.IsDead() && !t.IsPVPEnabled() && t.GetHealth() < t.GetMaxHealth() && Vector3.Distance(t.transform.position, grove.Position) <= radius && Visible(grove.Position + Vector3.up, t.GetCenterPoint())).Cast<Character>().ToList();
                 foreach (Player pl in Player.GetAllPlayers())
                 {
                     long id = pl.GetPlayerID();
@@ -54,8 +54,8 @@ internal static class DruidRuntime
                 }
                 // The 3 points per pulse go through HealingShare with the number of targets, so
                 // more wounded players in the grove change what each one gets.
-                float heal = (float)VikingMastery.Core.Balance.HealingShare(3, ts.Count);
-                foreach (Character t in ts) Heal(p,t,heal);
+                float heal = (float)Balance.HealingShare(3, wounded.Count);
+                foreach (Character t in wounded) Heal(p,t,heal);
             }
         }
         familiars.RemoveAll(x => !x);
@@ -84,7 +84,7 @@ internal static class DruidRuntime
         if (!P.Data.Ready(key,Plugin.Now)) { P.Notice = "The staff is recovering."; return false; }
         // The eitr_cost effect scales the cost through Balance.Reduction. The cooldown is checked
         // before eitr, so a spell still recovering never costs eitr.
-        float cost = eitr * (float)(1-VikingMastery.Core.Balance.Reduction(P.Effect("druid","eitr_cost")));
+        float cost = eitr * (float)(1-Balance.Reduction(P.Effect("druid","eitr_cost")));
         if (!p.HaveEitr(cost)) { P.Notice = "Not enough eitr."; return false; }
         p.UseEitr(cost);
         ItemDrop.ItemData w = p.GetCurrentWeapon();
@@ -110,8 +110,8 @@ internal static class DruidRuntime
             // -1 marks a target that isn't a player, such as a familiar or the caster's fallback.
             if (staff=="VikingMastery_StaffRenewal" && !secondary) { Character t=Target(p,15); P.Network.Cast("renewal",t.transform.position,t is Player pl ? pl.GetPlayerID() : -1L); return; }
             if (staff=="VikingMastery_StaffWildbound" && secondary) { Vector3 guardPoint=p.transform.position+p.GetLookDir()*10; if(Physics.Raycast(p.GetEyePoint(),p.GetLookDir(),out var guardHit,30,LayerMask.GetMask("character","character_net","terrain","Default","piece","static_solid"))) guardPoint=guardHit.point; P.Network.Command("guard",guardPoint); return; }
-            Vector3 at=p.GetEyePoint(); Vector3 cast=p.transform.position+p.GetLookDir()*3; if(Physics.Raycast(at,p.GetLookDir(),out var ch,12,LayerMask.GetMask("terrain","Default","piece","static_solid"))) cast=ch.point;
-            P.Network.Cast(staff=="VikingMastery_StaffWildbound" ? "summon" : "grove", cast, 0, P.Data.Familiar); return;
+            Vector3 eye=p.GetEyePoint(); Vector3 castPoint=p.transform.position+p.GetLookDir()*3; if(Physics.Raycast(eye,p.GetLookDir(),out var castHit,12,LayerMask.GetMask("terrain","Default","piece","static_solid"))) castPoint=castHit.point;
+            P.Network.Cast(staff=="VikingMastery_StaffWildbound" ? "summon" : "grove", castPoint, 0, P.Data.Familiar); return;
         }
         if (staff=="VikingMastery_StaffRenewal")
         {
@@ -180,7 +180,7 @@ internal static class DruidRuntime
         // Old familiars are dismissed only after Spend succeeds, so a failed cast keeps the
         // current guardians.
         DismissFamiliars();
-        int count = VikingMastery.Core.Balance.FamiliarCount(kind,warden);
+        int count = Balance.FamiliarCount(kind,warden);
         double duration = warden ? 120 : P.Has("druid","kindred_bond") ? 90 : 60;
         try {
             for (int i=0;i<count;i++)

@@ -101,7 +101,7 @@ namespace VikingMastery
             if (d.m_lightning > 0) return "lightning";
             return d.m_poison > 0 ? "nature" : "";
         }
-        internal static bool Status(Character target, string contains) => target.GetSEMan().GetStatusEffects().Any(s => s.name.IndexOf(contains, StringComparison.OrdinalIgnoreCase) >= 0);
+        internal static bool HasStatus(Character target, string contains) => target.GetSEMan().GetStatusEffects().Any(s => s.name.IndexOf(contains, StringComparison.OrdinalIgnoreCase) >= 0);
         internal static double EitrReduction(Player player, ItemDrop.ItemData item)
         {
             // Stacks every bonus into one raw value e. Balance.Reduction then turns it into the
@@ -128,7 +128,7 @@ namespace VikingMastery
             {
                 // ctx.Once limits each chain step to one per cast, so a multi-hit spell adds at
                 // most one heat stack.
-                bool burn = Status(target, "Burn"); if (p.Has("elemental_magic", "kindling") && burn) d += .06; if (burn && p.Has("elemental_magic", "banked_embers") && ctx.Once("heat")) PerkState.Chain("heat", 3, 6, 0);
+                bool burn = HasStatus(target, "Burn"); if (p.Has("elemental_magic", "kindling") && burn) d += .06; if (burn && p.Has("elemental_magic", "banked_embers") && ctx.Once("heat")) PerkState.Chain("heat", 3, 6, 0);
                 // At three heat stacks, and no more than once per 12 seconds, the stacks are spent
                 // on a 10% searing bonus tied to this target's instance id.
                 if (p.Has("elemental_magic", "living_furnace") && PerkState.Count("heat") == 3 && ctx.Once("living_furnace") && p.Data.Trigger("living_furnace", Plugin.Now, 12)) { PerkState.Clear("heat"); PerkState.Grant("searing:" + target.GetInstanceID(), 6, .1f); }
@@ -140,7 +140,7 @@ namespace VikingMastery
             }
             if (s == "frost")
             {
-                if (p.Has("elemental_magic", "biting_cold") && Status(target, "Frost")) hit.m_staggerMultiplier *= 1.1f;
+                if (p.Has("elemental_magic", "biting_cold") && HasStatus(target, "Frost")) hit.m_staggerMultiplier *= 1.1f;
                 if (p.Has("elemental_magic", "rimeguard")) PerkState.Grant("stagger_guard", 3, .08f);
                 if (p.Has("elemental_magic", "brittle") && ctx.Once("frost:" + target.GetInstanceID()) && PerkState.Chain("brittle:" + target.GetInstanceID(), 3, 5, 0) >= 3 && p.Data.Trigger("brittle:" + target.GetInstanceID(), Plugin.Now, 10)) PerkState.Grant("brittle_mark:" + target.GetInstanceID(), 4, .12f);
                 if (p.Has("elemental_magic", "winters_refuge") && Plugin.Now - p.LastDamage <= 4 && ctx.Once("winter") && p.Data.Trigger("winters_refuge", Plugin.Now, 20)) { PerkState.Grant("travel_speed", 3, .1f); PerkState.Grant("winter_guard", 3, .1f); PerkState.Grant("winter_economy", 3, .25f); }
@@ -158,7 +158,7 @@ namespace VikingMastery
             }
             if (s == "nature")
             {
-                if (p.Has("elemental_magic", "venomcraft") && Status(target, "Poison")) d += .08;
+                if (p.Has("elemental_magic", "venomcraft") && HasStatus(target, "Poison")) d += .08;
                 if (p.Has("elemental_magic", "heart_of_the_grove") && NatureNear(ctx.Owner)) PerkState.Grant("grovebound", 6, .1f);
             }
             string last = PerkState.LastElement;
@@ -193,7 +193,7 @@ namespace VikingMastery
                 if (weapon == null || weapon.m_shared.m_skillType != Skills.SkillType.BloodMagic) return;
                 var name = weapon.m_dropPrefab ? weapon.m_dropPrefab.name : "";
                 // Keeping the shield staff's shield up does not build blood debt.
-                if (name == "StaffShield" && Status(__instance, "Shield")) return;
+                if (name == "StaffShield" && HasStatus(__instance, "Shield")) return;
                 PerkState.Chain("blood_debt", 3, 10, 0);
             }
         }

@@ -40,7 +40,7 @@ internal static class WorldEffects
         if (!player || player.IsDead()) return null;
         // A null choice becomes an empty kind, which falls through to the final return null. A
         // choice without a colon gets an empty sub-choice.
-        var parts = (m.Choice ?? "").Split(':'); string kind = parts[0], choice = parts.Length > 1 ? parts[1] : ""; var position = new Vector3(m.X, m.Y, m.Z); var p = profile.State;
+        var parts = (m.Choice ?? "").Split(':'); string kind = parts[0], choice = parts.Length > 1 ? parts[1] : ""; var position = new Vector3(m.X, m.Y, m.Z); var state = profile.State;
         float cost; double cooldown; string key;
         if (kind == "renewal")
         {
@@ -49,7 +49,7 @@ internal static class WorldEffects
             if (!target || target.IsDead() || Vector3.Distance(origin, target.transform.position) > 15 || !DruidRuntime.Visible(origin + Vector3.up, target.GetCenterPoint())) return null;
             // Non-player targets, meaning familiars, need kindred_bond. PvP-enabled players are
             // never healed.
-            if (target is not Player && p.Rank("druid", "kindred_bond") == 0) return null; if (target is Player wounded && wounded.IsPVPEnabled()) return null;
+            if (target is not Player && state.Rank("druid", "kindred_bond") == 0) return null; if (target is Player wounded && wounded.IsPVPEnabled()) return null;
             cost = 18; cooldown = 3; key = "renewal";
         }
         else if (kind == "grove")
@@ -66,10 +66,10 @@ internal static class WorldEffects
             cost = choice == "Pack" ? 60 : choice == "Abomination" ? 65 : choice == "Bear" ? 45 : 25; cooldown = 30; key = "familiar";
         }
         else return null;
-        if (!p.Ready(key, Plugin.Now)) return null;
-        int restraint = p.Rank("druid", "natural_attunement");
+        if (!state.Ready(key, Plugin.Now)) return null;
+        int attunement = state.Rank("druid", "natural_attunement");
         // Attunement reduces eitr cost at 3% per rank, passed through Balance.Reduction.
-        cost *= 1 - (float)Balance.Reduction(restraint * .03);
+        cost *= 1 - (float)Balance.Reduction(attunement * .03);
         // Revision records the profile version at preparation time.
         return new PendingTransaction { Id = m.Id, Kind = kind, Choice = choice, Eitr = cost, Target = m.Target, X = m.X, Y = m.Y, Z = m.Z, Expires = Plugin.Now + 8, Revision = profile.Version, Cooldown = cooldown, CooldownKey = key };
     }
@@ -117,7 +117,7 @@ internal static class WorldEffects
             // Recasting on the same target replaces the existing heal instead of stacking it: 18
             // health over 6 ticks.
             healing.RemoveAll(h => h.Caster == profile.Player && h.Target == tx.Target);
-            healing.Add(new Healing { Caster = profile.Player, Target = tx.Target, Position = position, Remaining = 18, Ticks = 6, Profile = profile, Instance = target });
+            healing.Add(new Healing { Caster = profile.Player, Target = tx.Target, Position = position, Remaining = 18, Ticks = 6, Profile = profile, TargetCharacter = target });
             return true;
         }
         // Only one grove exists per caster, and a new one replaces the old.
@@ -173,9 +173,9 @@ internal static class WorldEffects
         nextTick = Plugin.Now + 1;
         foreach (var h in healing.ToArray())
         {
-            var origin = Player.GetAllPlayers().FirstOrDefault(p => p && p.GetPlayerID() == h.Caster);
-            var target = h.Instance;
-            if (!origin || origin.IsDead() || !target || target.IsDead() || h.Ticks <= 0) { healing.Remove(h); continue; }
+            var caster = Player.GetAllPlayers().FirstOrDefault(p => p && p.GetPlayerID() == h.Caster);
+            var target = h.TargetCharacter;
+            if (!caster || caster.IsDead() || !target || target.IsDead() || h.Ticks <= 0) { healing.Remove(h); continue; }
             // Splitting the remainder evenly over the ticks left keeps the total exact: 18/6 gives
             // 3, then 15/5 gives 3, and so on.
             float amount = h.Remaining / h.Ticks; h.Remaining -= amount; h.Ticks--;
@@ -265,6 +265,6 @@ internal static class WorldEffects
         foreach (var life in pack.ToArray()) if (life) life.Dismiss();
         summons.Remove(owner);
     }
-    private sealed class Healing { internal long Caster, Target; internal Vector3 Position; internal float Remaining; internal int Ticks; internal AuthorityProfile Profile; internal Character Instance; }
+    private sealed class Healing { internal long Caster, Target; internal Vector3 Position; internal float Remaining; internal int Ticks; internal AuthorityProfile Profile; internal Character TargetCharacter; }
     private sealed class GroveState { internal long Caster; internal Vector3 Position; internal double Until; internal AuthorityProfile Profile; internal readonly Dictionary<long, double> Entered = new(); }
 }
