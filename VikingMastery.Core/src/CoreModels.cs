@@ -263,11 +263,11 @@ namespace VikingMastery.Core
     {
         public static List<TreePoint> Arrange(Tree tree)
         {
-            List<TreePoint> p=new List<TreePoint>();
-            List<Perk> root=tree.Perks.Where(x=>x.Tier==0).ToList();
+            List<TreePoint> points=new List<TreePoint>();
+            List<Perk> roots=tree.Perks.Where(x=>x.Tier==0).ToList();
             // Foundation nodes are centred on X = 0 with 64 units between them; three roots land
             // at -64, 0 and 64.
-            for(int i=0;i<root.Count;i++) p.Add(new TreePoint{Id=root[i].Id,X=(i-(root.Count-1)/2f)*64,Y=0});
+            for(int i=0;i<roots.Count;i++) points.Add(new TreePoint{Id=roots[i].Id,X=(i-(roots.Count-1)/2f)*64,Y=0});
             List<string> branches=tree.Perks.Where(x=>x.Tier>0).Select(x=>x.Branch).Distinct().ToList();
             for(int b=0;b<branches.Count;b++)
             {
@@ -281,10 +281,10 @@ namespace VikingMastery.Core
                     double a=(-90+360.0*b/branches.Count+(branches.Count==4?-45:0)+i*10)*Math.PI/180;
                     // Ring radius grows by 44 per step along a branch, so the first node sits at
                     // 118 and the third at 206.
-                    float radius=118+i*44;p.Add(new TreePoint{Id=row[i].Id,X=(float)Math.Cos(a)*radius,Y=(float)Math.Sin(a)*radius});
+                    float radius=118+i*44;points.Add(new TreePoint{Id=row[i].Id,X=(float)Math.Cos(a)*radius,Y=(float)Math.Sin(a)*radius});
                 }
             }
-            return p;
+            return points;
         }
     }
 }

@@ -14,7 +14,7 @@ internal static class EffectSupport { internal static readonly System.Collection
 [BepInEx.BepInPlugin(Id,"VikingMastery","0.1.1")][BepInEx.BepInDependency("com.jotunn.jotunn","2.30.2")][BepInEx.BepInDependency("blacks7ar.MagicPlugin",BepInEx.BepInDependency.DependencyFlags.SoftDependency)][Jotunn.Utils.NetworkCompatibilityAttribute(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod,Jotunn.Utils.VersionStrictness.Patch)]public sealed class Plugin : BepInEx.BaseUnityPlugin {
     public const string Id="com.renrodex.vikingskills"; internal static Plugin Instance;
     internal System.Collections.Generic.List<Tree> Trees; internal Record Data; internal readonly System.Collections.Generic.Dictionary<string,Skills.SkillType> Types=new();
-    internal readonly System.Collections.Generic.Dictionary<Skills.SkillType,string> Names=new();
+    internal readonly System.Collections.Generic.Dictionary<Skills.SkillType,string> TreeIds=new();
     internal BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> OpenKey;
     internal BepInEx.Configuration.ConfigEntry<int> CoinPrice;
     internal BepInEx.Configuration.ConfigEntry<bool> Enabled,AllowPvp;
@@ -53,7 +53,7 @@ internal static class EffectSupport { internal static readonly System.Collection
         // Trees with a Vanilla name reuse that game skill, and Enum.Parse throws if the name is
         // not a SkillType. Other trees get a new skill registered under "Id.treeId". Both maps are
         // filled so lookups work in both directions.
-        foreach(var tree in Trees){Skills.SkillType type;if(tree.Vanilla.Length>0)type=(Skills.SkillType)System.Enum.Parse(typeof(Skills.SkillType),tree.Vanilla);else type=Jotunn.Managers.SkillManager.Instance.AddSkill(new Jotunn.Configs.SkillConfig{Identifier=Id+"."+tree.Id,Name=tree.Name,Description=tree.Description,IncreaseStep=1});Types[tree.Id]=type;Names[type]=tree.Id;}
+        foreach(var tree in Trees){Skills.SkillType type;if(tree.Vanilla.Length>0)type=(Skills.SkillType)System.Enum.Parse(typeof(Skills.SkillType),tree.Vanilla);else type=Jotunn.Managers.SkillManager.Instance.AddSkill(new Jotunn.Configs.SkillConfig{Identifier=Id+"."+tree.Id,Name=tree.Name,Description=tree.Description,IncreaseStep=1});Types[tree.Id]=type;TreeIds[type]=tree.Id;}
         Network=new Multiplayer(this);DruidItems.Register();harmony=new Harmony(Id);harmony.PatchAll();Logger.LogInfo($"VikingMastery 0.1.1: {Trees.Count} trees, {Trees.Sum(t=>t.Perks.Count)} catalog perks. Development gating is active.");
     }
     void Update() {
@@ -102,7 +102,7 @@ internal static class EffectSupport { internal static readonly System.Collection
         try{Data.Validate(Trees);loaded.m_customData[Id]=Newtonsoft.Json.JsonConvert.SerializeObject(Data);}
         catch(System.Exception e){SaveFault=true;Notice="VikingMastery save validation failed; previous record preserved.";Logger.LogError(Notice+e);}
     }
-    internal string TreeFor(Skills.SkillType skill)=>Names.TryGetValue(skill,out var id)?id:"";
+    internal string TreeFor(Skills.SkillType skill)=>TreeIds.TryGetValue(skill,out var id)?id:"";
     internal int Rank(string tree,string perk)=>Active?Data.Rank(tree,perk):0;
     /// <summary>
     /// Sums Value times rank over every perk in the tree with this effect key. For example, two

@@ -25,15 +25,15 @@ internal static class ExternalDruidSupport
    var weapon=healer.GetCurrentWeapon();if(weapon?.m_dropPrefab==null||weapon.m_dropPrefab.name!="BMP_HealStaff")return;
    // The buff lasts the staff cooldown plus two seconds, held within 2 to 60; without that status
    // effect it lasts 12.
-   float cooldown=12;var status=ObjectDB.instance?Traverse.Create(ObjectDB.instance).Method("GetStatusEffect","healstaff_cooldown".GetStableHashCode()).GetValue<StatusEffect>():null;if(status)cooldown=Mathf.Clamp(status.m_ttl+2,2,60);
-   recipients[message.Target]=(sender.Player,Plugin.Now+cooldown);
-   network.NotifyPlayer(message.Target,new Envelope{Op="buff",Choice="druid_external",Duration=cooldown,Eitr=sender.State.Rank("druid","gentle_renewal")>0?.10f:0});
-   network.NotifyPlayer(message.Target,new Envelope{Op="buff",Choice="druid_external_low",Duration=cooldown,Eitr=sender.State.Rank("druid","deep_spring")>0?.20f:0});
+   float duration=12;var status=ObjectDB.instance?Traverse.Create(ObjectDB.instance).Method("GetStatusEffect","healstaff_cooldown".GetStableHashCode()).GetValue<StatusEffect>():null;if(status)duration=Mathf.Clamp(status.m_ttl+2,2,60);
+   recipients[message.Target]=(sender.Player,Plugin.Now+duration);
+   network.NotifyPlayer(message.Target,new Envelope{Op="buff",Choice="druid_external",Duration=duration,Eitr=sender.State.Rank("druid","gentle_renewal")>0?.10f:0});
+   network.NotifyPlayer(message.Target,new Envelope{Op="buff",Choice="druid_external_low",Duration=duration,Eitr=sender.State.Rank("druid","deep_spring")>0?.20f:0});
   }
   // Experience reports are accepted only from a recorded recipient within the window and with a
   // finite amount above 0 and up to 100.
-  if(message.Choice=="external_druid_xp"&&recipients.TryGetValue(sender.Player,out var right)&&right.until>Plugin.Now&&WireLimits.Finite(message.Eitr)&&message.Eitr>0&&message.Eitr<=100)
-  {var profile=network.Authority(right.healer);if(profile!=null&&profile.State.Trigger("druid_heal_xp",Plugin.Now,2))network.NotifyPlayer(right.healer,new Envelope{Op="xp",Tree="druid",Eitr=Mathf.Min(5,message.Eitr)*.05f});}
+  if(message.Choice=="external_druid_xp"&&recipients.TryGetValue(sender.Player,out var grant)&&grant.until>Plugin.Now&&WireLimits.Finite(message.Eitr)&&message.Eitr>0&&message.Eitr<=100)
+  {var profile=network.Authority(grant.healer);if(profile!=null&&profile.State.Trigger("druid_heal_xp",Plugin.Now,2))network.NotifyPlayer(grant.healer,new Envelope{Op="xp",Tree="druid",Eitr=Mathf.Min(5,message.Eitr)*.05f});}
  }
  [HarmonyPatch(typeof(Aoe),"OnHit")]
  static class NativeHealingHit

@@ -39,7 +39,7 @@ internal static class ForagingPerks
   {
    // Progress is elapsed time over the regrowth time; 20 minutes into 60 is 0.33, which reads as
    // Recovering.
-   if(!P||!P.Active||!P.Has("foraging","patient_return")||!__instance.GetPicked()||__instance.m_respawnTimeMinutes<=0)return;long time=Traverse.Create(__instance).Field("m_pickedTime").GetValue<long>();if(time<=0||!ZNet.instance)return;double progress=(ZNet.instance.GetTime()-new System.DateTime(time)).TotalMinutes/__instance.m_respawnTimeMinutes;
+   if(!P||!P.Active||!P.Has("foraging","patient_return")||!__instance.GetPicked()||__instance.m_respawnTimeMinutes<=0)return;long pickedTime=Traverse.Create(__instance).Field("m_pickedTime").GetValue<long>();if(pickedTime<=0||!ZNet.instance)return;double progress=(ZNet.instance.GetTime()-new System.DateTime(pickedTime)).TotalMinutes/__instance.m_respawnTimeMinutes;
    __result+="\n"+(progress<.33?"Recently picked":progress<.8?"Recovering":"Nearly ready");
   }
  }

@@ -8,7 +8,7 @@ using System.Collections.Generic; using System.Linq; using System.Reflection.Emi
  /// The free slot has to be read before RPC_AddItem fills it. The ZDO is only written by the owning
  /// instance, using the build of the player who placed the food rather than the owner's.
  /// </summary>
- [HarmonyPatch(typeof(CookingStation),"RPC_AddItem")] static class PlaceFood{ static void Prefix(CookingStation __instance,long sender,out(int slot,long player)__state){int slot=Traverse.Create(__instance).Method("GetFreeSlot").GetValue<int>();__state=(slot,Plugin.Instance?.Network?.PlayerForPeer(sender)??0);} static void Postfix(CookingStation __instance,(int slot,long player)__state){var z=__instance.GetComponent<ZNetView>();if(__state.slot<0||__state.player==0||!z||!z.IsValid()||!z.IsOwner())return;z.GetZDO().Set("vs_cook_owner_"+__state.slot,__state.player);var r=KitchenPerks.P.Network.Build(__state.player);z.GetZDO().Set("vs_cook_margin_"+__state.slot,r?.Rank("cooking","heat_sense")>0?.25f:0f);} }
+ [HarmonyPatch(typeof(CookingStation),"RPC_AddItem")] static class PlaceFood{ static void Prefix(CookingStation __instance,long sender,out(int slot,long player)__state){int slot=Traverse.Create(__instance).Method("GetFreeSlot").GetValue<int>();__state=(slot,Plugin.Instance?.Network?.PlayerForPeer(sender)??0);} static void Postfix(CookingStation __instance,(int slot,long player)__state){var z=__instance.GetComponent<ZNetView>();if(__state.slot<0||__state.player==0||!z||!z.IsValid()||!z.IsOwner())return;z.GetZDO().Set("vs_cook_owner_"+__state.slot,__state.player);var r=P.Network.Build(__state.player);z.GetZDO().Set("vs_cook_margin_"+__state.slot,r?.Rank("cooking","heat_sense")>0?.25f:0f);} }
  /// <summary>
  /// After each float constant of 2 the IL pushes the station and local 2, the slot, and calls
  /// Overcook, so the threshold grows by the slot margin. This depends on local 2 holding the slot
@@ -19,7 +19,7 @@ using System.Collections.Generic; using System.Linq; using System.Reflection.Emi
  /// Collecting is detected by a rise in the total inventory stack count across the interaction; a
  /// state of -1 means the check does not apply.
  /// </summary>
- [HarmonyPatch(typeof(CookingStation),"OnInteract")] static class Collect{ static void Prefix(CookingStation __instance,Humanoid user,out int __state)=>__state=user==Player.m_localPlayer&&P&&P.Active ? Player.m_localPlayer.GetInventory().GetAllItems().Sum(i=>i.m_stack):-1; static void Postfix(Humanoid user,int __state,bool __result){if(__state>=0&&__result&&user==Player.m_localPlayer&&Player.m_localPlayer.GetInventory().GetAllItems().Sum(i=>i.m_stack)>__state&&KitchenPerks.P.Has("cooking","master_of_the_hearth"))PerkState.Grant("hearth_craft",10,.20f);} }
+ [HarmonyPatch(typeof(CookingStation),"OnInteract")] static class Collect{ static void Prefix(CookingStation __instance,Humanoid user,out int __state)=>__state=user==Player.m_localPlayer&&P&&P.Active ? Player.m_localPlayer.GetInventory().GetAllItems().Sum(i=>i.m_stack):-1; static void Postfix(Humanoid user,int __state,bool __result){if(__state>=0&&__result&&user==Player.m_localPlayer&&Player.m_localPlayer.GetInventory().GetAllItems().Sum(i=>i.m_stack)>__state&&P.Has("cooking","master_of_the_hearth"))PerkState.Grant("hearth_craft",10,.20f);} }
  /// <summary>
  /// The supper regen only starts when the eat succeeds while the player is in shelter.
  /// </summary>

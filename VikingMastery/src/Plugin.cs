@@ -30,11 +30,11 @@ public sealed class CompanionLife : MonoBehaviour
         // A keeper who no longer has the perk loses the link, so this check stops running for that
         // animal.
         if (r.Rank("animal_husbandry", "chosen_companion") == 0) { v.GetZDO().Set("vs_keeper", 0L); return; }
-        Tameable lead = GetComponent<Tameable>(); BaseAI ai = GetComponent<BaseAI>();
+        Tameable tameable = GetComponent<Tameable>(); BaseAI ai = GetComponent<BaseAI>();
         // Being alerted pushes back the no-heal window to 10 s from now. Heal, 1% of max health
         // per 5 s, resumes only after that window ends.
         if (ai && ai.IsAlerted()) { v.GetZDO().Set("vs_companion_combat", (long)(Plugin.Now + 10.0)); return; }
-        if (r.Rank("animal_husbandry", "quiet_recovery") > 0 && lead && !lead.IsHungry() && Plugin.Now >= v.GetZDO().GetLong("vs_companion_combat"))
+        if (r.Rank("animal_husbandry", "quiet_recovery") > 0 && tameable && !tameable.IsHungry() && Plugin.Now >= v.GetZDO().GetLong("vs_companion_combat"))
             life.Heal(life.GetMaxHealth() * 0.01f, true);
     }
 }
@@ -88,25 +88,25 @@ internal static class CostPerks
 }
 internal static class TravelPerks
 {
-    private static bool grounded = true; private static Vector3 takeoff; private static double undetected;
+    private static bool wasGrounded = true; private static Vector3 takeoff; private static double undetectedSince;
     internal static void Tick(Player p)
     {
-        Plugin plugin = Plugin.Instance; bool now = p.IsOnGround();
+        Plugin plugin = Plugin.Instance; bool onGround = p.IsOnGround();
         // Remembers the position at the moment of leaving the ground so the landing can tell
         // whether the climb was upward.
-        if (!now && grounded) takeoff = p.transform.position;
-        if (now && !grounded)
+        if (!onGround && wasGrounded) takeoff = p.transform.position;
+        if (onGround && !wasGrounded)
         {
             PerkState.Grant("landed", 2, 1);
             if (plugin.Has("jump", "settled_landing")) PerkState.Grant("stagger_guard", 2, 0.08f);
             if (plugin.Has("jump", "mountain_stride") && p.transform.position.y > takeoff.y + 0.25f && plugin.Data.Trigger("mountain_stride", Plugin.Now, 8)) PerkState.Grant("travel_speed", 4, 0.08f);
             if (plugin.Has("jump", "vaulting_legs")) PerkState.Grant("landing_momentum", 0.5, 0.15f);
         }
-        grounded = now;
-        // undetected keeps the time undetected sneaking began; 0 means it is not running, and any
+        wasGrounded = onGround;
+        // undetectedSince keeps the time undetected sneaking began; 0 means it is not running, and any
         // detection resets it.
-        if (p.IsSneaking() && !p.IsSensed()) { if (undetected == 0) undetected = Plugin.Now; if (plugin.Has("sneak", "ghost_trail") && Plugin.Now - undetected >= 10) PerkState.Grant("ghost_trail", 0.2, 1); }
-        else undetected = 0;
+        if (p.IsSneaking() && !p.IsSensed()) { if (undetectedSince == 0) undetectedSince = Plugin.Now; if (plugin.Has("sneak", "ghost_trail") && Plugin.Now - undetectedSince >= 10) PerkState.Grant("ghost_trail", 0.2, 1); }
+        else undetectedSince = 0;
         if (p.IsSwimming() && plugin.Has("swim", "find_the_bank"))
         {
             bool shore = false;
@@ -364,14 +364,14 @@ internal static class DefenceAndHandling
     [HarmonyPatch(typeof(Player), "IsWeaponLoaded")]
     private static class Loaded
     {
-        private static bool before;
+        private static bool wasLoaded;
         private static void Postfix(Player __instance, bool __result)
         {
             if (!P || !P.Active || __instance != Player.m_localPlayer) return;
             // On the false-to-true edge of "loaded", a reload that used the reload_speed buff
             // extends the fast_reloads chain, and a reload without it resets the chain.
-            if (__result && !before) { if (P.Has("crossbows", "keep_it_ready")) PerkState.Grant("travel_speed", 3, 0.05f); if (PerkState.Consume("reload_speed")) PerkState.Chain("fast_reloads", 2, 30); else PerkState.Clear("fast_reloads"); }
-            before = __result;
+            if (__result && !wasLoaded) { if (P.Has("crossbows", "keep_it_ready")) PerkState.Grant("travel_speed", 3, 0.05f); if (PerkState.Consume("reload_speed")) PerkState.Chain("fast_reloads", 2, 30); else PerkState.Clear("fast_reloads"); }
+            wasLoaded = __result;
         }
     }
     [HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
@@ -387,7 +387,7 @@ internal static class DefenceAndHandling
                 // inserts a call right after the mul, so the divisor passes through
                 // MultiDenominator before the div. If no such sequence exists, nothing is inserted
                 // and the method runs unchanged.
-                if (i >= 1 && i + 1 < code.Count && code[i].opcode == System.Reflection.Emit.OpCodes.Mul && code[i - 1].opcode == System.Reflection.Emit.OpCodes.Ldc_R4 && code[i - 1].operand is float denominator && Mathf.Abs(denominator - 0.75f) < 0.001f && code[i + 1].opcode == System.Reflection.Emit.OpCodes.Div)
+                if (i >= 1 && i + 1 < code.Count && code[i].opcode == System.Reflection.Emit.OpCodes.Mul && code[i - 1].opcode == System.Reflection.Emit.OpCodes.Ldc_R4 && code[i - 1].operand is float factor && Mathf.Abs(factor - 0.75f) < 0.001f && code[i + 1].opcode == System.Reflection.Emit.OpCodes.Div)
                     yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(DefenceAndHandling), "MultiDenominator"));
             }
         }

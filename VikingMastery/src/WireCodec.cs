@@ -18,7 +18,7 @@ namespace VikingMastery
             byte[] raw = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, Json));
             // The 8 MiB limit on raw JSON matches the inflate limit in Decode, so anything that
             // encodes also decodes.
-            if (raw.Length > 8388608) throw new InvalidDataException("Progress record exceeds transport limit.");
+            if (raw.Length > WireLimits.MaxInflated) throw new InvalidDataException("Progress record exceeds transport limit.");
             using var memory = new MemoryStream();
             // leaveOpen keeps the memory stream usable. Disposing the gzip stream before ToArray
             // flushes the final block.
@@ -29,13 +29,13 @@ namespace VikingMastery
         {
             // The encoded text is capped at 4 Mi characters before the base64 decode allocates
             // anything.
-            if (encoded == null || encoded.Length > 4194304) throw new InvalidDataException("Oversized message.");
+            if (encoded == null || encoded.Length > WireLimits.MaxEncoded) throw new InvalidDataException("Oversized message.");
             using var input = new MemoryStream(Convert.FromBase64String(encoded));
             using var gzip = new GZipStream(input, CompressionMode.Decompress);
             using var output = new MemoryStream(); var buffer = new byte[8192]; int count;
             // Checks the running total before each write, so a compressed bomb stops at 8 MiB
             // instead of filling memory.
-            while ((count = gzip.Read(buffer, 0, buffer.Length)) > 0) { if (output.Length + count > 8388608L) throw new InvalidDataException("Inflated message exceeds limit."); output.Write(buffer, 0, count); }
+            while ((count = gzip.Read(buffer, 0, buffer.Length)) > 0) { if (output.Length + count > WireLimits.MaxInflated) throw new InvalidDataException("Inflated message exceeds limit."); output.Write(buffer, 0, count); }
             return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(output.ToArray()), Json);
         }
         internal static void Atomic(string path, object value)
