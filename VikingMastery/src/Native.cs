@@ -21,8 +21,8 @@ namespace VikingMastery
         private int skillIndex, page;
         private Text footer;
         private string selected = "", scene = "";
-        private readonly List<GameObject> dynamic = new List<GameObject>();
-        private static readonly Vector2 TL = new Vector2(0, 1);
+        private readonly List<GameObject> liveObjects = new List<GameObject>();
+        private static readonly Vector2 TopLeft = new Vector2(0, 1);
         private static readonly Color Ink = new Color(0.9f, 0.9f, 0.84f);
         private static readonly Color Gold = new Color(0.94f, 0.72f, 0.36f);
         private static readonly Color Muted = new Color(0.64f, 0.7f, 0.72f);
@@ -79,8 +79,8 @@ namespace VikingMastery
             Box(panel,"Detail divider",1140,-135,1,666,new Color(.18f,.24f,.26f));
             footer=Label(panel,"",28,-855,1484,28,16);footer.color=Muted;panel.SetActive(false);
         }
-        private void Clear(){foreach(var g in dynamic)if(g){g.SetActive(false);UnityEngine.Object.Destroy(g);}dynamic.Clear();}
-        private void Track(GameObject g){dynamic.Add(g);}
+        private void Clear(){foreach(var g in liveObjects)if(g){g.SetActive(false);UnityEngine.Object.Destroy(g);}liveObjects.Clear();}
+        private void Track(GameObject g){liveObjects.Add(g);}
         private Text LiveLabel(string text,float x,float y,float w,float h,int size,Color color){var t=Label(panel,text,x,y,w,h,size);t.color=color;Track(t.gameObject);return t;}
         private Button LiveButton(string text,float x,float y,float w,float h,UnityEngine.Events.UnityAction action){var b=Button(panel,text,x,y,w,h,action);Track(b.gameObject);return b;}
         private void Render()
@@ -107,9 +107,9 @@ namespace VikingMastery
             if(perk.Prerequisite.Length>0)LiveLabel("Requires "+tree.Perks.First(p=>p.Id==perk.Prerequisite).Name,1170,-599,332,52,17,Muted);
             // An empty string means the perk can be bought; any other text is the reason shown
             // instead, and it also disables Learn.
-            string blocked=d==null?"Enter a world to learn perks.":!owner.Active?"Waiting for synchronized progression.":d.CanBuy(tree,perk,Plugin.Supported(perk));
-            LiveLabel(blocked.Length==0?"Available to learn":blocked,1170,-663,332,63,18,blocked.Length==0?Ready:Muted);
-            var learn=LiveButton("Learn perk",1170,-738,332,44,()=>{owner.Purchase(tree,perk);Render();});learn.interactable=blocked.Length==0;
+            string blockReason=d==null?"Enter a world to learn perks.":!owner.Active?"Waiting for synchronized progression.":d.CanBuy(tree,perk,Plugin.Supported(perk));
+            LiveLabel(blockReason.Length==0?"Available to learn":blockReason,1170,-663,332,63,18,blockReason.Length==0?Ready:Muted);
+            var learn=LiveButton("Learn perk",1170,-738,332,44,()=>{owner.Purchase(tree,perk);Render();});learn.interactable=blockReason.Length==0;
             // While connected, the server policy's coin rate sets the reset price; otherwise the
             // local config value does.
             int price=d?.ResetPrice(tree,owner.Network.Connected&&owner.Network.Policy!=null?owner.Network.Policy.CoinsPerPoint:owner.CoinPrice.Value)??0;
@@ -120,8 +120,8 @@ namespace VikingMastery
             // The selected node gets UI focus so gamepad navigation starts from it. This relies on
             // node objects being named "node_" plus the perk id.
             if(EventSystem.current){
-            var first = dynamic.FirstOrDefault(g=>g&&g.name=="node_"+selected);
-            if(first) EventSystem.current.SetSelectedGameObject(first);
+            var selectedNode = liveObjects.FirstOrDefault(g=>g&&g.name=="node_"+selected);
+            if(selectedNode) EventSystem.current.SetSelectedGameObject(selectedNode);
         }
         }
         private void DrawTree(Tree tree)
@@ -134,7 +134,7 @@ namespace VikingMastery
                 var to=layout[p.Id];var from=p.Prerequisite.Length>0?layout[p.Prerequisite]:Centre;
                 // A root perk with no prerequisite counts as reachable once any foundation perk
                 // has a rank; root links are drawn dashed.
-                bool own=rec!=null&&rec.Rank(tree.Id,p.Id)>0;bool availableLink=rec!=null&&(p.Prerequisite.Length==0?tree.Perks.Any(q=>q.Tier==0&&rec.Rank(tree.Id,q.Id)>0):rec.Rank(tree.Id,p.Prerequisite)>0);Link(from,to,own?Gold:availableLink?new Color(.39f,.56f,.54f):new Color(.23f,.3f,.33f),p.Prerequisite.Length==0);
+                bool learned=rec!=null&&rec.Rank(tree.Id,p.Id)>0;bool availableLink=rec!=null&&(p.Prerequisite.Length==0?tree.Perks.Any(q=>q.Tier==0&&rec.Rank(tree.Id,q.Id)>0):rec.Rank(tree.Id,p.Prerequisite)>0);Link(from,to,learned?Gold:availableLink?new Color(.39f,.56f,.54f):new Color(.23f,.3f,.33f),p.Prerequisite.Length==0);
             }
             foreach(var p in tree.Perks.Where(p=>p.Tier==0))Link(layout[p.Id],Centre,new Color(.3f,.38f,.4f),true);
             LiveLabel("Choose a foundation",Centre.x-105,Centre.y-39,210,26,15,Muted).alignment=TextAnchor.MiddleCenter;
@@ -147,9 +147,9 @@ namespace VikingMastery
             var d=owner.Data;int rank=d?.Rank(tree.Id,perk.Id)??0;bool available=d!=null&&owner.Active&&d.CanBuy(tree,perk,Plugin.Supported(perk)).Length==0;
             var color=rank>0?Gold:available?Ready:Locked;
             var g=new GameObject("node_"+perk.Id,typeof(RectTransform),typeof(TalentGlyph),typeof(Button));
-            g.transform.SetParent(panel.transform,false);var r=(RectTransform)g.transform;r.anchorMin=r.anchorMax=TL;r.pivot=new Vector2(.5f,.5f);r.anchoredPosition=pos;r.sizeDelta=new Vector2(50,50);
-            var image=g.GetComponent<TalentGlyph>();image.Rim=color;image.Mark=rank>0?Gold:available?Ready:new Color(.58f,.65f,.67f);image.Fill=new Color(.065f,.1f,.12f);image.Symbol=Symbol(perk);image.Mastery=perk.Mastery;image.Selected=selected==perk.Id;image.Rank=rank;image.MaxRank=perk.MaxRank;
-            var b=g.GetComponent<Button>();b.targetGraphic=image;var c=b.colors;c.normalColor=Color.white;c.highlightedColor=new Color(1.2f,1.2f,1.2f);c.selectedColor=new Color(1.2f,1.2f,1.2f);c.pressedColor=new Color(.8f,.8f,.8f);b.colors=c;
+            g.transform.SetParent(panel.transform,false);var r=(RectTransform)g.transform;r.anchorMin=r.anchorMax=TopLeft;r.pivot=new Vector2(.5f,.5f);r.anchoredPosition=pos;r.sizeDelta=new Vector2(50,50);
+            var glyph=g.GetComponent<TalentGlyph>();glyph.Rim=color;glyph.Mark=rank>0?Gold:available?Ready:new Color(.58f,.65f,.67f);glyph.Fill=new Color(.065f,.1f,.12f);glyph.Symbol=Symbol(perk);glyph.Mastery=perk.Mastery;glyph.Selected=selected==perk.Id;glyph.Rank=rank;glyph.MaxRank=perk.MaxRank;
+            var b=g.GetComponent<Button>();b.targetGraphic=glyph;var c=b.colors;c.normalColor=Color.white;c.highlightedColor=new Color(1.2f,1.2f,1.2f);c.selectedColor=new Color(1.2f,1.2f,1.2f);c.pressedColor=new Color(.8f,.8f,.8f);b.colors=c;
             b.onClick.AddListener(()=>{selected=perk.Id;confirmReset=false;Render();});Track(g);
         }
         /// <summary>
@@ -220,11 +220,11 @@ namespace VikingMastery
         }
         private static GameObject Box(GameObject parent,string name,float x,float y,float w,float h,Color color)
         {
-            var g=new GameObject(name,typeof(RectTransform),typeof(Image));g.transform.SetParent(parent.transform,false);var r=(RectTransform)g.transform;r.anchorMin=r.anchorMax=r.pivot=TL;r.anchoredPosition=new Vector2(x,y);r.sizeDelta=new Vector2(w,h);g.GetComponent<Image>().color=color;return g;
+            var g=new GameObject(name,typeof(RectTransform),typeof(Image));g.transform.SetParent(parent.transform,false);var r=(RectTransform)g.transform;r.anchorMin=r.anchorMax=r.pivot=TopLeft;r.anchoredPosition=new Vector2(x,y);r.sizeDelta=new Vector2(w,h);g.GetComponent<Image>().color=color;return g;
         }
         private static Text Label(GameObject parent,string value,float x,float y,float width,float height,int size)
         {
-            var g=GUIManager.Instance.CreateText(value,parent.transform,TL,TL,new Vector2(x,y),GUIManager.Instance.AveriaSerif,size,Ink,false,Color.black,width,height,false);((RectTransform)g.transform).pivot=TL;var t=g.GetComponent<Text>();t.alignment=TextAnchor.UpperLeft;t.supportRichText=false;t.raycastTarget=false;return t;
+            var g=GUIManager.Instance.CreateText(value,parent.transform,TopLeft,TopLeft,new Vector2(x,y),GUIManager.Instance.AveriaSerif,size,Ink,false,Color.black,width,height,false);((RectTransform)g.transform).pivot=TopLeft;var t=g.GetComponent<Text>();t.alignment=TextAnchor.UpperLeft;t.supportRichText=false;t.raycastTarget=false;return t;
         }
         private static Button Button(GameObject parent,string value,float x,float y,float width,float height,UnityEngine.Events.UnityAction action)
         {
@@ -246,7 +246,7 @@ namespace VikingMastery
             // Messages are dropped if the key is missing or longer than 64 characters, the
             // coordinates fail the wire checks, or the duration is not finite or not within (0,
             // 20] seconds.
-            if (m.Choice == null || m.Choice.Length > 64 || !VikingMastery.Core.WireLimits.Coordinates(m) || !VikingMastery.Core.WireLimits.Finite(m.Duration) || m.Duration <= 0 || m.Duration > 20) return;
+            if (m.Choice == null || m.Choice.Length > 64 || !WireLimits.Coordinates(m) || !WireLimits.Finite(m.Duration) || m.Duration <= 0 || m.Duration > 20) return;
             var at=new Vector3(m.X,m.Y,m.Z);
             // Only groves within 80 m of the local player are shown.
             if(!Player.m_localPlayer || Vector3.Distance(Player.m_localPlayer.transform.position,at)>80f)return;

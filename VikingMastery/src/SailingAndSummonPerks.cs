@@ -23,7 +23,7 @@ namespace VikingMastery
         }
 
         /// <summary>
-        /// Called while the player is steering. Distance accumulates only between successive
+        /// Called every frame. While the player steers, distance accumulates only between successive
         /// samples on the same ship. A jump of 50 units or more between samples is not counted.
         /// </summary>
         internal static void Travel(Player p)
@@ -66,9 +66,9 @@ namespace VikingMastery
         {
             private static void Postfix(Ship __instance, ref Vector3 __result)
             {
-                Player c = Captain(__instance);
-                if (!c || !Plugin.Instance) return;
-                Record r = Plugin.Instance.Network.Build(c.GetPlayerID());
+                Player captain = Captain(__instance);
+                if (!captain || !Plugin.Instance) return;
+                Record r = Plugin.Instance.Network.Build(captain.GetPlayerID());
                 if (r == null) return;
 
                 int key = __instance.GetInstanceID();
@@ -100,35 +100,35 @@ namespace VikingMastery
         private static class Handling
         {
             /// <summary>
-            /// __state holds the original field values in the same order as n. It stays null when
+            /// __state holds the original field values in the same order as fields. It stays null when
             /// no perk holder is captaining, which tells the Finalizer there is nothing to restore.
             /// </summary>
             [HarmonyPriority(Priority.First)]
             private static void Prefix(Ship __instance, out float[] __state)
             {
                 __state = null;
-                Player c = Captain(__instance);
-                if (!c || !Plugin.Instance) return;
-                Record r = Plugin.Instance.Network.Build(c.GetPlayerID());
+                Player captain = Captain(__instance);
+                if (!captain || !Plugin.Instance) return;
+                Record r = Plugin.Instance.Network.Build(captain.GetPlayerID());
                 if (r == null) return;
 
                 var t = Traverse.Create(__instance);
                 // The order here must match the list in the Finalizer, because values are restored
                 // by index.
-                string[] n = { "m_angularDamping", "m_waterImpactDamage", "m_dampingForward", "m_rudderSpeed" };
-                __state = n.Select(x => t.Field(x).GetValue<float>()).ToArray();
+                string[] fields = { "m_angularDamping", "m_waterImpactDamage", "m_dampingForward", "m_rudderSpeed" };
+                __state = fields.Select(x => t.Field(x).GetValue<float>()).ToArray();
                 float absorb = 0f;
                 if (r.Rank("sailing", "hullkeeper") > 0) absorb += 0.08f;
                 if (r.Rank("sailing", "weathered_captain") > 0)
                 {
                     absorb += 0.10f;
-                    t.Field(n[0]).SetValue(__state[0] * 1.10f);
+                    t.Field(fields[0]).SetValue(__state[0] * 1.10f);
                 }
                 // Damage absorption is capped at 20%. hullkeeper plus weathered_captain gives
                 // 0.18, so the resulting factor is 0.82.
-                t.Field(n[1]).SetValue(__state[1] * (1f - Mathf.Min(0.20f, absorb)));
+                t.Field(fields[1]).SetValue(__state[1] * (1f - Mathf.Min(0.20f, absorb)));
                 if (r.Rank("sailing", "clean_turn") > 0 && Mathf.Abs(__instance.GetRudderValue()) > 0.1f && __instance.IsSailUp())
-                    t.Field(n[2]).SetValue(__state[2] * 0.9f);
+                    t.Field(fields[2]).SetValue(__state[2] * 0.9f);
 
                 // This records when the rudder last switched sides. A switch counts only if the
                 // rudder is past 0.1 and at least 8 s have passed since the previous one.
@@ -142,7 +142,7 @@ namespace VikingMastery
                     last = (rudder, Plugin.Now);
                 turns[key] = last;
                 if (r.Rank("sailing", "coming_about") > 0 && Plugin.Now - last.Item2 <= 4d)
-                    t.Field(n[3]).SetValue(__state[3] * 1.10f);
+                    t.Field(fields[3]).SetValue(__state[3] * 1.10f);
             }
 
             /// <summary>
@@ -155,8 +155,8 @@ namespace VikingMastery
                 if (__state != null)
                 {
                     var t = Traverse.Create(__instance);
-                    string[] n = { "m_angularDamping", "m_waterImpactDamage", "m_dampingForward", "m_rudderSpeed" };
-                    for (int i = 0; i < n.Length; i++) t.Field(n[i]).SetValue(__state[i]);
+                    string[] fields = { "m_angularDamping", "m_waterImpactDamage", "m_dampingForward", "m_rudderSpeed" };
+                    for (int i = 0; i < fields.Length; i++) t.Field(fields[i]).SetValue(__state[i]);
                 }
                 return __exception;
             }
@@ -180,8 +180,8 @@ namespace VikingMastery
             return Character.GetAllCharacters().Any(c =>
             {
                 if (!c) return false;
-                var tags = c.GetComponent<ZNetView>()?.GetZDO();
-                return tags?.GetLong("vs_blood_owner", 0L) == p.GetPlayerID()
+                var zdo = c.GetComponent<ZNetView>()?.GetZDO();
+                return zdo?.GetLong("vs_blood_owner", 0L) == p.GetPlayerID()
                     && Vector3.Distance(c.transform.position, p.transform.position) <= range
                     && !c.IsDead();
             });
