@@ -12,7 +12,7 @@ internal static class AdvancedCombat
 
     private static bool Ready(string key, double seconds) => P.Data.Trigger(key, Plugin.Now, seconds);
 
-    private static long Target(Character c) => c.GetInstanceID();
+    private static long TargetKey(Character c) => c.GetInstanceID();
 
     internal static double Hit(Character target, HitData hit, CastContext ctx)
     {
@@ -47,7 +47,7 @@ internal static class AdvancedCombat
             if (staggering && secondary && Has(tree, "bell_ringer") && Ready("bell_ringer", 12)) extra += .2;
             // The cooldown key includes the target's instance ID, so each target has its own 6
             // second window and several staggered enemies can each grant the discount.
-            if (staggering && Has(tree, "finishing_weight") && Ready("finishing_weight:" + Target(target), 6)) PerkState.Grant("club_discount", 2, .25f);
+            if (staggering && Has(tree, "finishing_weight") && Ready("finishing_weight:" + TargetKey(target), 6)) PerkState.Grant("club_discount", 2, .25f);
         }
 
         if (tree == "bows") {
@@ -70,7 +70,7 @@ internal static class AdvancedCombat
         if (tree == "fists") {
             // Only the first hit of a cast advances the chain. Later hits in the same cast reuse
             // the current count, so a wide swing cannot jump straight to 4.
-            int chain = ctx.Once("fist_chain") ? PerkState.Chain("fist_chain", 4, 6, Target(target)) : PerkState.Count("fist_chain");
+            int chain = ctx.Once("fist_chain") ? PerkState.Chain("fist_chain", 4, 6, TargetKey(target)) : PerkState.Count("fist_chain");
             if (chain == 3 && Has(tree, "one_two")) extra += .08;
             if (target.GetHealthPercentage() > .7f && Has(tree, "body_work")) hit.m_staggerMultiplier *= 1.06f;
             if (Has(tree, "counterpunch") && PerkState.Consume("parry_attack")) extra += .1;
@@ -93,7 +93,7 @@ internal static class AdvancedCombat
                 PerkState.Chain("knife_rhythm", 3, 3, 0);
                 // The five-hit chain is keyed to this target, so it tracks hits on one enemy
                 // rather than on any enemy.
-                if (PerkState.Chain("knife_five", 5, 6, Target(target)) == 5 && Has(tree, "death_by_cuts") && Ready("death_by_cuts", 10)) {
+                if (PerkState.Chain("knife_five", 5, 6, TargetKey(target)) == 5 && Has(tree, "death_by_cuts") && Ready("death_by_cuts", 10)) {
                     extra += .15; PerkState.Clear("knife_five");
                 }
             }
@@ -113,7 +113,7 @@ internal static class AdvancedCombat
             // The count is read before the chain advances below, so this hit's bonus reflects
             // earlier thrusts only.
             if (!secondary && Has(tree, "point_work")) extra += .02 * PerkState.Count("spear_point");
-            if (!secondary && ctx.Once("spear_point")) PerkState.Chain("spear_point", 3, 4, Target(target));
+            if (!secondary && ctx.Once("spear_point")) PerkState.Chain("spear_point", 3, 4, TargetKey(target));
             if (!secondary && PerkState.Count("spear_point") == 3 && Has(tree, "spearwall")) hit.m_staggerMultiplier *= 1.15f;
             if (secondary && unaware && Has(tree, "hunting_cast")) extra += .08;
             if (secondary && ctx.Settled && Has(tree, "true_throw") && Ready("true_throw", 10)) extra += .15;
@@ -128,7 +128,7 @@ internal static class AdvancedCombat
             // The sword_landed count is checked before this hit adds to it below, so two earlier
             // landed hits are needed.
             if (ctx.Once("sword_combo") && ctx.Combo >= 2 && Has(tree, "perfect_sequence") && PerkState.Count("sword_landed") >= 2 && Ready("perfect_sequence", 8)) ctx.Owner.AddStamina(6);
-            if (first) PerkState.Chain("sword_landed", 3, 4, Target(target));
+            if (first) PerkState.Chain("sword_landed", 3, 4, TargetKey(target));
         }
 
         // This runs once per cast, so a multi-target swing inside the evade window consumes

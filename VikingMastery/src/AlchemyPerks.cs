@@ -13,7 +13,7 @@ internal static class AlchemyPerks
     /// </summary>
     [ThreadStatic] private static ItemDrop.ItemData consumed;
     private static Plugin P => Plugin.Instance;
-    private static readonly List<Recovery> recovery = new();
+    private static readonly List<Recovery> recoveries = new();
 
     private sealed class Recovery
     {
@@ -23,20 +23,20 @@ internal static class AlchemyPerks
         internal bool Mastery;
     }
 
-    internal static void Clear() => recovery.Clear();
+    internal static void Clear() => recoveries.Clear();
 
     internal static void Tick()
     {
         // The loop runs over a copy, because entries are both removed and added while it iterates.
-        foreach (var r in recovery.ToArray()) {
+        foreach (var r in recoveries.ToArray()) {
             var player = Player.m_localPlayer;
-            if (!player || player.IsDead()) { recovery.Remove(r); continue; }
+            if (!player || player.IsDead()) { recoveries.Remove(r); continue; }
             // Once the potion's over-time duration has ended, and only if health is then below
             // half, this adds 8% of the base healing over 8 ticks. For example, a base of 50 gives
             // 4 in total.
             if (r.Mastery && Plugin.Now >= r.MasteryAt) {
                 r.Mastery = false;
-                if (player.GetHealthPercentage() < .5f) recovery.Add(new Recovery { Health = r.BaseHealing * .08f, Ticks = 8, Next = Plugin.Now + 1 });
+                if (player.GetHealthPercentage() < .5f) recoveries.Add(new Recovery { Health = r.BaseHealing * .08f, Ticks = 8, Next = Plugin.Now + 1 });
             }
             if (r.Ticks > 0 && Plugin.Now >= r.Next) {
                 r.Next = Plugin.Now + 1;
@@ -48,7 +48,7 @@ internal static class AlchemyPerks
                 if (s > 0) player.AddStamina(s);
             }
             // An entry waiting for its mastery check is kept even after its ticks are used up.
-            if (r.Ticks <= 0 && !r.Mastery) recovery.Remove(r);
+            if (r.Ticks <= 0 && !r.Mastery) recoveries.Remove(r);
         }
     }
 
@@ -77,19 +77,19 @@ internal static class AlchemyPerks
             // Only meads count, and items whose name begins with MeadBase are excluded.
             if (!name.StartsWith("Mead", StringComparison.Ordinal) || name.StartsWith("MeadBase", StringComparison.Ordinal)) return;
 
-            bool immediate = __instance.m_healthUpFront > 0 || __instance.m_healthOverTime > 0 || __instance.m_staminaUpFront > 0 ||
+            bool restorative = __instance.m_healthUpFront > 0 || __instance.m_healthOverTime > 0 || __instance.m_staminaUpFront > 0 ||
                              __instance.m_staminaOverTime > 0 || __instance.m_eitrUpFront > 0 || __instance.m_eitrOverTime > 0;
-            if (immediate) {
+            if (restorative) {
                 float health = Mathf.Max(0,__instance.m_healthUpFront) + Mathf.Max(0,__instance.m_healthOverTime);
                 float stamina = Mathf.Max(0,__instance.m_staminaUpFront) + Mathf.Max(0,__instance.m_staminaOverTime);
                 if (health > 0) {
                     // The bonus is 5% of the potion's healing, or 10% with measured_dose when
                     // health is below 35%. For example, 50 healing gives 2.5 over 6 ticks.
                     float bonus = P.Has("alchemy","gentle_finish") ? (P.Has("alchemy","measured_dose") && character.GetHealthPercentage() < .35f ? .1f : .05f) : 0;
-                    recovery.Add(new Recovery { Health = health * bonus, Ticks = 6, Next = Plugin.Now + 1, BaseHealing = health, Mastery = P.Has("alchemy","measured_remedy"), MasteryAt = Plugin.Now + Mathf.Max(0,__instance.m_healthOverTimeDuration) });
+                    recoveries.Add(new Recovery { Health = health * bonus, Ticks = 6, Next = Plugin.Now + 1, BaseHealing = health, Mastery = P.Has("alchemy","measured_remedy"), MasteryAt = Plugin.Now + Mathf.Max(0,__instance.m_healthOverTimeDuration) });
                     if (P.Has("alchemy","steady_recovery")) PerkState.Grant("medicine_stagger", Mathf.Max(1,__instance.m_healthOverTimeDuration), .08f);
                 }
-                if (stamina > 0 && P.Has("alchemy","restorative_practice")) recovery.Add(new Recovery { Stamina = stamina * .05f, Ticks = 4, Next = Plugin.Now + 1 });
+                if (stamina > 0 && P.Has("alchemy","restorative_practice")) recoveries.Add(new Recovery { Stamina = stamina * .05f, Ticks = 4, Next = Plugin.Now + 1 });
                 return;
             }
             // A potion is treated as a draught when its name contains Resist, in any case.

@@ -44,7 +44,7 @@ internal static class BloodbinderRuntime
         private static void Prefix(Character __instance, out float __state) => __state = __instance.GetHealth();
         private static void Postfix(Character __instance, float __state)
         {
-            if (!P || !P.Active || __instance != Player.m_localPlayer || !((Player.m_localPlayer as Humanoid).GetCurrentWeapon()?.m_shared.m_skillType is Skills.SkillType.BloodMagic)) return;
+            if (!P || !P.Active || __instance != Player.m_localPlayer || !(Player.m_localPlayer.GetCurrentWeapon()?.m_shared.m_skillType is Skills.SkillType.BloodMagic)) return;
             float lost = Mathf.Max(0, __state - __instance.GetHealth());
             if (lost <= 0) return;
             // Sacrifices within 10 seconds of each other add up. After the window closes, the debt
@@ -62,7 +62,7 @@ internal static class BloodbinderRuntime
         {
             // This takes effect only while the network is not connected, and only when the player
             // is holding a blood magic weapon.
-            if (!P || !P.Active || P.Network.Connected || character != Player.m_localPlayer || character.IsDead() || !((Player.m_localPlayer as Humanoid).GetCurrentWeapon()?.m_shared.m_skillType is Skills.SkillType.BloodMagic)) return;
+            if (!P || !P.Active || P.Network.Connected || character != Player.m_localPlayer || character.IsDead() || !(Player.m_localPlayer.GetCurrentWeapon()?.m_shared.m_skillType is Skills.SkillType.BloodMagic)) return;
             // The cooldown key includes the player's ID, which limits this to once every 20
             // seconds per player.
             if (P.Has("blood_magic","mending_thread") && P.Data.Trigger("mending_thread:" + Player.m_localPlayer.GetPlayerID(), Plugin.Now, 20)) {
@@ -76,7 +76,7 @@ internal static class BloodbinderRuntime
     {
         private static void Postfix(SE_Shield __instance)
         {
-            if (!P || !P.Active || P.Network.Connected || !P.Has("blood_magic","sanguine_shelter") || Traverse.Create(__instance).Field("m_character").GetValue<Character>() != Player.m_localPlayer || !(((Player.m_localPlayer as Humanoid).GetCurrentWeapon()?.m_shared.m_skillType) is Skills.SkillType.BloodMagic)) return;
+            if (!P || !P.Active || P.Network.Connected || !P.Has("blood_magic","sanguine_shelter") || Traverse.Create(__instance).Field("m_character").GetValue<Character>() != Player.m_localPlayer || !(Player.m_localPlayer.GetCurrentWeapon()?.m_shared.m_skillType is Skills.SkillType.BloodMagic)) return;
             // The Postfix raises the absorb amount by 8% after SetLevel has set it.
             var traverse = Traverse.Create(__instance).Field("m_totalAbsorbDamage"); traverse.SetValue(traverse.GetValue<float>() * 1.08f);
         }

@@ -72,7 +72,7 @@ internal static class CastTracking
     [HarmonyPatch]
     private static class AttackScope
     {
-        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (var name in new[] { "OnAttackTrigger", "ProjectileAttackTriggered", "DoMeleeAttack", "DoAreaAttack", "FireProjectileBurst" })
             { var method = AccessTools.Method(typeof(Attack), name); if (method != null) yield return method; }
@@ -132,7 +132,7 @@ internal static class CastTracking
     [HarmonyPatch]
     private static class ProjectileSetup
     {
-        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(Projectile), nameof(Projectile.Setup));
             yield return AccessTools.Method(typeof(Aoe), nameof(Aoe.Setup));
@@ -153,7 +153,7 @@ internal static class CastTracking
     [HarmonyPatch]
     private static class ProjectileScope
     {
-        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(Projectile), "OnHit");
             yield return AccessTools.Method(typeof(Projectile), "DoAOE");

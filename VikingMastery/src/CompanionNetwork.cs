@@ -33,10 +33,10 @@ internal static class CompanionNetwork
         {
             var candidate = animals.FirstOrDefault(c => c.GetComponent<ZNetView>().GetZDO().m_uid.ToString() == m.Perk && Vector3.Distance(c.transform.position, player.transform.position) <= 6);
             if (!candidate) return;
-            long expires = candidate.GetComponent<ZNetView>().GetZDO().GetLong("vs_keeper", 0);
+            long keeper = candidate.GetComponent<ZNetView>().GetZDO().GetLong("vs_keeper", 0);
             // An animal kept by another player cannot be taken; the keeper field holds the player
             // id, and 0 means unbonded.
-            if (expires != 0 && expires != profile.Player) return;
+            if (keeper != 0 && keeper != profile.Player) return;
             // One bonded companion per player: any earlier bond is released before the new one.
             foreach (var old in animals.Where(c => c != candidate && c.GetComponent<ZNetView>().GetZDO().GetLong("vs_keeper", 0) == profile.Player))
                 old.GetComponent<ZNetView>().InvokeRPC("VikingMastery.Companion", profile.Player, "release");

@@ -28,7 +28,7 @@ static class GameplayPatches {
             if (!P || !P.Active || Traverse.Create(__instance).Field<Humanoid>("m_character").Value != Player.m_localPlayer) return;
             ItemDrop.ItemData item = __instance.GetWeapon();
             if (item != null && item.m_shared.m_skillType == Skills.SkillType.BloodMagic)
-                __result *= 1f - (float)VikingMastery.Core.Balance.Reduction(P.Effect("blood_magic", "health_cost"));
+                __result *= 1f - (float)Core.Balance.Reduction(P.Effect("blood_magic", "health_cost"));
         }
     }
 
@@ -69,11 +69,11 @@ static class GameplayPatches {
             // Consume removes the guard state, so each guard boosts a single hit.
             if (tree == "swords" && PerkState.Consume("sword_guard")) hit.m_staggerMultiplier *= 1.08f;
             if (tree == "spears" && PerkState.Consume("spear_guard")) hit.m_staggerMultiplier *= 1.10f;
-            double penaltyReduction = context?.PenaltyBonus ?? 0;
+            double penaltyBonus = context?.PenaltyBonus ?? 0;
             // The penalty bonus is added into Balance.Damage and then divided back out. For
             // example, with a total of 0.2 and a penalty of 0.1, the multiplier is
             // Damage(0.3)/1.1.
-            hit.m_damage.Modify((float)(VikingMastery.Core.Balance.Damage(bonus + penaltyReduction) / (1 + penaltyReduction)));
+            hit.m_damage.Modify((float)(Core.Balance.Damage(bonus + penaltyBonus) / (1 + penaltyBonus)));
         }
     }
 

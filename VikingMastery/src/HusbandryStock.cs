@@ -16,7 +16,7 @@ internal static class HusbandryStock
     /// </summary>
     [ThreadStatic] private static Procreation parent;
     private static Record Build(long id) => Plugin.Instance?.Network?.Build(id);
-    private static long Keeper(Component animal) { var view = animal.GetComponent<ZNetView>(); return view && view.IsValid() ? view.GetZDO().GetLong("vs_tender", 0) : 0; }
+    private static long Tender(Component animal) { var view = animal.GetComponent<ZNetView>(); return view && view.IsValid() ? view.GetZDO().GetLong("vs_tender", 0) : 0; }
 
     /// <summary>
     /// Runs right after every GameObject Instantiate inside Procreate and must return the same
@@ -26,12 +26,12 @@ internal static class HusbandryStock
     {
         // Spawns without Growup are not young animals and pass through unchanged.
         if (!go || !parent || !go.GetComponent<Growup>()) return go;
-        long owner = Keeper(parent); var build = Build(owner); var view = go.GetComponent<ZNetView>();
+        long tender = Tender(parent); var build = Build(tender); var view = go.GetComponent<ZNetView>();
         if (build != null && build.Rank("animal_husbandry", "healthy_beginnings") > 0 && view && view.IsValid()) view.GetZDO().Set("vs_mature_multiplier", .92f);
         // The server notifies the last tender about the birth; a client owning the animal credits
         // its own player, as clients apply only the server's notifications.
-        if (owner != 0 && ZNet.instance.IsServer()) Plugin.Instance.Network.NotifyPlayer(owner, new Envelope { Op = "xp", Tree = "animal_husbandry", Eitr = 1f });
-        else if (owner != 0 && Player.m_localPlayer && owner == Player.m_localPlayer.GetPlayerID()) Plugin.Instance.Award("animal_husbandry", 1f);
+        if (tender != 0 && ZNet.instance.IsServer()) Plugin.Instance.Network.NotifyPlayer(tender, new Envelope { Op = "xp", Tree = "animal_husbandry", Eitr = 1f });
+        else if (tender != 0 && Player.m_localPlayer && tender == Player.m_localPlayer.GetPlayerID()) Plugin.Instance.Award("animal_husbandry", 1f);
         return go;
     }
 
@@ -46,8 +46,8 @@ internal static class HusbandryStock
             // lower player id.
             var player = Player.GetAllPlayers().Where(p => p && !p.IsDead() && Vector3.Distance(p.transform.position, __instance.transform.position) <= 12).OrderBy(p => Vector3.Distance(p.transform.position, __instance.transform.position)).ThenBy(p => p.GetPlayerID()).FirstOrDefault();
             if (!player) return;
-            long owner = player.GetPlayerID(); view.GetZDO().Set("vs_tender", owner);
-            var build = Build(owner); if (build == null || build.Rank("animal_husbandry", "settled_herd") == 0) return;
+            long tender = player.GetPlayerID(); view.GetZDO().Set("vs_tender", tender);
+            var build = Build(tender); if (build == null || build.Rank("animal_husbandry", "settled_herd") == 0) return;
             int key = (int)AccessTools.Field(AccessTools.TypeByName("ZDOVars"), "s_tameLastFeeding").GetValue(null); float duration = Traverse.Create(__instance).Field("m_fedDuration").GetValue<float>();
             // Moving the last feeding time ahead by 8% of the fed duration keeps the animal fed
             // longer, e.g. 600 s gives 48 s more.
@@ -85,7 +85,7 @@ internal static class HusbandryStock
         private static void Prefix(Procreation __instance, out float __state)
         {
             var field = Traverse.Create(__instance).Field("m_pregnancyDuration"); __state = field.GetValue<float>();
-            var tame = __instance.GetComponent<Tameable>(); var build = Build(Keeper(__instance));
+            var tame = __instance.GetComponent<Tameable>(); var build = Build(Tender(__instance));
             // Fed animals with a tender holding thriving homestead have pregnancy shortened, e.g.
             // 60 s becomes about 54.5 s.
             if (tame && !tame.IsHungry() && build != null && build.Rank("animal_husbandry", "thriving_homestead") > 0) field.SetValue(__state / 1.1f);

@@ -10,23 +10,23 @@ using VikingMastery.Core;
 namespace VikingMastery;
 internal static class LastPerks
 {
-    [ThreadStatic] private static Character damageOwner;
+    [ThreadStatic] private static Character elementalAttacker;
 
     [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
     private static class Context
     {
         private static void Prefix(HitData hit, out Character __state)
         {
-            __state = damageOwner;
+            __state = elementalAttacker;
             // Only elemental magic hits record an attacker; any other hit clears it so fire from
             // other sources never gets the perk.
-            damageOwner = hit?.m_skill == Skills.SkillType.ElementalMagic ? hit.GetAttacker() : null;
+            elementalAttacker = hit?.m_skill == Skills.SkillType.ElementalMagic ? hit.GetAttacker() : null;
         }
         /// <summary>
         /// Restores the outer value even when RPC_Damage throws, so a nested or failed damage call
         /// never leaves a stale attacker behind for later burns.
         /// </summary>
-        private static Exception Finalizer(Character __state, Exception __exception) { damageOwner = __state; return __exception; }
+        private static Exception Finalizer(Character __state, Exception __exception) { elementalAttacker = __state; return __exception; }
     }
 
     [HarmonyPatch(typeof(SE_Burning), nameof(SE_Burning.AddFireDamage))]
@@ -40,7 +40,7 @@ internal static class LastPerks
         {
             // AddFireDamage only counts as a new burn when it returns true, and the attacker must
             // be a player whose build is known to the network.
-            if (!__result || !Plugin.Instance || damageOwner is not Player p) return;
+            if (!__result || !Plugin.Instance || elementalAttacker is not Player p) return;
             var b = Plugin.Instance.Network.Build(p.GetPlayerID());
             if (b == null || b.Rank("elemental_magic", "slow_burn") == 0) return;
             var t = Traverse.Create(__instance).Field("m_fireDamageLeft");
@@ -81,11 +81,10 @@ internal static class LastPerks
     {
         private static void Prefix(ItemDrop __instance, Humanoid character, out bool __state)
         {
-            string owner;
             var m = Plugin.Instance;
             // The check runs before pickup because pickup can destroy the dropped object; only
             // spears this local player threw are eligible.
-            __state = m && m.Active && character == Player.m_localPlayer && m.Has("spears", "recover_and_cast") && __instance.m_itemData.m_shared.m_skillType == Skills.SkillType.Spears && __instance.m_itemData.m_customData.TryGetValue("VikingMastery.Thrower", out owner) && owner == Player.m_localPlayer.GetPlayerID().ToString();
+            __state = m && m.Active && character == Player.m_localPlayer && m.Has("spears", "recover_and_cast") && __instance.m_itemData.m_shared.m_skillType == Skills.SkillType.Spears && __instance.m_itemData.m_customData.TryGetValue("VikingMastery.Thrower", out var owner) && owner == Player.m_localPlayer.GetPlayerID().ToString();
         }
         private static void Postfix(ItemDrop __instance, Humanoid character, bool __state)
         {
@@ -93,7 +92,7 @@ internal static class LastPerks
             var m = Plugin.Instance;
             // A destroyed drop counts as picked up, otherwise the item must now be in the
             // inventory; the trigger allows one boost per 8 s, granting 8% travel speed for 3 s.
-            if (m && m.Active && (!__instance || ((Humanoid)Player.m_localPlayer).GetInventory().ContainsItem(__instance.m_itemData)) && m.Data.Trigger("recover_and_cast", Plugin.Now, 8)) PerkState.Grant("travel_speed", 3, .08f);
+            if (m && m.Active && (!__instance || Player.m_localPlayer.GetInventory().ContainsItem(__instance.m_itemData)) && m.Data.Trigger("recover_and_cast", Plugin.Now, 8)) PerkState.Grant("travel_speed", 3, .08f);
         }
     }
 }
@@ -156,8 +155,8 @@ internal static class MagicPluginBridge
                 // A negative state means no bonus was applied; a real health value lets the
                 // postfix measure the actual gain after clamping to max health.
                 __state = __instance.GetHealth();
-                double u = PerkState.Amount("druid_external") + (__instance.GetHealthPercentage() < .4f ? PerkState.Amount("druid_external_low") : 0);
-                hp *= 1 + (float)u;
+                double bonus = PerkState.Amount("druid_external") + (__instance.GetHealthPercentage() < .4f ? PerkState.Amount("druid_external_low") : 0);
+                hp *= 1 + (float)bonus;
                 return;
             }
             if (Plugin.Now > CastUntil) return;

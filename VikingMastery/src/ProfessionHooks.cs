@@ -11,7 +11,7 @@ internal static class ProfessionHooks
 {
     internal static double DodgeUntil;
     internal static double StationarySeconds;
-    private static Vector3 previous;
+    private static Vector3 previousPosition;
     private static Player previousPlayer;
     private static double stoppedAt;
     private static Plugin P => Plugin.Instance;
@@ -20,8 +20,8 @@ internal static class ProfessionHooks
     {
         // A new or swapped player resets the baseline so the first sample never counts the jump
         // between bodies as movement or sailing.
-        if (player != previousPlayer) { previousPlayer = player; previous = player.transform.position; stoppedAt = Plugin.Now; StationarySeconds = 0; return; }
-        float moved = Vector3.Distance(previous, player.transform.position);
+        if (player != previousPlayer) { previousPlayer = player; previousPosition = player.transform.position; stoppedAt = Plugin.Now; StationarySeconds = 0; return; }
+        float moved = Vector3.Distance(previousPosition, player.transform.position);
         // Drift under 0.1 units per sample still counts as standing still, so StationarySeconds
         // keeps growing.
         if (moved > .1f) stoppedAt = Plugin.Now;
@@ -37,7 +37,7 @@ internal static class ProfessionHooks
             // keys are recorded or awarded.
             if (P.Data.Discover(key)) P.Award("sailing", Mathf.Min(moved, 10) * .2f);
         }
-        previous = player.transform.position;
+        previousPosition = player.transform.position;
     }
 
     private static readonly HashSet<string> Wild = new() { "Raspberry", "Blueberries", "Cloudberry", "Mushroom", "MushroomYellow", "MushroomBlue", "Dandelion", "Thistle" };

@@ -64,22 +64,22 @@ public sealed class SkillEffects : StatusEffect {
     public override void ModifyNoise(float baseNoise, ref float noise) { if (Active && Player.IsSneaking() && P.Has("sneak","soft_step")) noise *= PerkState.On("ghost_trail") ? .8f : .9f; }
     public override void ModifyStealth(float baseStealth, ref float stealth) { if (Active && Player.IsSneaking()) stealth = Reduce(stealth, P.Effect("sneak","stealth")); }
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { if (!Active) return;
-        // This value is a speed bonus rather than a cost cut, even though it is named reduction.
-        // It goes through Core.Balance.Speed instead of Reduce.
-        double reduction = 0;
-        if (Player.IsSwimming()) reduction += P.Effect("swim","swim_speed") + PerkState.Amount("shore_speed");
-        if (Player.IsSneaking() && P.Has("sneak","crouched_travel")) reduction += .05;
-        if (Player.IsSneaking() && PerkState.On("ghost_trail")) reduction += .05;
-        if (Plugin.Now < ProfessionHooks.DodgeUntil) reduction += P.Effect("dodge","dodge_speed");
-        if (Player.IsRunning()) reduction += PerkState.Amount("run_speed");
-        reduction += PerkState.Amount("travel_speed");
+        // This value is a speed bonus rather than a cost cut, so it goes through Core.Balance.Speed
+        // instead of Reduce.
+        double speedBonus = 0;
+        if (Player.IsSwimming()) speedBonus += P.Effect("swim","swim_speed") + PerkState.Amount("shore_speed");
+        if (Player.IsSneaking() && P.Has("sneak","crouched_travel")) speedBonus += .05;
+        if (Player.IsSneaking() && PerkState.On("ghost_trail")) speedBonus += .05;
+        if (Plugin.Now < ProfessionHooks.DodgeUntil) speedBonus += P.Effect("dodge","dodge_speed");
+        if (Player.IsRunning()) speedBonus += PerkState.Amount("run_speed");
+        speedBonus += PerkState.Amount("travel_speed");
         // Recovers 10% of whatever the game took off the base speed. For example, base 5 and
         // current 3 gives 3.2. When speed is already at or above base, nothing is added.
         if (Player.IsDrawingBow() && P.Has("bows","moving_string")) speed += Mathf.Max(0, baseSpeed - speed) * .1f;
         if (Player.GetCurrentWeapon()?.m_shared.m_skillType == Skills.SkillType.Crossbows && Player.IsWeaponLoaded() && P.Has("crossbows","stable_stock")) speed += Mathf.Max(0, baseSpeed - speed) * .1f;
         // The bow and crossbow recovery is applied before the Speed multiplier, so it is scaled by
         // it too.
-        speed *= (float)Core.Balance.Speed(reduction); }
+        speed *= (float)Core.Balance.Speed(speedBonus); }
     /// <summary>
     /// Well fed applies only when the player has exactly three active foods.
     /// </summary>
@@ -87,7 +87,7 @@ public sealed class SkillEffects : StatusEffect {
     public override void ModifyStaminaRegen(ref float regen) { if (!Active) return;
         float amount = PerkState.Amount("travel_recovery") + PerkState.Amount("supper_regen");
         if (P.Has("elemental_magic","sheltering_growth") && MagicSchools.NatureNear(Player)) amount += .05f;
-        if (P.Has("farming","fieldworker") && Player.GetCurrentWeapon()?.m_shared.m_name=="$item_cultivator" && Physics.Raycast(Player.transform.position+Vector3.up, Vector3.down, out RaycastHit hit,2,LayerMask.GetMask("terrain"))) amount+=.1f;
+        if (P.Has("farming","fieldworker") && Player.GetCurrentWeapon()?.m_shared.m_name=="$item_cultivator" && Physics.Raycast(Player.transform.position+Vector3.up, Vector3.down, out _,2,LayerMask.GetMask("terrain"))) amount+=.1f;
         if (DruidRuntime.ElderActive(Player)) amount+=.08f;
         regen *= 1 + amount; }
     /// <summary>
