@@ -1,4 +1,4 @@
-// Jobs 6-9: experience for the mod's own skills; weapon, defence and movement perks; through the game's own calls.
+// Experience for the mod's own skills; weapon, defence and movement perks; through the game's own calls.
 using System.Collections.Generic;
 using System.Threading;
 using HarmonyLib;
@@ -29,7 +29,7 @@ namespace VikingMastery.Tests
         float Struck(Humanoid foe) { Stand(); float h = Me.GetHealth(); Assert.True(foe.StartAttack(Me, false)); return h - Me.GetHealth(); }
 
         [Fact]
-        public void Job6_OwnSkillsGainExperienceAndTheNextCreditRaisesTheTree()
+        public void OwnSkillsGainExperienceAndTheNextCreditRaisesTheTree()
         {
             Start(0);
             float Xp(string tree) { var s = Me.GetSkills(); var k = P.Types[tree]; int l = (int)s.GetSkillLevel(k); return l * (l + 1) / 2f + Traverse.Create(s).Field<Dictionary<K, float>>("m_accumulators").Value.GetValueOrDefault(k); }
@@ -52,7 +52,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job7_WeaponPerksChangeDamageStaminaAndGrantKillBonuses()
+        public void WeaponPerksChangeDamageStaminaAndGrantKillBonuses()
         {
             Start(); Arm(K.Axes, 20); var bear = Foe("Bear");
             var plain = Swing(bear); Eq(40, plain.dmg); Eq(10, plain.st);
@@ -64,7 +64,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job7_MultiTargetSplitEasesAndChainsAdvanceOncePerCast()
+        public void MultiTargetSplitEasesAndChainsAdvanceOncePerCast()
         {
             Start(); Arm(K.Axes, 20); var a = Foe("Bear", -.5f); var b = Foe("Bear", .5f);
             float split = Swing(a).dmg; Eq(40 / 1.5f, split); Eq(split, 300 - b.GetHealth());
@@ -74,7 +74,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job7_PerksNeedTheLocalPlayersHitOnAnUntamedEnemyAndTheirCondition()
+        public void PerksNeedTheLocalPlayersHitOnAnUntamedEnemyAndTheirCondition()
         {
             Start(); LearnAll("knives", "unseen_edge", "silent_hunter"); LearnAll("axes", "press_the_wound"); LearnAll("clubs", "heavy_contact", "clear_space");
             var wolf = Foe("Wolf"); var other = Foe("Skeleton", 5);
@@ -91,7 +91,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job8_BlockingParryPowerPushAndLastRampart()
+        public void BlockingParryPowerPushAndLastRampart()
         {
             Start(); var wolf = Foe("Wolf");
             Me.m_blocking = true; Host.Frames(20); float st = Me.GetStamina(); T push = V(Me, "m_pushForce");
@@ -108,7 +108,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job8_DodgeOpensTheEvadeWindowOnlyOnDodgeableHitsWhileInvincible()
+        public void DodgeOpensTheEvadeWindowOnlyOnDodgeableHitsWhileInvincible()
         {
             Start(); Me.m_maxStamina = 100; Me.AddStamina(50); var wolf = Foe("Wolf"); float fist = Me.m_unarmedWeapon.m_shared.m_damages.m_blunt * 2;
             float st = Me.GetStamina(); Me.Dodge(Left); Eq(10, st - Me.GetStamina());
@@ -125,7 +125,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job9_RunJumpSwimSneakAndFall()
+        public void RunJumpSwimSneakAndFall()
         {
             Start(); Me.m_moveDir = Fwd;
             (float st, float v, float noise, float stealth) Move(bool run, bool swim, bool crouch)
@@ -143,7 +143,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job9_MovementPerksKeepTheirConditions()
+        public void MovementPerksKeepTheirConditions()
         {
             Start(); LearnAll("run", "light_gear", "light_gear", "road_legs"); LearnAll("sneak", "soft_step"); LearnAll("swim", "last_stroke");
             Me.m_moveDir = Fwd; Host.Frames(1); Eq(15, F(Me, "m_noise")); // soft step only while sneaking

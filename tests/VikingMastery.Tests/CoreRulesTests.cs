@@ -1,4 +1,4 @@
-// Tests of the plain rules in VikingMastery.Core/src/CoreModels.cs that no job test takes, on the plug-in's own catalog.
+// Tests of the plain rules in VikingMastery.Core/src/CoreModels.cs that no other test takes, on the plug-in's own catalog.
 using System;
 using System.Collections.Generic;
 using System.IO;

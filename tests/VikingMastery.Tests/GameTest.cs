@@ -1,4 +1,4 @@
-// Starts the plug-in in the stand-in host the way the example does, for the job tests.
+// Starts the plug-in in the stand-in host the way the example does, for the tests that drive it.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Jobs 16 and 17: druid staffs and familiars, elemental and blood magic, offline.
+// Druid staffs and familiars, elemental and blood magic, offline.
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -19,7 +19,7 @@ namespace VikingMastery.Tests
         float Bolt(string staff, Vector3 at) { Equip(staff); Me.m_lookDir = at - Me.GetEyePoint(); float e = Me.GetEitr(); Assert.True(Me.StartAttack(null, false)); e -= Me.GetEitr(); Host.Frames(70); return e; }
 
         [Fact]
-        public void Job16_DruidStaffsMendPlantAGroveSummonRecallAndDismiss()
+        public void DruidStaffsMendPlantAGroveSummonRecallAndDismiss()
         {
             Start(); Learn("druid", "gentle_renewal"); Learn("druid", "call_of_the_pack"); Learn("druid", "staff_care");
             var ally = StandInWorld.SpawnPlayer(2002, "Bjorg", new Vector3(0, 0, 5), local: false); ally.SetHealth(50); Me.SetHealth(50);
@@ -89,7 +89,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job17_ElementalSchoolsCutEitrAndBuildHeatBurnBrittleChargeAndWeave()
+        public void ElementalSchoolsCutEitrAndBuildHeatBurnBrittleChargeAndWeave()
         {
             Start(); foreach (var k in new[] { "focused_casting", "kindling", "banked_embers", "brittle", "gathering_charge", "grounded_circuit", "verdant_reserve", "deep_roots", "staff_care" }) Learn("elemental_magic", k);
             var a = Spawn("Abomination", -4, 25); var b = Spawn("Abomination", 0, 25); var c = Spawn("Abomination", 4, 25); var at = Vector3.up * .2f;

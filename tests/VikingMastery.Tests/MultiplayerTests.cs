@@ -1,4 +1,4 @@
-// Job 18: server authority with peers connected, through Multiplayer, the talent map and the routed RPC.
+// Server authority with peers connected, through Multiplayer, the talent map and the routed RPC.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,7 +40,7 @@ public class MultiplayerTests : GameTest
     void Learn(string tree, params string[] perks) { Map(tree); foreach (var k in perks) { Click("node_" + k); Click("Learn perk"); } }
 
     [Fact]
-    public void Job_HostDecidesLearnsCastsAndHealsForPeers()
+    public void HostDecidesLearnsCastsAndHealsForPeers()
     {
         Start(); var peer = Join(2, V(1, 3), Rec("druid/gentle_renewal")); var policy = Last(2, "policy").Policy; Assert.True(N.IsAuthority && N.Connected && N.Ready && P.Active);
         Assert.Equal((1, true, false, 10, N.Policy.CatalogHash, 1), (policy.Protocol, policy.Enabled, policy.AllowPvpPerks, policy.CoinsPerPoint, policy.CatalogHash, Last(0, "state").State.Rank("druid", "gentle_renewal")));

@@ -1,4 +1,4 @@
-// Jobs 10-12: gathering and wear, fishing and riding, crafting, cooking, alchemy and farming, run through the game's own calls.
+// Gathering and wear, fishing and riding, crafting, cooking, alchemy and farming, run through the game's own calls.
 using System;
 using HarmonyLib;
 using UnityEngine;
@@ -29,7 +29,7 @@ namespace VikingMastery.Tests
         Sadle Mount() { var lox = Spawn("Lox", Me.transform.position).GetComponent<Character>(); lox.SetTamed(true); var s = lox.GetComponent<Sadle>(); Me.StartDoodadControl(s); return s; }
 
         [Fact]
-        public void Job10_ChoppingMiningAndFallingTrees()
+        public void ChoppingMiningAndFallingTrees()
         {
             Start(); LearnAll("wood_cutting", "true_notch", "axe_care", "watch_the_fall"); LearnAll("pickaxes", "true_strike", "tool_care");
             var rock = Spawn("Rock", Right).GetComponent<MineRock>(); var pick = Tool("PickaxeAntler", Skills.SkillType.Pickaxes, pick: 20);
@@ -69,7 +69,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job11_ReelingAndRiding()
+        public void ReelingAndRiding()
         {
             Start(); LearnAll("fishing", "strong_line", "steady_retrieve"); LearnAll("riding", "measured_gallop", "back_in_stride");
             var fish = Hook(10); ProfessionHooks.StationarySeconds = 5;
@@ -104,7 +104,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job12_CraftCookBrewAndCarry()
+        public void CraftCookBrewAndCarry()
         {
             Start(); Learn("crafting", "practiced_hands"); Learn("cooking", "heat_sense"); Learn("alchemy", "travel_draughts"); Learn("wood_cutting", "timber_harness");
             Assert.True(Craft(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>(), 1.85f)); Assert.Equal(1, Me.GetInventory().CountItems("$item_hammer")); // 2 s x .92

@@ -1,4 +1,4 @@
-// Jobs 1 and 2: the plug-in's start and the character record, run from the host as BepInEx and the game run it.
+// The plug-in's start and the character record, run from the host as BepInEx and the game run it.
 using System;
 using System.IO;
 using System.Linq;

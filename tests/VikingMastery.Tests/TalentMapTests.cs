@@ -1,4 +1,4 @@
-// Jobs 3, 4 and 5: the talent map, learning a perk and resetting a tree offline, driven through the map's key and buttons.
+// The talent map, learning a perk and resetting a tree offline, driven through the map's key and buttons.
 using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Managers;

@@ -1,4 +1,4 @@
-// Jobs 13-15 of jobs.md (foraging and exploration, sailing, animal husbandry), driven through the plug-in in the stand-in host.
+// Foraging and exploration, sailing and animal husbandry, driven through the plug-in in the stand-in host.
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
@@ -20,7 +20,7 @@ namespace VikingMastery.Tests
         void Rank2(string tree, string perk) { Learn(tree, perk); Assert.True(P.Purchase(Tree(tree), Tree(tree).Perks.First(p => p.Id == perk)), P.Notice); }
 
         [Fact]
-        public void Job13_OfferBecomesNoteAndPinThroughMarkButton()
+        public void OfferBecomesNoteAndPinThroughMarkButton()
         {
             Start(); Learn("exploration", "landmark_memory", "read_the_ruins");
             var stone = Spawn<RuneStone>("RuneStone", 103.6f, -41.2f); Me.transform.position = new Vector3(103.6f, 0, -44);
@@ -82,7 +82,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job14_SailForceRudderOarsRevealAndLandfall()
+        public void SailForceRudderOarsRevealAndLandfall()
         {
             Start(); Rank2("sailing", "firm_rudder"); Rank2("sailing", "keen_lookout"); Learn("sailing", "longship_commander", "steady_oars", "harbor_hand", "far_lookout", "landfall");
             var ship = Spawn<Ship>("Ship", 0, 0); Me.StartDoodadControl(ship); EnvMan.instance.m_windDir = Vector3.forward; ship.m_speed = Ship.Speed.Full;
@@ -101,7 +101,7 @@ namespace VikingMastery.Tests
         }
 
         [Fact]
-        public void Job15_BondGuardRecoveryAndRecallThroughHusbandryButtons()
+        public void BondGuardRecoveryAndRecallThroughHusbandryButtons()
         {
             Start(); Learn("animal_husbandry", "familiar_voice", "quiet_recovery", "steadfast_bond");
             var wolf = Spawn<Humanoid>("Wolf", 3, 0); wolf.GetComponent<Tameable>().Tame(); var keeper = wolf.GetComponent<ZNetView>().GetZDO();
